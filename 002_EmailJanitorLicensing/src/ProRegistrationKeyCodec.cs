@@ -58,7 +58,7 @@ public static class ProRegistrationKeyCodec
             IsValid: true,
             Edition: "Pro",
             ExpiresOn: expiresOn,
-            Fingerprint: CreateFingerprint(normalized),
+            KeyFingerprint: CreateFingerprint(normalized),
             UpdateCoverageExpiresOn: null,
             MaskedKey: MaskForDisplay(normalized));
         return true;
