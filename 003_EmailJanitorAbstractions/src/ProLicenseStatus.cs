@@ -36,13 +36,11 @@ public enum ProLicenseFailureKind
     None,
     NotActivated,
     InvalidKey,
-    Expired,
     Deactivated,
     Revoked,
     SignatureInvalid,
     MachineMismatch,
-    IntegrityFailed,
-    StorageUnavailable
+    IntegrityFailed
 }
 
 public enum ProLicenseIntegrityState
