@@ -29,7 +29,7 @@ public sealed class LocalCustomOrganizationFolderStore : ICustomOrganizationFold
     {
         _storePath = storePath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Fabrikam Softworks",
+            "PelvaRio",
             "E-Mail Janitor",
             "custom-organization-folders.json");
     }

@@ -21,7 +21,7 @@ public sealed class LocalOrganizationSenderMemoryStore : IOrganizationSenderMemo
     public LocalOrganizationSenderMemoryStore(string? storePath = null) {
         _storePath = storePath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Northwind Studio",
+            "PelvaRio",
             "E-Mail Janitor",
             "organization-sender-memory.json");
     }
@@ -191,12 +191,12 @@ public sealed class LocalOrganizationSenderMemoryStore : IOrganizationSenderMemo
             var subject = rule.SubjectPatternFingerprint?.Trim().ToUpperInvariant() ?? string.Empty;
             var candidate = rule.DestinationKind switch {
                 OrganizationSenderMemoryDestinationKind.SystemFolder when rule.SystemFolder is not null
-                    => new OrganizationSenderMemory(sender, subject, OrganizationSenderMemoryDestinationKind.SystemFolder, rule.SystemFolder),
+                    => new OrganizationSenderMemory(sender, subject, OrganizationSenderMemoryDestinationKind.SystemFolder, rule.SystemFolder, null),
                 OrganizationSenderMemoryDestinationKind.Trash
-                    => new OrganizationSenderMemory(sender, subject, OrganizationSenderMemoryDestinationKind.Trash),
+                    => new OrganizationSenderMemory(sender, subject, OrganizationSenderMemoryDestinationKind.Trash, null, null),
                 OrganizationSenderMemoryDestinationKind.CustomFolder
                     when OrganizationFolderNamePolicy.TryNormalizeCustomName(rule.CustomFolderName, out var customName, out _)
-                    => new OrganizationSenderMemory(sender, subject, OrganizationSenderMemoryDestinationKind.CustomFolder, customName: customName),
+                    => new OrganizationSenderMemory(sender, subject, OrganizationSenderMemoryDestinationKind.CustomFolder, null, customName),
                 _ => null
             };
             if (candidate?.IsValid == true) {

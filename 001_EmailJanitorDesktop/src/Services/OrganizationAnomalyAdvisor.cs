@@ -144,7 +144,7 @@ public static class OrganizationAnomalyEvaluator
         if (total >= VolumeMinimumCount && total >= VolumeRatio * expectedVolume)
         {
             findings.Add(new OrganizationAnomalyFinding(
-                OrganizationAnomalyKind.UnusualVolume,
+                OrganizationAnomalyKind.LargeVolume,
                 $"This batch would move {total:N0} emails. Your past cleanups usually moved about {Math.Round(expectedVolume):N0}."));
             if (total >= HighRiskVolumeRatio * expectedVolume)
             {
@@ -172,7 +172,7 @@ public static class OrganizationAnomalyEvaluator
         foreach (var destination in unusualDestinations)
         {
             findings.Add(new OrganizationAnomalyFinding(
-                OrganizationAnomalyKind.UnusualDestination,
+                OrganizationAnomalyKind.DestinationShift,
                 $"{destination.count:N0} emails ({destination.share:P0}) are headed to \"{destination.Key}\". " +
                 $"In your past cleanups, about {destination.historicalShare:P0} went there."));
         }
@@ -189,7 +189,7 @@ public static class OrganizationAnomalyEvaluator
             // almost nothing went to Trash.
             double typical = Math.Round(Math.Max(averageTrashPerRun, trashInLastRun));
             findings.Add(new OrganizationAnomalyFinding(
-                OrganizationAnomalyKind.UnusualAdvertising,
+                OrganizationAnomalyKind.AdvertisingSpike,
                 $"{advertising:N0} emails are being treated as advertising and sent to Trash. " +
                 (typical >= 1
                     ? $"Past cleanups usually sent about {typical:N0} to Trash."
@@ -205,7 +205,7 @@ public static class OrganizationAnomalyEvaluator
             lowConfidenceShare >= historicalLowConfidenceShare + LowConfidenceShareIncrease)
         {
             findings.Add(new OrganizationAnomalyFinding(
-                OrganizationAnomalyKind.UnusualUncertainty,
+                OrganizationAnomalyKind.LowConfidence,
                 $"The app was unsure about {lowConfidence:N0} of these emails ({lowConfidenceShare:P0}). " +
                 "Check those rows before approving."));
         }

@@ -5,14 +5,6 @@ using EmailJanitor.Abstractions;
 
 namespace EmailJanitor.Desktop.Services;
 
-public enum OrganizationDestinationConflictKind
-{
-    None,
-    SavedChoice,
-    SavedFolderMissing,
-    SavedChoicesDisagree,
-}
-
 public sealed record OrganizationDestinationConflictContext(
     OrganizationDestinationConflictKind Kind,
     string SavedDestinationIdentity,

@@ -73,9 +73,9 @@ public static class OrganizationDestinationMixPolicy
         // The firewall check wins over the unsure check, so only one suppression reason is ever
         // reported.
         var suppression = overlap.FirewallReportsBatchSizeOrFolderShift
-            ? OrganizationDestinationMixSuppression.FirewallOwnsBatchAdvice
+            ? OrganizationDestinationMixSuppression.CoveredByFirewall
             : (dominant.Later && overlap.UnsureAdvisoryShowing
-                ? OrganizationDestinationMixSuppression.UnsureAlreadyAdvises
+                ? OrganizationDestinationMixSuppression.CoveredByUnsureAdvisory
                 : OrganizationDestinationMixSuppression.None);
 
         return new OrganizationDestinationMixResult(checkedCount, dominant.Count, dominant.Name, true, suppression, protectedChecked);

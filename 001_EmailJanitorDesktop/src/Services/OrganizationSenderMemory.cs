@@ -4,13 +4,6 @@ using EmailJanitor.Abstractions;
 
 namespace EmailJanitor.Desktop.Services;
 
-public enum OrganizationSenderMemoryDestinationKind
-{
-	SystemFolder,
-	CustomFolder,
-	Trash
-}
-
 /// <summary>
 /// Exact durable owner intent: one mailbox, one normalized sender, one
 /// normalized meaningful subject, and one destination.  The subject is reduced

@@ -1,16 +1,5 @@
 namespace EmailJanitor.Desktop.Services;
 
-public enum OrganizationSenderReputationKind
-{
-	/// <summary>
-	/// Zero is None, so a default value of this enum shows no indicator.
-	/// </summary>
-	None = 0,
-	ConsistentSender = 1,
-	UnusualRetentionSender = 2,
-	InconsistentSender = 3
-}
-
 /// <summary>
 /// Subdued mailbox context.  Highlighted values are counts of local history,
 /// not a calculated safety guarantee.
