@@ -184,7 +184,7 @@ public sealed class AccountSlotList : ObservableObject
         // slots.
         if (!CanAddMore)
         {
-            return new AccountSlotAddResult(Added: 0, InvalidSlots: 0);
+            return new AccountSlotAddResult(Added: 0, Invalid: 0);
         }
 
         // Invalid slots stay in place with their error text. Only valid ones move out to the list.
@@ -456,7 +456,7 @@ public sealed class AccountSlotList : ObservableObject
             Failed: failed,
             Invalid: invalid,
             NotAttempted: notAttempted,
-            LastConnectedAddress: lastConnected);
+            LastConnectedEmail: lastConnected);
 
         // The summary is set only when the run completes. If the batch throws, the previous
         // summary is left as it is.

@@ -207,13 +207,13 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
 
     private void ShowSettings()
     {
-        // Settings re-activates Organization with fresh rules so rule settings reflect the
+        // Settings re-activates Organization with the Pro flag so rule settings reflect the
         // connected Pro account.
         if (IsConnected &&
             IsProEnabled &&
             _emailConnection.CurrentAccount is { } organizationAccount)
         {
-            Organization.Activate(organizationAccount, refreshRules: true);
+            Organization.Activate(organizationAccount, proEnabled: true);
         }
 
         License.UpdateContext(IsConnected, _proLicenseStatus);
@@ -563,7 +563,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             // Organization page unless a queued scan screen is being preserved.
             if (value && IsConnected && _emailConnection.CurrentAccount is not null)
             {
-                Organization.Activate(_emailConnection.CurrentAccount, refreshRules: true);
+                Organization.Activate(_emailConnection.CurrentAccount, proEnabled: true);
             }
             else if (!value && IsOrganizationPage && !Organization.PreserveQueuedScanScreen)
             {
@@ -860,12 +860,12 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 }
 
                 // A preserved question, error or actionable review must remain visible.
-                Organization.Activate(account, refreshRules: true);
+                Organization.Activate(account, proEnabled: true);
                 CurrentSection = NavigationSection.Organization;
                 var result = await Organization.RunScheduledClaimedScanAsync().ConfigureAwait(true);
                 // Failed and review results keep the Organization page selected so the outcome
                 // stays visible to the user.
-                if (result is ScheduledOrganizationScanResult.Failed or ScheduledOrganizationScanResult.ReviewRequired)
+                if (result is ScheduledOrganizationScanResult.Failed or ScheduledOrganizationScanResult.ReviewReady)
                 {
                     CurrentSection = NavigationSection.Organization;
                 }
@@ -1207,7 +1207,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 catch (Exception exception)
                 {
                     await LogExceptionSafelyAsync("BatchConnection", "Disconnect before the next account failed.", exception);
-                    return AccountSlotConnectResult.Failure("the previous mailbox could not be disconnected", retry: true);
+                    return AccountSlotConnectResult.Failure("the previous mailbox could not be disconnected", stopBatch: true);
                 }
 
                 BasicClean.Deactivate();
@@ -1252,7 +1252,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             var raw = Message.Tone == ConnectionMessageTone.Error && !string.IsNullOrWhiteSpace(Message.Title)
                 ? Message.Title
                 : "connection was not verified";
-            return AccountSlotConnectResult.Failure(raw.TrimEnd('.'), retry: false);
+            return AccountSlotConnectResult.Failure(raw.TrimEnd('.'), stopBatch: false);
         }
         finally
         {
@@ -1365,7 +1365,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
         if (_emailConnection.CurrentAccount is { } connectedAccount)
         {
             BasicClean.Activate(connectedAccount);
-            Organization.Activate(connectedAccount, refreshRules: IsProEnabled);
+            Organization.Activate(connectedAccount, proEnabled: IsProEnabled);
         }
     }
 
@@ -1413,7 +1413,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             string.Equals(alreadyCurrent.EmailAddress, selected.EmailAddress, StringComparison.OrdinalIgnoreCase))
         {
             SelectedSavedAccount = selected;
-            Organization.Activate(alreadyCurrent, refreshRules: true);
+            Organization.Activate(alreadyCurrent, proEnabled: true);
             return true;
         }
 
@@ -1698,7 +1698,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 {
                     Organization.BeginMailboxScanCounters(
                         emailAddress,
-                        restarted: attempt == 1);
+                        retrying: attempt == 1);
                     // Set for the whole attempt so a licence change during the await does not tear
                     // down the Organization page mid-scan; the IsProEnabled setter checks this
                     // flag. It is always reset in finally, even when the attempt breaks or throws.
@@ -1746,7 +1746,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                         // DeferredQueueScanFailure afterwards means the connection dropped in a
                         // way the queue should handle by reconnecting, which is what the next loop
                         // turn does.
-                        await Organization.RunInteractiveScanAsync(allowRetry: attempt == 0).ConfigureAwait(true);
+                        await Organization.RunInteractiveScanAsync(deferConnectionFailure: attempt == 0).ConfigureAwait(true);
                         if (Organization.DeferredQueueScanFailure is null)
                         {
                             break;
@@ -1778,7 +1778,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 // a crash after this point resumes with this mailbox already complete.
                 if (Organization.IsReview)
                 {
-                    Organization.FinishMailboxScanCounters(succeeded: true, stopped: false);
+                    Organization.FinishMailboxScanCounters(succeeded: true, cancelled: false);
                     _organizationReviewSnapshots.Add(Organization.CaptureCurrentReviewSnapshot(emailAddress));
                     // The checkbox list is cumulative across the cycle and has already been
                     // snapshotted per mailbox; count later mailboxes independently from zero.
@@ -1794,7 +1794,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
 
                 if (Organization.IsError)
                 {
-                    Organization.FinishMailboxScanCounters(succeeded: false, stopped: false);
+                    Organization.FinishMailboxScanCounters(succeeded: false, cancelled: false);
                     MarkOrganizationScanFailed(emailAddress);
                     _organizationQueueWaitingForOutcome = false;
                     OrganizationQueueStatus = $"{emailAddress} could not be scanned. Nothing moved. Continuing with remaining mailboxes.";
@@ -1818,7 +1818,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
 
                 if (Organization.IsEmpty || Organization.IsCompleted)
                 {
-                    Organization.FinishMailboxScanCounters(succeeded: true, stopped: false);
+                    Organization.FinishMailboxScanCounters(succeeded: true, cancelled: false);
                     _organizationReviewSnapshots.Add(Organization.CaptureCurrentReviewSnapshot(emailAddress));
                     Organization.ResetSharedScanCounters();
                     MarkOrganizationScanComplete(emailAddress);
@@ -1833,7 +1833,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 // a user stop, so the checkpoint is dropped rather than kept for retry.
                 if (Organization.IsReady)
                 {
-                    Organization.FinishMailboxScanCounters(succeeded: false, stopped: true);
+                    Organization.FinishMailboxScanCounters(succeeded: false, cancelled: true);
                     StopOrganizationQueue($"Organization stopped before {emailAddress} could be scanned. Run it again when the account is ready.");
                     return;
                 }
@@ -1873,7 +1873,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
-            Organization.FinishMailboxScanCounters(succeeded: false, stopped: true);
+            Organization.FinishMailboxScanCounters(succeeded: false, cancelled: true);
             Organization.PrepareForQueuedAccountScan();
             StopOrganizationQueue("Organization across selected accounts was cancelled.");
         }
@@ -2004,13 +2004,13 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
 
     private async Task<bool> EnsureOrganizationAccountActiveAsync(SavedEmailAccountViewModel selected)
     {
-        // Reuses the live session when it already belongs to this account, and refreshes rules
-        // instead of reconnecting.
+        // Reuses the live session when it already belongs to this account, and re-activates
+        // Organization instead of reconnecting.
         if (IsConnected && _emailConnection.CurrentAccount is { } active &&
             string.Equals(active.EmailAddress, selected.EmailAddress, StringComparison.OrdinalIgnoreCase))
         {
             SelectedSavedAccount = selected;
-            Organization.Activate(active, refreshRules: true);
+            Organization.Activate(active, proEnabled: true);
             return true;
         }
 
@@ -2812,7 +2812,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        Organization.Activate(_emailConnection.CurrentAccount, refreshRules: true);
+        Organization.Activate(_emailConnection.CurrentAccount, proEnabled: true);
         Organization.PrepareForDisplay();
         CurrentSection = NavigationSection.Organization;
     }

@@ -521,7 +521,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             return;
         }
 
-        await ScanAsync(openInteractiveReviewAfterScan: true, allowAutoDrillDown: false).ConfigureAwait(true);
+        await ScanAsync(applyUserContentRules: true, deferConnectionFailure: false).ConfigureAwait(true);
     }
 
     private async Task<bool> ShouldShowFirstRunNoticeAsync(ConnectedAccountContext account)
@@ -576,8 +576,8 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         // block the scan.
         IsFirstRunNoticeOpen = false;
         await ScanAsync(
-            openInteractiveReviewAfterScan: true,
-            allowAutoDrillDown: false).ConfigureAwait(true);
+            applyUserContentRules: true,
+            deferConnectionFailure: false).ConfigureAwait(true);
     }
 
     private void DismissFirstRunOrganization()

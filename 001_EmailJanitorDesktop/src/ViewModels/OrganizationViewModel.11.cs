@@ -240,8 +240,8 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 OnCandidateChanged,
                 OnCandidateDestinationChanged,
                 selected,
-                appliedSenderMemory: appliedMemory,
-                sourceDisplayName: scanAccount.EmailAddress,
+                wasSenderMemoryApplied: appliedMemory,
+                sourceAccountEmail: scanAccount.EmailAddress,
                 sourceAccountId: scanAccount.AccountId));
             }
 
@@ -262,7 +262,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             RefreshSenderMemorySummaryRules();
             // A scan that proposes nothing goes straight to the no-changes screen instead of an
             // empty review.
-            State = Candidates.Count == 0 ? OrganizationUiState.CompleteNoChanges : OrganizationUiState.ReviewResults;
+            State = Candidates.Count == 0 ? OrganizationUiState.Empty : OrganizationUiState.Review;
         }
         catch (OperationCanceledException)
         {

@@ -591,7 +591,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         ErrorDetail = string.Empty;
         // A new dictionary replaces the old one instead of being cleared, so anyone still holding
         // the old one keeps their copy.
-        _completionCounts = new(StringComparer.OrdinalIgnoreCase);
+        _completionCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         ResetRunDestinationReviewUi();
         SetInboxRemainder(null);
         ResetCounts();

@@ -73,10 +73,10 @@ public sealed partial class OrganizationViewModel
                 BuildSenderMemorySummaryItems(visibleRows, savedRuleIdentity),
                 (row, rule) => new OrganizationSenderRuleCoverageItem(
                     IsSelected: row.IsSelected,
-                    ProtectedBySender: rule.IsProtected,
+                    IsProtected: rule.IsProtected,
                     StartedFromSavedSenderRule: rule.StartedFromSavedSenderRule,
-                    SelectedFolderIsRuleTarget: rule.InSavedSenderRuleFolder,
-                    HasPendingOverride: row.SelectedDestination != row.InitialDestination));
+                    InSavedSenderRuleFolder: rule.InSavedSenderRuleFolder,
+                    FolderDiffersFromSuggestion: row.SelectedDestination != row.InitialDestination));
     }
 
     public MultiColumnSortState ReviewSortState => _reviewSortState;

@@ -238,10 +238,10 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         int Requested,
         int Moved,
         int Skipped,
-        bool Failed)
+        bool AuthorizedRecoveryRequired)
     {
         /// <summary>
-        /// Shared zero outcome: nothing requested, moved or skipped, and not failed.
+        /// Shared zero outcome: nothing requested, moved or skipped, and no recovery required.
         /// </summary>
         public static ScheduledAuthorizedMoveOutcome None { get; } = new(0, 0, 0, false);
     }

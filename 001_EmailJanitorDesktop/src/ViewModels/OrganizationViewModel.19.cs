@@ -113,7 +113,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         if (_isCombinedReviewSession || selected.Any(item => item.Candidate.IsSupplementalSource))
         {
             _isCombinedReviewSession = true;
-            await ConfirmCombinedOrganizeAsync(selected).ConfigureAwait(true);
+            await MoveGateAsync(selected).ConfigureAwait(true);
             return;
         }
         var account = Account;

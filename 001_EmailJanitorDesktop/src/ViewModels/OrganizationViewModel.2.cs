@@ -325,7 +325,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         // state that the queued screen itself sets. Note the operator precedence: && binds tighter
         // than ||, so the three queued conditions must all hold together.
         if (CanScan() || PreserveQueuedScanScreen && IsAvailable && IsScanning)
-            await ScanAsync(run: true, deferConnectionFailure).ConfigureAwait(true);
+            await ScanAsync(applyUserContentRules: true, deferConnectionFailure).ConfigureAwait(true);
     }
     public AsyncCommand ContinueFirstRunOrganizationCommand { get; }
     public RelayCommand DismissFirstRunOrganizationCommand { get; }

@@ -163,12 +163,12 @@ namespace EmailJanitor.Desktop.ViewModels
                 AppendScheduledAuthorizedReviewNotice(result.Moved, result.Skipped, priorReviewNotice);
                 // Leftover candidates send the screen to review. With no candidates left, a run
                 // that moved something counts as completed, and a run that moved nothing goes back
-                // to idle.
+                // to Ready.
                 State = Candidates.Count > 0
                     ? OrganizationUiState.Review
                     : result.Moved > 0
                         ? OrganizationUiState.Completed
-                        : OrganizationUiState.Idle;
+                        : OrganizationUiState.Ready;
                 return new ScheduledAuthorizedMoveOutcome(
                     result.Requested, result.Moved, result.Skipped, AuthorizedRecoveryRequired: false);
             }

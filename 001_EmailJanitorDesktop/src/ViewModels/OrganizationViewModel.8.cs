@@ -231,7 +231,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
 
             // The stored snapshot returned by the store replaces the in-memory figures, so the
             // display matches what was saved.
-            ApplyStatisticsSnapshot(persisted, createStatistics: true);
+            ApplyStatisticsSnapshot(persisted, preserveCurrentRun: true);
             StatisticsStatus = string.Empty;
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)

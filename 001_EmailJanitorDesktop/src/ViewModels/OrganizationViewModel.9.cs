@@ -147,9 +147,9 @@ if (!IsReady)
 return ScheduledOrganizationScanResult.Deferred;
 }
 
-// Movement completion is suppressed and existing unverified counts are not reused, so the
-// scheduled result reflects a fresh count.
-await ScanAsync(showMovementCompletion: false, allowExistingUnverifiedRecount: false)
+// A scheduled scan is not interactive: no user content rules, no cleanup of other folders, and a
+// connection failure is reported rather than deferred.
+await ScanAsync(applyUserContentRules: false, deferConnectionFailure: false)
 .ConfigureAwait(true);
 
 // After each await, a changed session means the results belong to another connection, so the run
@@ -163,7 +163,7 @@ if (State == OrganizationUiState.Review)
 {
 // A genuine From now on rule is explicit authorization. Apply only those messages, then
 // report whatever remains in Review.
-var automaticMove = await MoveScheduledAuthorizedSenderMemoryAsync()
+var automaticMove = await RunScheduledAuthorizedMovesAsync()
 .ConfigureAwait(true);
 
 if (Account is null || Account.SessionId != scanAccount.SessionId)
@@ -176,7 +176,7 @@ if (State == OrganizationUiState.Review)
 // Review can still be the state after authorized moves when unauthorized mail remains, and the
 // result distinguishes whether any message moved.
 return automaticMove.Moved > 0
-? ScheduledOrganizationScanResult.AuthorizedMovesAppliedAndReviewReady
+? ScheduledOrganizationScanResult.AuthorizedMovesAndReviewReady
 : ScheduledOrganizationScanResult.ReviewReady;
 }
 
@@ -577,9 +577,9 @@ if (!IsCurrentStatisticsLoad(account, loadVersion))
 return;
 }
 
-// The snapshot is applied as a confirmed organize only when the state is already Completed when
-// the load returns.
-ApplyStatisticsSnapshot(snapshot, isConfirmedOrganizeCompleted: State == OrganizationUiState.Completed);
+// The current run is kept only when the state is already Completed when the load returns; otherwise
+// the stored last run replaces it.
+ApplyStatisticsSnapshot(snapshot, preserveCurrentRun: State == OrganizationUiState.Completed);
 }
 catch (OperationCanceledException)
 {
