@@ -268,6 +268,7 @@ public sealed class TestMailServer : IAsyncLifetime
         ssl_key = <{{_root}}/server.key
         disable_plaintext_auth = yes
         auth_mechanisms = plain login
+        auth_failure_delay = 0
         default_login_user = dovenull
         default_internal_user = dovecot
         first_valid_uid = 1
@@ -294,6 +295,11 @@ public sealed class TestMailServer : IAsyncLifetime
           mailbox Junk {
             special_use = \Junk
             auto = subscribe
+          }
+        }
+        service anvil {
+          unix_listener anvil-auth-penalty {
+            mode = 0
           }
         }
         service imap-login {
@@ -328,7 +334,10 @@ public sealed class TestMailServer : IAsyncLifetime
         }
     }
 
-    private static int GetFreePort()
+    /// <summary>
+    /// A loopback port with nothing listening on it.
+    /// </summary>
+    public static int GetFreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
