@@ -1,0 +1,137 @@
+using System.Net.Sockets;
+using EmailJanitor.Abstractions;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Security;
+
+namespace EmailJanitor.Imap;
+
+/// <summary>
+/// Pro Organization on IMAP. Works on whatever session the connection holds when an operation
+/// starts, one operation at a time, and reports IMAP, network and time-out failures as
+/// <see cref="OrganizationException"/>.
+/// </summary>
+public sealed partial class ImapOrganizationService : IOrganizationService, IOrganizationSupplementalService
+{
+    private readonly ImapEmailConnection _connection;
+
+    public ImapOrganizationService(ImapEmailConnection connection)
+    {
+        ArgumentNullException.ThrowIfNull(connection);
+        _connection = connection;
+    }
+
+    /// <summary>
+    /// The live client and the verified account of the session an operation runs on.
+    /// </summary>
+    internal sealed record ImapSession(ImapClient Client, ConnectedAccountContext Account);
+
+    /// <summary>
+    /// Runs one operation on the current session while holding the connection's gate. With no
+    /// verified session it fails as Disconnected, with a dropped one as NetworkFailure. A
+    /// cancellation through the token stays an OperationCanceledException; every other failure
+    /// leaves as an OrganizationException (see <see cref="ToOrganizationException"/>).
+    /// </summary>
+    internal async Task<T> RunOnSessionAsync<T>(
+        Func<ImapSession, Task<T>> operation,
+        CancellationToken cancellationToken,
+        OrganizationFailureKind commandFailure = OrganizationFailureKind.ProviderError)
+    {
+        await _connection.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var account = _connection.CurrentAccount
+                ?? throw new OrganizationException(OrganizationFailureKind.Disconnected);
+            var client = _connection.Client;
+            if (client is not { IsConnected: true, IsAuthenticated: true })
+            {
+                throw new OrganizationException(OrganizationFailureKind.NetworkFailure);
+            }
+
+            return await operation(new ImapSession(client, account)).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (
+            exception is not OrganizationException &&
+            !(exception is OperationCanceledException && cancellationToken.IsCancellationRequested))
+        {
+            throw ToOrganizationException(exception, commandFailure);
+        }
+        finally
+        {
+            _connection.Gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// The failure kind of an exception from MailKit or the network. A server's NO or BAD answer
+    /// becomes <paramref name="commandFailure"/>.
+    /// </summary>
+    internal static OrganizationException ToOrganizationException(
+        Exception exception,
+        OrganizationFailureKind commandFailure = OrganizationFailureKind.ProviderError)
+    {
+        var kind = exception switch
+        {
+            OrganizationException organization => organization.FailureKind,
+            TimeoutException or OperationCanceledException => OrganizationFailureKind.ProviderTimeOut,
+            SocketException { SocketErrorCode: SocketError.TimedOut } => OrganizationFailureKind.ProviderTimeOut,
+            IOException { InnerException: SocketException { SocketErrorCode: SocketError.TimedOut } } => OrganizationFailureKind.ProviderTimeOut,
+            ImapProtocolException => OrganizationFailureKind.ProtocolFailure,
+            ServiceNotConnectedException or SocketException or IOException => OrganizationFailureKind.NetworkFailure,
+            ServiceNotAuthenticatedException or AuthenticationException => OrganizationFailureKind.Authentication,
+            FolderNotFoundException or FolderNotOpenException => OrganizationFailureKind.FolderUnavailable,
+            ImapCommandException => commandFailure,
+            NotSupportedException => OrganizationFailureKind.UnsupportedServer,
+            _ => OrganizationFailureKind.UnexpectedError,
+        };
+        return exception as OrganizationException ?? new OrganizationException(kind, exception);
+    }
+
+    /// <summary>
+    /// The special-use folder (Sent, Trash, Junk, ...) by its SPECIAL-USE or XLIST mark, else by a
+    /// usual name among the account's folders; null when there is none.
+    /// </summary>
+    internal static async Task<IMailFolder?> FindSpecialFolderAsync(
+        ImapClient client,
+        SpecialFolder kind,
+        CancellationToken cancellationToken)
+    {
+        if ((client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0 &&
+            client.GetFolder(kind) is { } marked)
+        {
+            return marked;
+        }
+
+        string[] names = kind switch
+        {
+            SpecialFolder.Sent => ["Sent", "Sent Items", "Sent Mail", "Sent Messages"],
+            SpecialFolder.Trash => ["Trash", "Deleted Items", "Deleted Messages"],
+            SpecialFolder.Junk => ["Junk", "Spam", "Bulk", "Bulk Mail", "Junk E-mail"],
+            SpecialFolder.Drafts => ["Drafts"],
+            _ => [],
+        };
+        var folders = await ListFoldersAsync(client, cancellationToken).ConfigureAwait(false);
+        return names
+            .Select(name => folders.FirstOrDefault(folder => folder.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+            .FirstOrDefault(folder => folder is not null);
+    }
+
+    /// <summary>
+    /// Every folder of the account's personal namespace, subfolders included.
+    /// </summary>
+    internal static async Task<IList<IMailFolder>> ListFoldersAsync(ImapClient client, CancellationToken cancellationToken)
+    {
+        var root = client.GetFolder(client.PersonalNamespaces[0]);
+        return await root.GetSubfoldersAsync(true, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Opens the folder with EXAMINE, so nothing read through it changes a flag, and returns its
+    /// UIDVALIDITY.
+    /// </summary>
+    internal static async Task<uint> OpenReadOnlyAsync(IMailFolder folder, CancellationToken cancellationToken)
+    {
+        await folder.OpenAsync(FolderAccess.ReadOnly, cancellationToken).ConfigureAwait(false);
+        return folder.UidValidity;
+    }
+}
