@@ -282,13 +282,11 @@ public sealed class LicenseViewModel : ObservableObject, IDisposable
     {
         ProLicenseFailureKind.None or ProLicenseFailureKind.NotActivated => string.Empty,
         ProLicenseFailureKind.InvalidKey => "This registration key is not valid. Check that it was copied completely.",
-        ProLicenseFailureKind.Expired => "This registration key has expired.",
         ProLicenseFailureKind.Deactivated => "Pro was deactivated on this PC. Enter a registration key to activate it again.",
         ProLicenseFailureKind.Revoked => "This registration key is no longer valid. Contact support.",
         ProLicenseFailureKind.SignatureInvalid => "The saved activation could not be verified. Enter your registration key again.",
         ProLicenseFailureKind.MachineMismatch => "The saved activation belongs to another PC. Enter your registration key to activate this PC.",
         ProLicenseFailureKind.IntegrityFailed => "E-Mail Janitor could not verify its own files. Reinstall the app, then activate again.",
-        ProLicenseFailureKind.StorageUnavailable => "The activation could not be saved on this PC. Try again.",
         _ => "Pro is not active on this PC."
     };
 

@@ -30,7 +30,7 @@ public sealed class LicenseViewModelTests
     [Fact]
     public void RefusedActivationShowsWhyAndKeepsTheKey()
     {
-        var refused = ProLicenseStatus.Missing with { FailureKind = ProLicenseFailureKind.Expired };
+        var refused = ProLicenseStatus.Missing with { FailureKind = ProLicenseFailureKind.Revoked };
         using var license = new LicenseViewModel(new FakeLicenseService(refused), new NullLog());
         var raised = false;
         license.Activated += _ => raised = true;
@@ -40,7 +40,7 @@ public sealed class LicenseViewModelTests
 
         Assert.False(raised);
         Assert.Equal(LicenseUiState.Error, license.State);
-        Assert.Contains("expired", license.Message);
+        Assert.Contains("no longer valid", license.Message);
         Assert.Equal("PRO-KEY", license.RegistrationKey);
     }
 
