@@ -119,11 +119,8 @@ public sealed partial class ImapOrganizationService : IOrganizationService, IOrg
     /// <summary>
     /// Every folder of the account's personal namespace, subfolders included.
     /// </summary>
-    internal static async Task<IList<IMailFolder>> ListFoldersAsync(ImapClient client, CancellationToken cancellationToken)
-    {
-        var root = client.GetFolder(client.PersonalNamespaces[0]);
-        return await root.GetSubfoldersAsync(true, cancellationToken).ConfigureAwait(false);
-    }
+    internal static async Task<IList<IMailFolder>> ListFoldersAsync(ImapClient client, CancellationToken cancellationToken) =>
+        await client.GetFoldersAsync(client.PersonalNamespaces[0], false, cancellationToken).ConfigureAwait(false);
 
     /// <summary>
     /// Opens the folder with EXAMINE, so nothing read through it changes a flag, and returns its
