@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using EmailJanitor.Abstractions;
 using EmailJanitor.Desktop.Services;
 using EmailJanitor.Desktop.ViewModels;
+using EmailJanitor.Imap;
 using EmailJanitor.Windows;
 
 namespace EmailJanitor.Desktop;
@@ -34,9 +35,9 @@ public partial class App : Application
 
         // Everything is created here on the UI thread: DashboardViewModel and the progress
         // reporters capture the current dispatcher.
-        IEmailConnection connection = null!; // TODO(lead): the IMAP connection (EmailJanitor.Imap)
-        IEmailProviderResolver providerResolver = null!; // TODO(lead): the provider resolver
-        IEmailOAuthTokenProvider oauthTokenProvider = null!; // TODO(lead): the OAuth stand-in (no provider configured)
+        var providerResolver = new EmailProviderResolver();
+        var connection = new ImapEmailConnection(providerResolver);
+        var oauthTokenProvider = new NotConfiguredOAuthTokenProvider();
         IBasicCleaningService basicCleaningService = null!; // TODO(lead): the IMAP basic-cleaning service (EmailJanitor.Imap)
         IOrganizationService organizationService = null!; // TODO(lead): the IMAP organization service (EmailJanitor.Imap)
         IProLicenseService licenseService = null!; // TODO(lead): the Pro licence service (EmailJanitor.Licensing)
