@@ -5,6 +5,7 @@ using EmailJanitor.Abstractions;
 using EmailJanitor.Desktop.Services;
 using EmailJanitor.Desktop.ViewModels;
 using EmailJanitor.Imap;
+using EmailJanitor.Licensing;
 using EmailJanitor.Windows;
 
 namespace EmailJanitor.Desktop;
@@ -38,9 +39,9 @@ public partial class App : Application
         var providerResolver = new EmailProviderResolver();
         var connection = new ImapEmailConnection(providerResolver);
         var oauthTokenProvider = new NotConfiguredOAuthTokenProvider();
-        IBasicCleaningService basicCleaningService = null!; // TODO(lead): the IMAP basic-cleaning service (EmailJanitor.Imap)
-        IOrganizationService organizationService = null!; // TODO(lead): the IMAP organization service (EmailJanitor.Imap)
-        IProLicenseService licenseService = null!; // TODO(lead): the Pro licence service (EmailJanitor.Licensing)
+        IBasicCleaningService basicCleaningService = null!; // TODO(lead): new ImapBasicCleaningService(connection)
+        IOrganizationService organizationService = null!; // TODO(lead): new ImapOrganizationService(connection)
+        var licenseService = new ProLicenseService();
         var credentialVault = new WindowsCredentialVault();
         var uiPreferencesStore = new LocalUiPreferencesStore();
 
