@@ -40,7 +40,7 @@ public partial class App : Application
         var connection = new ImapEmailConnection(providerResolver);
         var oauthTokenProvider = new NotConfiguredOAuthTokenProvider();
         IBasicCleaningService basicCleaningService = null!; // TODO(lead): new ImapBasicCleaningService(connection)
-        IOrganizationService organizationService = null!; // TODO(lead): new ImapOrganizationService(connection)
+        var organizationService = new ImapOrganizationService(connection);
         var licenseService = new ProLicenseService();
         var credentialVault = new WindowsCredentialVault();
         var uiPreferencesStore = new LocalUiPreferencesStore();
