@@ -77,7 +77,7 @@ public enum BasicJunkCategory
 }
 
 /// <summary>
-/// One message the scan proposes to move to Trash.
+/// One message the scan proposes to move to Trash, with the folder's UIDVALIDITY and its UID.
 /// </summary>
 public sealed record BasicJunkCandidate(
     Guid CandidateId,
@@ -86,7 +86,9 @@ public sealed record BasicJunkCandidate(
     string Subject,
     DateTimeOffset? ReceivedAt,
     BasicJunkCategory Category,
-    string FolderFullName);
+    string FolderFullName,
+    uint FolderUidValidity,
+    uint MessageUid);
 
 /// <summary>
 /// Progress of a move to Trash.
