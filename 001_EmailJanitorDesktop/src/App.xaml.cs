@@ -39,7 +39,7 @@ public partial class App : Application
         var providerResolver = new EmailProviderResolver();
         var connection = new ImapEmailConnection(providerResolver);
         var oauthTokenProvider = new NotConfiguredOAuthTokenProvider();
-        IBasicCleaningService basicCleaningService = null!; // TODO(lead): new ImapBasicCleaningService(connection)
+        var basicCleaningService = new ImapBasicCleaningService(connection);
         var organizationService = new ImapOrganizationService(connection);
         var licenseService = new ProLicenseService();
         var credentialVault = new WindowsCredentialVault();
