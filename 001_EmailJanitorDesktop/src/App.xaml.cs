@@ -40,7 +40,7 @@ public partial class App : Application
         var connection = new ImapEmailConnection(providerResolver);
         var oauthTokenProvider = new NotConfiguredOAuthTokenProvider();
         var basicCleaningService = new ImapBasicCleaningService(connection);
-        var organizationService = new ImapOrganizationService(connection);
+        IOrganizationService organizationService = new ImapOrganizationService(connection);
         var licenseService = new ProLicenseService();
         var credentialVault = new WindowsCredentialVault();
         var uiPreferencesStore = new LocalUiPreferencesStore();
