@@ -65,27 +65,11 @@ public sealed class ProLicenseService : IProLicenseService
                 return Invalid(revocation, keyStatus);
             }
 
-            var components = GetMachineComponents();
-            var machineFingerprint = CreateMachineFingerprint(components);
-            if (!string.Equals(envelope.MachineFingerprint, machineFingerprint, StringComparison.Ordinal))
+            // Another machine: the key has to be entered again there, which uses one of the
+            // remaining reactivations (ActivateAsync).
+            if (!string.Equals(envelope.MachineFingerprint, CreateMachineFingerprint(GetMachineComponents()), StringComparison.Ordinal))
             {
-                // The machine changed: one of the remaining reactivations binds the key here.
-                if (envelope.ReactivationsRemaining <= 0)
-                {
-                    return Invalid(ProLicenseFailureKind.MachineMismatch, keyStatus);
-                }
-
-                envelope = envelope with
-                {
-                    LastBoundAtUtc = DateTimeOffset.UtcNow,
-                    MachineFingerprint = machineFingerprint,
-                    Components = components,
-                    ReactivationsRemaining = envelope.ReactivationsRemaining - 1
-                };
-                await WriteAsync(
-                    ActivationFileName,
-                    LicenseActivationEnvelopeCodec.CreateSignedDocument(envelope),
-                    cancellationToken).ConfigureAwait(false);
+                return Invalid(ProLicenseFailureKind.MachineMismatch, keyStatus);
             }
 
             var integrity = await CheckIntegrityAsync(cancellationToken).ConfigureAwait(false);

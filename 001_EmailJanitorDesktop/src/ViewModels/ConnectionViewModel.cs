@@ -803,7 +803,8 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             // An internal Organize persists state only after a scan has produced a safe review.
             // Re-checking immediately prevents two selected mailboxes from racing and also makes
             // the scheduler safe if the user opens another (non-mailbox) Pro screen first.
-            if (IsBusy || BasicClean.IsBusy || Organization.IsBusy || Organization.IsAnyDialogOpen)
+            if (IsBusy || BasicClean.IsBusy || Organization.IsBusy || Organization.IsAnyDialogOpen ||
+                (Organization.IsAvailable && !Organization.CanStartScheduledScanNow))
             {
                 return ScheduledOrganizationScanResult.Deferred;
             }
@@ -1413,7 +1414,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             string.Equals(alreadyCurrent.EmailAddress, selected.EmailAddress, StringComparison.OrdinalIgnoreCase))
         {
             SelectedSavedAccount = selected;
-            Organization.Activate(alreadyCurrent, proEnabled: true);
+            Organization.Activate(alreadyCurrent, proEnabled: IsProEnabled);
             return true;
         }
 
@@ -2010,7 +2011,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             string.Equals(active.EmailAddress, selected.EmailAddress, StringComparison.OrdinalIgnoreCase))
         {
             SelectedSavedAccount = selected;
-            Organization.Activate(active, proEnabled: true);
+            Organization.Activate(active, proEnabled: IsProEnabled);
             return true;
         }
 
