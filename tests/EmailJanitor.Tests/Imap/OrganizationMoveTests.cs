@@ -15,23 +15,23 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     public async Task Organize_moves_verified_copies_into_created_destinations_and_returns_a_receipt_each()
     {
         var account = server.CreateAccount();
-        await SeedAsync(account, "INBOX", Message("billing@verizon.com", "Bill one"), Message("billing@verizon.com", "Bill two"),
+        await server.SeedAsync(account, "INBOX", Message("billing@verizon.com", "Bill one"), Message("billing@verizon.com", "Bill two"),
             Message("team@projects.example", "Plan"), Message("friend@people.example", "Stays"));
-        await using var connection = await ConnectAsync(account);
+        await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
         var reports = new List<OrganizationMoveProgress>();
 
         var result = await service.OrganizeAsync(
             [To(candidates["Bill one"], ProFolder.Bills), To(candidates["Bill two"], ProFolder.Bills), To(candidates["Plan"], "Projects")],
-            new SyncProgress(reports.Add),
+            new MoveProgressRecorder(reports.Add),
             CancellationToken.None);
 
         Assert.True(result.Succeeded);
         Assert.Equal((3, 3, 0), (result.Requested, result.Moved, result.Skipped));
         Assert.Equal(new Dictionary<string, int> { ["Bills"] = 2, ["Projects"] = 1 }, result.DestinationCounts);
         Assert.Equal(3, result.VerifiedMoves!.Count(receipt => receipt.IsValid && result.MovedCandidateIds.Contains(receipt.CandidateId)));
-        Assert.Equal(["Stays"], await SubjectsAsync(account, "INBOX"));
+        Assert.Equal(["Stays"], await server.SubjectsAsync(account, "INBOX"));
         Assert.Equal(1, result.InboxRemainder!.ServerVisibleRemaining);
         Assert.Contains(reports, report => report.State == OrganizationMoveProgressState.Verifying && report.EffectiveVerified == 3);
         using var client = await server.OpenClientAsync(account);
@@ -48,24 +48,24 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     public async Task Undo_and_refile_move_receipts_through_the_same_pipeline()
     {
         var account = server.CreateAccount();
-        await SeedAsync(account, "INBOX", Message("a@shop.example", "One"), Message("b@shop.example", "Two"), Message("c@shop.example", "Three"));
-        await using var connection = await ConnectAsync(account);
+        await server.SeedAsync(account, "INBOX", Message("a@shop.example", "One"), Message("b@shop.example", "Two"), Message("c@shop.example", "Three"));
+        await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
         var organized = await service.OrganizeAsync(
-            candidates.Values.Select(candidate => To(candidate, ProFolder.Receipts)).ToArray(), new SyncProgress(_ => { }), CancellationToken.None);
+            candidates.Values.Select(candidate => To(candidate, ProFolder.Receipts)).ToArray(), new MoveProgressRecorder(_ => { }), CancellationToken.None);
         var receipts = organized.VerifiedMoves!.ToDictionary(receipt => receipt.Subject);
 
         var undo = await service.OrganizeAsync(
-            [Restore(receipts["One"]), Restore(receipts["Two"])], new SyncProgress(_ => { }), CancellationToken.None);
+            [Restore(receipts["One"]), Restore(receipts["Two"])], new MoveProgressRecorder(_ => { }), CancellationToken.None);
         var refile = await service.OrganizeAsync(
-            [new OrganizationMoveRequest(receipts["Three"].CreateCurrentSourceCandidate(), null, "Projects", false)], new SyncProgress(_ => { }), CancellationToken.None);
+            [new OrganizationMoveRequest(receipts["Three"].CreateCurrentSourceCandidate(), null, "Projects", false)], new MoveProgressRecorder(_ => { }), CancellationToken.None);
 
         Assert.True(undo.Succeeded && refile.Succeeded);
         Assert.Equal(new Dictionary<string, int> { ["Inbox"] = 2 }, undo.DestinationCounts);
-        Assert.Equal(["One", "Two"], await SubjectsAsync(account, "INBOX"));
-        Assert.Equal(["Three"], await SubjectsAsync(account, "Projects"));
-        Assert.Empty(await SubjectsAsync(account, "Receipts"));
+        Assert.Equal(["One", "Two"], await server.SubjectsAsync(account, "INBOX"));
+        Assert.Equal(["Three"], await server.SubjectsAsync(account, "Projects"));
+        Assert.Empty(await server.SubjectsAsync(account, "Receipts"));
         Assert.Equal(receipts["Three"].CandidateId, refile.VerifiedMoves!.Single().CandidateId);
     }
 
@@ -73,8 +73,8 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     public async Task A_message_expunged_between_scan_and_move_is_skipped_and_counted()
     {
         var account = server.CreateAccount();
-        await SeedAsync(account, "INBOX", Message("a@shop.example", "Kept"), Message("b@shop.example", "Gone"));
-        await using var connection = await ConnectAsync(account);
+        await server.SeedAsync(account, "INBOX", Message("a@shop.example", "Kept"), Message("b@shop.example", "Gone"));
+        await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
         using (var client = await server.OpenClientAsync(account))
@@ -86,7 +86,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         }
 
         var result = await service.OrganizeAsync(
-            [To(candidates["Kept"], ProFolder.Updates), To(candidates["Gone"], ProFolder.Updates)], new SyncProgress(_ => { }), CancellationToken.None);
+            [To(candidates["Kept"], ProFolder.Updates), To(candidates["Gone"], ProFolder.Updates)], new MoveProgressRecorder(_ => { }), CancellationToken.None);
 
         Assert.Equal((2, 1, 1, true, false), (result.Requested, result.Moved, result.Skipped, result.Completed, result.Succeeded));
         Assert.Equal([candidates["Kept"].CandidateId], result.MovedCandidateIds);
@@ -97,17 +97,17 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     {
         var account = server.CreateAccount();
         var twoYearsAgo = DateTimeOffset.Now.AddYears(-2);
-        await SeedAsync(account, "Bills", Message("billing@verizon.com", "Old bill", twoYearsAgo), Message("billing@power.example", "Other old bill", twoYearsAgo));
-        await SeedAsync(account, "INBOX", Message("billing@verizon.com", "New bill"));
-        await using var connection = await ConnectAsync(account);
+        await server.SeedAsync(account, "Bills", Message("billing@verizon.com", "Old bill", twoYearsAgo), Message("billing@power.example", "Other old bill", twoYearsAgo));
+        await server.SeedAsync(account, "INBOX", Message("billing@verizon.com", "New bill"));
+        await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
 
-        var result = await service.OrganizeAsync([To(candidates["New bill"], ProFolder.Bills)], new SyncProgress(_ => { }), CancellationToken.None);
+        var result = await service.OrganizeAsync([To(candidates["New bill"], ProFolder.Bills)], new MoveProgressRecorder(_ => { }), CancellationToken.None);
 
         Assert.Equal((1, 1), (result.Moved, result.BillsFifoArchived));
-        Assert.Equal(["New bill", "Other old bill"], await SubjectsAsync(account, "Bills"));
-        Assert.Equal(["Old bill"], await SubjectsAsync(account, "Archive"));
+        Assert.Equal(["New bill", "Other old bill"], await server.SubjectsAsync(account, "Bills"));
+        Assert.Equal(["Old bill"], await server.SubjectsAsync(account, "Archive"));
     }
 
     [Theory]
@@ -121,10 +121,10 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         var account = server.CreateAccount();
         if (messages >= 0)
         {
-            await SeedAsync(account, folderName, Enumerable.Range(0, messages).Select(index => Message("a@shop.example", $"M{index}")).ToArray());
+            await server.SeedAsync(account, folderName, Enumerable.Range(0, messages).Select(index => Message("a@shop.example", $"M{index}")).ToArray());
         }
 
-        await using var connection = await ConnectAsync(account);
+        await using var connection = await server.ConnectAsync(account);
 
         var result = await new ImapOrganizationService(connection).DeleteCustomOrganizationFolderAsync(folderName, CancellationToken.None);
 
@@ -138,11 +138,11 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     public async Task Legacy_folders_are_offered_and_removed_only_when_empty_unkept_and_unprotected()
     {
         var account = server.CreateAccount();
-        await SeedAsync(account, "Old");
-        await SeedAsync(account, "Kept");
-        await SeedAsync(account, "Parent/Child");
-        await SeedAsync(account, "Full", Message("a@shop.example", "Still here"));
-        await using var connection = await ConnectAsync(account);
+        await server.SeedAsync(account, "Old");
+        await server.SeedAsync(account, "Kept");
+        await server.SeedAsync(account, "Parent/Child");
+        await server.SeedAsync(account, "Full", Message("a@shop.example", "Still here"));
+        await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
 
         var empty = await service.FindEmptyLegacyFoldersAsync(["Old", "Kept", "Full", "Sent", "INBOX", "Parent", "Missing"], ["kept"], CancellationToken.None);
@@ -172,14 +172,20 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     private static async Task<Dictionary<string, OrganizationCandidate>> ScanAsync(ImapOrganizationService service) =>
         (await service.ScanForOrganizationAsync(
             new OrganizationScanOptions(OrganizationScanOptions.DisabledDailyCutoff, [], false),
-            new SyncScanProgress(),
+            new NoScanProgress(),
             CancellationToken.None)).Candidates.ToDictionary(candidate => candidate.Subject);
+}
 
+/// <summary>
+/// Seeding, reading and connecting for the move, mailbox and folder-empty tests.
+/// </summary>
+internal static class OrganizationTestMail
+{
     /// <summary>
     /// Appends the messages with their Date as the INTERNALDATE; the folder (and its parents) is
     /// created when missing.
     /// </summary>
-    private async Task SeedAsync(TestMailAccount account, string folderName, params MimeMessage[] messages)
+    public static async Task SeedAsync(this TestMailServer server, TestMailAccount account, string folderName, params MimeMessage[] messages)
     {
         using var client = await server.OpenClientAsync(account);
         var folder = folderName == "INBOX" ? client.Inbox : client.GetFolder(client.PersonalNamespaces[0]);
@@ -197,7 +203,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         await client.DisconnectAsync(true);
     }
 
-    private async Task<string[]> SubjectsAsync(TestMailAccount account, string folderName)
+    public static async Task<string[]> SubjectsAsync(this TestMailServer server, TestMailAccount account, string folderName)
     {
         using var client = await server.OpenClientAsync(account);
         var folder = await client.GetFolderAsync(folderName);
@@ -206,28 +212,33 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         return summaries.Select(summary => summary.Envelope!.Subject ?? string.Empty).Order().ToArray();
     }
 
-    private async Task<ImapEmailConnection> ConnectAsync(TestMailAccount account)
+    public static async Task<ImapEmailConnection> ConnectAsync(this TestMailServer server, TestMailAccount account)
     {
         var connection = new ImapEmailConnection(new EmailProviderResolver());
-        Assert.True((await connection.ConnectAsync(new ConnectionRequest(
-            account.EmailAddress,
-            account.Password,
-            new ImapEndpoint(TestMailServer.Host, server.ImapsPort, ConnectionEncryption.Ssl),
-            EmailAuthenticationMethod.AppPassword,
-            EmailOAuthProvider.None,
-            AllowInteractiveOAuth: false), CancellationToken.None)).Succeeded);
+        Assert.True((await connection.ConnectAsync(server.Request(account), CancellationToken.None)).Succeeded);
         return connection;
     }
 
-    private sealed class SyncProgress(Action<OrganizationMoveProgress> report) : IProgress<OrganizationMoveProgress>
-    {
-        public void Report(OrganizationMoveProgress value) => report(value);
-    }
+    public static ConnectionRequest Request(this TestMailServer server, TestMailAccount account) => new(
+        account.EmailAddress,
+        account.Password,
+        new ImapEndpoint(TestMailServer.Host, server.ImapsPort, ConnectionEncryption.Ssl),
+        EmailAuthenticationMethod.AppPassword,
+        EmailOAuthProvider.None,
+        AllowInteractiveOAuth: false);
+}
 
-    private sealed class SyncScanProgress : IProgress<OrganizationScanProgress>
+/// <summary>
+/// Reports on the operation's own thread, so every report is seen before it returns.
+/// </summary>
+internal sealed class MoveProgressRecorder(Action<OrganizationMoveProgress> report) : IProgress<OrganizationMoveProgress>
+{
+    public void Report(OrganizationMoveProgress value) => report(value);
+}
+
+internal sealed class NoScanProgress : IProgress<OrganizationScanProgress>
+{
+    public void Report(OrganizationScanProgress value)
     {
-        public void Report(OrganizationScanProgress value)
-        {
-        }
     }
 }
