@@ -377,8 +377,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
 
     /// <summary>
     /// Bills FIFO: once a newer bill is filed into Bills, the older bills of the same sender there
-    /// that were received before this year (and before the newest filed one) move to the Archive
-    /// folder through the same verified pipeline. Current-year mail and every other folder are left
+    /// move to the Archive folder through the same verified pipeline. Every other folder is left
     /// alone. Returns how many were archived.
     /// </summary>
     private static async Task<int> ArchiveOlderBillsAsync(
@@ -407,16 +406,14 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         }
 
         await bills.OpenAsync(FolderAccess.ReadOnly, cancellationToken);
-        var yearStart = new DateTime(DateTime.Today.Year, 1, 1);
         var filedUids = filed.Select(receipt => receipt.DestinationMessageUid).ToHashSet();
-        var older = await bills.SearchAsync(SearchQuery.DeliveredBefore(yearStart).And(SearchQuery.NotDeleted), cancellationToken);
+        var older = await bills.SearchAsync(SearchQuery.NotDeleted, cancellationToken);
         var summaries = older.Count == 0
             ? []
             : await bills.FetchAsync(older, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate, cancellationToken);
         var toArchive = summaries
             .Where(summary => !filedUids.Contains(summary.UniqueId.Id)
                 && summary.InternalDate is { } received
-                && received < yearStart
                 && summary.Envelope?.From.Mailboxes.FirstOrDefault() is { } from
                 && newestBySender.TryGetValue(OrganizationIdentity.NormalizeAddress(from.Address), out var newest)
                 && received < newest)

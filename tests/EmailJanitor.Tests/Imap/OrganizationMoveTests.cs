@@ -93,7 +93,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     }
 
     [Fact]
-    public async Task A_newer_bill_archives_the_same_senders_bills_from_earlier_years()
+    public async Task A_newer_bill_archives_the_same_senders_older_bills()
     {
         var account = server.CreateAccount();
         var twoYearsAgo = DateTimeOffset.Now.AddYears(-2);
