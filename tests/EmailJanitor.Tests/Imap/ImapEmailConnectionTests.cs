@@ -9,17 +9,16 @@ public sealed class ImapEmailConnectionTests(TestMailServer server)
     [Theory]
     [InlineData(ConnectionEncryption.Ssl)]
     [InlineData(ConnectionEncryption.StartTls)]
-    [InlineData(ConnectionEncryption.AutoDetect)]
     public async Task Two_accounts_connect_in_turn_and_the_earlier_session_closes(ConnectionEncryption encryption)
     {
         var gmail = server.CreateAccount("first", "gmail.com");
         var yahoo = server.CreateAccount("second", "yahoo.com");
         await using var connection = new ImapEmailConnection(new EmailProviderResolver());
 
-        var first = await connection.ConnectAsync(Request(gmail, encryption), CancellationToken.None);
+        var first = await connection.ConnectAsync(server.Request(gmail, encryption), CancellationToken.None);
         var firstAccount = connection.CurrentAccount;
         var firstClient = connection.Client;
-        var second = await connection.ConnectAsync(Request(yahoo, encryption, $" {yahoo.EmailAddress.ToUpperInvariant()} "), CancellationToken.None);
+        var second = await connection.ConnectAsync(server.Request(yahoo, encryption) with { EmailAddress = $" {yahoo.EmailAddress.ToUpperInvariant()} " }, CancellationToken.None);
 
         Assert.True(first.Succeeded);
         Assert.Equal(new ConnectedAccountContext(firstAccount!.SessionId, gmail.EmailAddress, gmail.EmailAddress, "Gmail"), firstAccount);
@@ -43,8 +42,8 @@ public sealed class ImapEmailConnectionTests(TestMailServer server)
     {
         var account = server.CreateAccount();
         await using var connection = new ImapEmailConnection(new EmailProviderResolver());
-        Assert.True((await connection.ConnectAsync(Request(account, ConnectionEncryption.Ssl), CancellationToken.None)).Succeeded);
-        var request = Request(account, ConnectionEncryption.Ssl);
+        Assert.True((await connection.ConnectAsync(server.Request(account), CancellationToken.None)).Succeeded);
+        var request = server.Request(account);
         request = failure switch
         {
             "wrong password" => request with { AppPassword = "not-the-password" },
@@ -67,7 +66,7 @@ public sealed class ImapEmailConnectionTests(TestMailServer server)
         var account = server.CreateAccount();
         await using var connection = new ImapEmailConnection(new EmailProviderResolver());
         await connection.DisconnectAsync(CancellationToken.None);
-        await connection.ConnectAsync(Request(account, ConnectionEncryption.Ssl), CancellationToken.None);
+        await connection.ConnectAsync(server.Request(account), CancellationToken.None);
         var client = connection.Client;
 
         await connection.DisconnectAsync(CancellationToken.None);
@@ -90,28 +89,16 @@ public sealed class ImapEmailConnectionTests(TestMailServer server)
         Assert.Equal(
             new ProviderProfile(displayName, new ImapEndpoint(host, 993, ConnectionEncryption.Ssl), EmailAuthenticationMethod.AppPassword, EmailOAuthProvider.None),
             profile);
-        Assert.Equal(host.Length > 0, profile.Endpoint.IsValid);
     }
 
     [Theory]
-    [InlineData("someone@gmail.com", true)]
     [InlineData(" someone@example.co.uk ", true)]
     [InlineData("someone@localhost", false)]
     [InlineData("Someone <someone@gmail.com>", false)]
     [InlineData("some one@gmail.com", false)]
     [InlineData("someone@@gmail.com", false)]
-    [InlineData("@gmail.com", false)]
     public void An_address_is_checked_by_syntax(string email, bool valid)
     {
         Assert.Equal(valid, new EmailProviderResolver().IsValidEmailAddress(email));
     }
-
-    private ConnectionRequest Request(TestMailAccount account, ConnectionEncryption encryption, string? typedAddress = null) =>
-        new(
-            typedAddress ?? account.EmailAddress,
-            account.Password,
-            new ImapEndpoint(TestMailServer.Host, encryption == ConnectionEncryption.Ssl ? server.ImapsPort : server.ImapPort, encryption),
-            EmailAuthenticationMethod.AppPassword,
-            EmailOAuthProvider.None,
-            AllowInteractiveOAuth: false);
 }

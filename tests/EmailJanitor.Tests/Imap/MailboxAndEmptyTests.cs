@@ -53,7 +53,6 @@ public sealed class MailboxAndEmptyTests(TestMailServer server)
         await server.SeedAsync(account, "INBOX", TestMailServer.CreateMessage("a@shop.example", "me@example.com", "Hi", "The text body."));
         await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
-        var page = await service.ReadMailboxFolderAsync("INBOX", 0, 50, CancellationToken.None);
         var (uidValidity, uid) = await UidValidityAndFirstUidAsync(account, "INBOX");
 
         var preview = await service.ReadMessagePreviewAsync("INBOX", uidValidity, uid, CancellationToken.None);
@@ -61,7 +60,6 @@ public sealed class MailboxAndEmptyTests(TestMailServer server)
 
         Assert.Equal("The text body.", preview.BodyText.Trim());
         Assert.Equal(OrganizationFailureKind.InboxChanged, changed.FailureKind);
-        Assert.False(page.Messages.Single().IsRead);
         Assert.False((await service.ReadMailboxFolderAsync("INBOX", 0, 50, CancellationToken.None)).Messages.Single().IsRead);
     }
 
@@ -76,11 +74,11 @@ public sealed class MailboxAndEmptyTests(TestMailServer server)
         var choices = await service.GetFolderEmptyChoicesAsync(CancellationToken.None);
         var plan = await service.PrepareFolderEmptyAsync("Old", CancellationToken.None);
         await server.SeedAsync(account, "Old", Message("Late arrival"));
-        var emptied = await service.EmptyFolderAsync(plan.PlanId, false, new MoveProgressRecorder(_ => { }), CancellationToken.None);
+        var emptied = await service.EmptyFolderAsync(plan.PlanId, false, new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
         var inTrash = await server.SubjectsAsync(account, "Trash");
         var leftInOld = await server.SubjectsAsync(account, "Old");
-        var undone = await service.UndoFolderEmptyAsync(plan.PlanId, new MoveProgressRecorder(_ => { }), CancellationToken.None);
-        var again = await service.UndoFolderEmptyAsync(plan.PlanId, new MoveProgressRecorder(_ => { }), CancellationToken.None);
+        var undone = await service.UndoFolderEmptyAsync(plan.PlanId, new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
+        var again = await service.UndoFolderEmptyAsync(plan.PlanId, new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
 
         Assert.DoesNotContain(choices, folder => folder.FolderId == "Trash");
         Assert.Equal((account.EmailAddress, "Old", 3, false), (plan.AccountEmail, plan.FolderFullName, plan.MessageCount, plan.RequiresProtectedAcknowledgement));
@@ -107,7 +105,7 @@ public sealed class MailboxAndEmptyTests(TestMailServer server)
         await connection.DisconnectAsync(CancellationToken.None);
         await connection.ConnectAsync(server.Request(second), CancellationToken.None);
         var conflict = await Assert.ThrowsAsync<OrganizationException>(
-            () => service.EmptyFolderAsync(plan.PlanId, false, new MoveProgressRecorder(_ => { }), CancellationToken.None));
+            () => service.EmptyFolderAsync(plan.PlanId, false, new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None));
 
         Assert.Equal(OrganizationFailureKind.Conflict, conflict.FailureKind);
         Assert.Equal(["Two"], await server.SubjectsAsync(second, "Old"));

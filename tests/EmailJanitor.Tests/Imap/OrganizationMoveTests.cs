@@ -1,7 +1,6 @@
 using EmailJanitor.Abstractions;
 using EmailJanitor.Imap;
 using MailKit;
-using MailKit.Net.Imap;
 using MimeKit;
 
 namespace EmailJanitor.Tests.Imap;
@@ -24,7 +23,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
 
         var result = await service.OrganizeAsync(
             [To(candidates["Bill one"], ProFolder.Bills), To(candidates["Bill two"], ProFolder.Bills), To(candidates["Plan"], "Projects")],
-            new MoveProgressRecorder(reports.Add),
+            new Recorder<OrganizationMoveProgress>(reports.Add),
             CancellationToken.None);
 
         Assert.True(result.Succeeded);
@@ -53,13 +52,13 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
         var organized = await service.OrganizeAsync(
-            candidates.Values.Select(candidate => To(candidate, ProFolder.Receipts)).ToArray(), new MoveProgressRecorder(_ => { }), CancellationToken.None);
+            candidates.Values.Select(candidate => To(candidate, ProFolder.Receipts)).ToArray(), new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
         var receipts = organized.VerifiedMoves!.ToDictionary(receipt => receipt.Subject);
 
         var undo = await service.OrganizeAsync(
-            [Restore(receipts["One"]), Restore(receipts["Two"])], new MoveProgressRecorder(_ => { }), CancellationToken.None);
+            [Restore(receipts["One"]), Restore(receipts["Two"])], new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
         var refile = await service.OrganizeAsync(
-            [new OrganizationMoveRequest(receipts["Three"].CreateCurrentSourceCandidate(), null, "Projects", false)], new MoveProgressRecorder(_ => { }), CancellationToken.None);
+            [new OrganizationMoveRequest(receipts["Three"].CreateCurrentSourceCandidate(), null, "Projects", false)], new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
 
         Assert.True(undo.Succeeded && refile.Succeeded);
         Assert.Equal(new Dictionary<string, int> { ["Inbox"] = 2 }, undo.DestinationCounts);
@@ -86,7 +85,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         }
 
         var result = await service.OrganizeAsync(
-            [To(candidates["Kept"], ProFolder.Updates), To(candidates["Gone"], ProFolder.Updates)], new MoveProgressRecorder(_ => { }), CancellationToken.None);
+            [To(candidates["Kept"], ProFolder.Updates), To(candidates["Gone"], ProFolder.Updates)], new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
 
         Assert.Equal((2, 1, 1, true, false), (result.Requested, result.Moved, result.Skipped, result.Completed, result.Succeeded));
         Assert.Equal([candidates["Kept"].CandidateId], result.MovedCandidateIds);
@@ -103,7 +102,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
 
-        var result = await service.OrganizeAsync([To(candidates["New bill"], ProFolder.Bills)], new MoveProgressRecorder(_ => { }), CancellationToken.None);
+        var result = await service.OrganizeAsync([To(candidates["New bill"], ProFolder.Bills)], new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
 
         Assert.Equal((1, 1), (result.Moved, result.BillsFifoArchived));
         Assert.Equal(["New bill", "Other old bill"], await server.SubjectsAsync(account, "Bills"));
@@ -172,73 +171,6 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     private static async Task<Dictionary<string, OrganizationCandidate>> ScanAsync(ImapOrganizationService service) =>
         (await service.ScanForOrganizationAsync(
             new OrganizationScanOptions(OrganizationScanOptions.DisabledDailyCutoff, [], false),
-            new NoScanProgress(),
+            new Recorder<OrganizationScanProgress>(_ => { }),
             CancellationToken.None)).Candidates.ToDictionary(candidate => candidate.Subject);
-}
-
-/// <summary>
-/// Seeding, reading and connecting for the move, mailbox and folder-empty tests.
-/// </summary>
-internal static class OrganizationTestMail
-{
-    /// <summary>
-    /// Appends the messages with their Date as the INTERNALDATE; the folder (and its parents) is
-    /// created when missing.
-    /// </summary>
-    public static async Task SeedAsync(this TestMailServer server, TestMailAccount account, string folderName, params MimeMessage[] messages)
-    {
-        using var client = await server.OpenClientAsync(account);
-        var folder = folderName == "INBOX" ? client.Inbox : client.GetFolder(client.PersonalNamespaces[0]);
-        foreach (var name in folderName == "INBOX" ? [] : folderName.Split('/'))
-        {
-            folder = (await folder.GetSubfoldersAsync()).FirstOrDefault(subfolder => subfolder.Name == name)
-                ?? (await folder.CreateAsync(name, true))!;
-        }
-
-        foreach (var message in messages)
-        {
-            await folder.AppendAsync(new AppendRequest(message, MessageFlags.None, message.Date));
-        }
-
-        await client.DisconnectAsync(true);
-    }
-
-    public static async Task<string[]> SubjectsAsync(this TestMailServer server, TestMailAccount account, string folderName)
-    {
-        using var client = await server.OpenClientAsync(account);
-        var folder = await client.GetFolderAsync(folderName);
-        await folder.OpenAsync(FolderAccess.ReadOnly);
-        var summaries = folder.Count == 0 ? [] : await folder.FetchAsync(0, -1, MessageSummaryItems.Envelope);
-        return summaries.Select(summary => summary.Envelope!.Subject ?? string.Empty).Order().ToArray();
-    }
-
-    public static async Task<ImapEmailConnection> ConnectAsync(this TestMailServer server, TestMailAccount account)
-    {
-        var connection = new ImapEmailConnection(new EmailProviderResolver());
-        Assert.True((await connection.ConnectAsync(server.Request(account), CancellationToken.None)).Succeeded);
-        return connection;
-    }
-
-    public static ConnectionRequest Request(this TestMailServer server, TestMailAccount account) => new(
-        account.EmailAddress,
-        account.Password,
-        new ImapEndpoint(TestMailServer.Host, server.ImapsPort, ConnectionEncryption.Ssl),
-        EmailAuthenticationMethod.AppPassword,
-        EmailOAuthProvider.None,
-        AllowInteractiveOAuth: false);
-}
-
-/// <summary>
-/// Reports on the operation's own thread, so every report is seen before it returns.
-/// </summary>
-internal sealed class MoveProgressRecorder(Action<OrganizationMoveProgress> report) : IProgress<OrganizationMoveProgress>
-{
-    public void Report(OrganizationMoveProgress value) => report(value);
-}
-
-internal sealed class NoScanProgress : IProgress<OrganizationScanProgress>
-{
-    public void Report(OrganizationScanProgress value)
-    {
-    }
 }

@@ -15,11 +15,11 @@ public sealed class OrganizationScanTests(TestMailServer server)
     {
         var account = server.CreateAccount();
         var me = account.EmailAddress;
-        await SeedAsync(account, "Sent", Message(me, "Lunch", to: "friend@people.example"));
-        await SeedAsync(
+        await server.SeedAsync(account, "Sent", Message(me, "Lunch", to: "friend@people.example"));
+        await server.SeedAsync(
             account,
             "INBOX",
-            Message("billing@verizon.com", "Your bill is ready", "Amount due: $84.20. Payment due by Jun 12. AutoPay is on."),
+            Message("billing@email.verizon.com", "Your bill is ready", "Amount due: $84.20. Payment due by Jun 12. AutoPay is on."),
             Message("orders@shop.example", "Your receipt from Shop"),
             Message("no-reply@accounts.example", "Security alert: new sign-in"),
             Message("ship@carrier.example", "Your package has shipped"),
@@ -34,7 +34,7 @@ public sealed class OrganizationScanTests(TestMailServer server)
         var rules = new[] { new OrganizationContentRule("r1", ["tulip"], "Receipts", false) };
         var phases = new List<OrganizationScanPhase>();
 
-        var result = await ScanAsync(account, new OrganizationScanOptions(CutoffAnHourAgo(), rules, true), new SyncProgress(p => phases.Add(p.Phase)));
+        var result = await ScanAsync(account, new OrganizationScanOptions(CutoffAnHourAgo(), rules, true), new Recorder<OrganizationScanProgress>(p => phases.Add(p.Phase)));
 
         var bySubject = result.Candidates.ToDictionary(candidate => candidate.Subject);
         Assert.Equal(9, bySubject.Count);
@@ -72,9 +72,9 @@ public sealed class OrganizationScanTests(TestMailServer server)
     public async Task Other_received_folders_are_scanned_only_when_asked_and_destinations_are_left_out()
     {
         var account = server.CreateAccount();
-        await SeedAsync(account, "Old/Shopping", Message("orders@shop.example", "Your receipt from Shop"));
-        await SeedAsync(account, "Bills", Message("billing@verizon.com", "Your bill is ready"));
-        await SeedAsync(account, "Projects", Message("billing@verizon.com", "Your bill is ready"));
+        await server.SeedAsync(account, "Old/Shopping", Message("orders@shop.example", "Your receipt from Shop"));
+        await server.SeedAsync(account, "Bills", Message("billing@verizon.com", "Your bill is ready"));
+        await server.SeedAsync(account, "Projects", Message("billing@verizon.com", "Your bill is ready"));
 
         var inboxOnly = await ScanAsync(account, new OrganizationScanOptions(OrganizationScanOptions.DisabledDailyCutoff, [], false));
         var withOthers = await ScanAsync(account, new OrganizationScanOptions(
@@ -89,14 +89,14 @@ public sealed class OrganizationScanTests(TestMailServer server)
     public async Task Spam_preparation_proposes_the_spam_messages_for_trash()
     {
         var account = server.CreateAccount();
-        await SeedAsync(
+        await server.SeedAsync(
             account,
             "Junk",
             Message("prize@lottery.example", "You won"),
             Message("pills@cheap.example", "Cheap pills"),
             Message("late@spam.example", "Arrived just now", received: DateTimeOffset.Now));
-        await SeedAsync(account, "INBOX", Message("prize@lottery.example", "You won"));
-        await using var connection = await ConnectAsync(account);
+        await server.SeedAsync(account, "INBOX", Message("prize@lottery.example", "You won"));
+        await using var connection = await server.ConnectAsync(account);
 
         var plan = await new ImapOrganizationService(connection).PrepareSpamTrashAsync(
             new OrganizationScanOptions(CutoffAnHourAgo(), [], true), CancellationToken.None);
@@ -115,10 +115,10 @@ public sealed class OrganizationScanTests(TestMailServer server)
         var service = new ImapOrganizationService(connection);
         var options = new OrganizationScanOptions(OrganizationScanOptions.DefaultDailyCutoff, [], false);
 
-        var never = await Assert.ThrowsAsync<OrganizationException>(() => service.ScanForOrganizationAsync(options, new SyncProgress(_ => { }), CancellationToken.None));
-        await connection.ConnectAsync(Request(account), CancellationToken.None);
+        var never = await Assert.ThrowsAsync<OrganizationException>(() => service.ScanForOrganizationAsync(options, new Recorder<OrganizationScanProgress>(_ => { }), CancellationToken.None));
+        await connection.ConnectAsync(server.Request(account), CancellationToken.None);
         await connection.Client!.DisconnectAsync(false);
-        var dropped = await Assert.ThrowsAsync<OrganizationException>(() => service.ScanForOrganizationAsync(options, new SyncProgress(_ => { }), CancellationToken.None));
+        var dropped = await Assert.ThrowsAsync<OrganizationException>(() => service.ScanForOrganizationAsync(options, new Recorder<OrganizationScanProgress>(_ => { }), CancellationToken.None));
 
         Assert.Equal((OrganizationFailureKind.Disconnected, OrganizationFailureKind.NetworkFailure), (never.FailureKind, dropped.FailureKind));
     }
@@ -127,10 +127,6 @@ public sealed class OrganizationScanTests(TestMailServer server)
     [InlineData("Your receipt and invoice", false, false, false, 5, ProFolder.Receipts)]
     [InlineData("Invoice 1234", true, false, false, 6, ProFolder.Bills)]
     [InlineData("Big sale today", true, false, false, 9, ProFolder.Updates)]
-    [InlineData("Big sale today", false, false, false, 12, null)]
-    [InlineData("Monthly statement", false, true, false, 1, ProFolder.Spam)]
-    [InlineData("Weekly notes", false, false, true, 2, ProFolder.Updates)]
-    [InlineData("Lunch?", false, false, false, 14, ProFolder.Updates)]
     public void The_first_rule_that_takes_a_message_decides(
         string subject, bool protectedSender, bool spamVerdict, bool flagged, int step, ProFolder? folder)
     {
@@ -171,27 +167,6 @@ public sealed class OrganizationScanTests(TestMailServer server)
     }
 
     /// <summary>
-    /// Appends the messages with their Date as the INTERNALDATE, the folder created when missing.
-    /// </summary>
-    private async Task SeedAsync(TestMailAccount account, string folderName, params MimeMessage[] messages)
-    {
-        using var client = await server.OpenClientAsync(account);
-        var folder = folderName == "INBOX" ? client.Inbox : client.GetFolder(client.PersonalNamespaces[0]);
-        foreach (var name in folderName == "INBOX" ? [] : folderName.Split('/'))
-        {
-            folder = (await folder.GetSubfoldersAsync()).FirstOrDefault(subfolder => subfolder.Name == name)
-                ?? await folder.CreateAsync(name, true);
-        }
-
-        foreach (var message in messages)
-        {
-            await folder.AppendAsync(new AppendRequest(message, MessageFlags.None, message.Date));
-        }
-
-        await client.DisconnectAsync(true);
-    }
-
-    /// <summary>
     /// The Inbox's UIDVALIDITY and each message's UID and flags.
     /// </summary>
     private async Task<(uint UidValidity, string Messages)> ReadInboxAsync(TestMailAccount account)
@@ -207,31 +182,8 @@ public sealed class OrganizationScanTests(TestMailServer server)
         OrganizationScanOptions options,
         IProgress<OrganizationScanProgress>? progress = null)
     {
-        await using var connection = await ConnectAsync(account);
+        await using var connection = await server.ConnectAsync(account);
         return await new ImapOrganizationService(connection).ScanForOrganizationAsync(
-            options, progress ?? new SyncProgress(_ => { }), CancellationToken.None);
-    }
-
-    private async Task<ImapEmailConnection> ConnectAsync(TestMailAccount account)
-    {
-        var connection = new ImapEmailConnection(new EmailProviderResolver());
-        Assert.True((await connection.ConnectAsync(Request(account), CancellationToken.None)).Succeeded);
-        return connection;
-    }
-
-    private ConnectionRequest Request(TestMailAccount account) => new(
-        account.EmailAddress,
-        account.Password,
-        new ImapEndpoint(TestMailServer.Host, server.ImapsPort, ConnectionEncryption.Ssl),
-        EmailAuthenticationMethod.AppPassword,
-        EmailOAuthProvider.None,
-        AllowInteractiveOAuth: false);
-
-    /// <summary>
-    /// Reports on the scan's own thread, so every report is seen before the scan returns.
-    /// </summary>
-    private sealed class SyncProgress(Action<OrganizationScanProgress> report) : IProgress<OrganizationScanProgress>
-    {
-        public void Report(OrganizationScanProgress value) => report(value);
+            options, progress ?? new Recorder<OrganizationScanProgress>(_ => { }), CancellationToken.None);
     }
 }

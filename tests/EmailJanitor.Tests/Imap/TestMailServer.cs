@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using EmailJanitor.Abstractions;
+using EmailJanitor.Imap;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
@@ -12,12 +14,20 @@ using MimeKit;
 namespace EmailJanitor.Tests.Imap;
 
 /// <summary>
-/// One private Dovecot for every test in the collection.
+/// One private Dovecot for every test in the collection, which runs its tests one at a time.
 /// </summary>
 [CollectionDefinition(Name)]
 public sealed class MailServerCollection : ICollectionFixture<TestMailServer>
 {
     public const string Name = "Mail server";
+}
+
+/// <summary>
+/// Reports on the operation's own thread, so every report is seen before it returns.
+/// </summary>
+public sealed class Recorder<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }
 
 /// <summary>
@@ -37,7 +47,6 @@ public sealed class TestMailServer : IAsyncLifetime
     private const string DovecotPath = "/usr/sbin/dovecot";
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ej-dovecot-" + Guid.NewGuid().ToString("N")[..12]);
-    private readonly object _accountsLock = new();
     private int _accountCounter;
     private X509Certificate2? _testAuthority;
     private HttpListener? _crlServer;
@@ -132,14 +141,11 @@ public sealed class TestMailServer : IAsyncLifetime
     /// </summary>
     public TestMailAccount CreateAccount(string localPart = "user", string domain = "gmail.com")
     {
-        lock (_accountsLock)
-        {
-            var account = new TestMailAccount(
-                $"{localPart}{++_accountCounter}@{domain}",
-                "pw-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant());
-            File.WriteAllText(Path.Combine(UsersPath, account.EmailAddress), $"{account.EmailAddress}:{{PLAIN}}{account.Password}\n");
-            return account;
-        }
+        var account = new TestMailAccount(
+            $"{localPart}{++_accountCounter}@{domain}",
+            "pw-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant());
+        File.WriteAllText(Path.Combine(UsersPath, account.EmailAddress), $"{account.EmailAddress}:{{PLAIN}}{account.Password}\n");
+        return account;
     }
 
     /// <summary>
@@ -162,35 +168,58 @@ public sealed class TestMailServer : IAsyncLifetime
     }
 
     /// <summary>
-    /// Appends a message to the folder (created when missing) and returns its UID.
+    /// Appends the messages with their Date as the INTERNALDATE; the folder (and its parents) is
+    /// created when missing.
     /// </summary>
-    public async Task<UniqueId?> SeedMessageAsync(
-        TestMailAccount account,
-        string folderName,
-        MimeMessage message,
-        MessageFlags flags = MessageFlags.None)
+    public async Task SeedAsync(TestMailAccount account, string folderName, params MimeMessage[] messages)
     {
         using var client = await OpenClientAsync(account);
-        IMailFolder folder;
-        try
+        var folder = folderName == "INBOX" ? client.Inbox : client.GetFolder(client.PersonalNamespaces[0]);
+        foreach (var name in folderName == "INBOX" ? [] : folderName.Split('/'))
         {
-            folder = await client.GetFolderAsync(folderName);
-        }
-        catch (FolderNotFoundException)
-        {
-            folder = client.GetFolder(client.PersonalNamespaces[0]);
-            foreach (var name in folderName.Split(folder.DirectorySeparator))
-            {
-                var subfolders = await folder.GetSubfoldersAsync();
-                folder = subfolders.FirstOrDefault(subfolder => subfolder.Name == name)
-                    ?? await folder.CreateAsync(name, true)
-                    ?? throw new InvalidOperationException($"{folderName} was not created.");
-            }
+            folder = (await folder.GetSubfoldersAsync()).FirstOrDefault(subfolder => subfolder.Name == name)
+                ?? (await folder.CreateAsync(name, true))!;
         }
 
-        var uid = await folder.AppendAsync(message, flags);
+        foreach (var message in messages)
+        {
+            await folder.AppendAsync(new AppendRequest(message, MessageFlags.None, message.Date));
+        }
+
         await client.DisconnectAsync(true);
-        return uid;
+    }
+
+    /// <summary>
+    /// The folder's subjects in order.
+    /// </summary>
+    public async Task<string[]> SubjectsAsync(TestMailAccount account, string folderName)
+    {
+        using var client = await OpenClientAsync(account);
+        var folder = await client.GetFolderAsync(folderName);
+        await folder.OpenAsync(FolderAccess.ReadOnly);
+        var summaries = folder.Count == 0 ? [] : await folder.FetchAsync(0, -1, MessageSummaryItems.Envelope);
+        return summaries.Select(summary => summary.Envelope!.Subject ?? string.Empty).Order().ToArray();
+    }
+
+    /// <summary>
+    /// An app-password request for the account: imaps for Ssl, the plain port otherwise.
+    /// </summary>
+    public ConnectionRequest Request(TestMailAccount account, ConnectionEncryption encryption = ConnectionEncryption.Ssl) => new(
+        account.EmailAddress,
+        account.Password,
+        new ImapEndpoint(Host, encryption == ConnectionEncryption.Ssl ? ImapsPort : ImapPort, encryption),
+        EmailAuthenticationMethod.AppPassword,
+        EmailOAuthProvider.None,
+        AllowInteractiveOAuth: false);
+
+    /// <summary>
+    /// An ImapEmailConnection logged in to the account over imaps.
+    /// </summary>
+    public async Task<ImapEmailConnection> ConnectAsync(TestMailAccount account)
+    {
+        var connection = new ImapEmailConnection(new EmailProviderResolver());
+        Assert.True((await connection.ConnectAsync(Request(account), CancellationToken.None)).Succeeded);
+        return connection;
     }
 
     /// <summary>

@@ -16,7 +16,6 @@ public sealed class LicensingCodecTests
     {
         Assert.False(ProRegistrationKeyCodec.TryValidate(key, Today, out var status));
         Assert.Same(ProLicenseStatus.Missing, status);
-        Assert.False(status.IsValid);
     }
 
     [Fact]

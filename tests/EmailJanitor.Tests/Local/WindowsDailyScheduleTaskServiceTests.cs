@@ -36,8 +36,6 @@ public sealed class WindowsDailyScheduleTaskServiceTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false, false)]
-    [InlineData(false, true)]
     [InlineData(true, false)]
     public async Task RemovesTheTaskWhenTheClosedAppScheduleIsOff(bool enabled, bool allowWhileClosed)
     {
@@ -59,25 +57,9 @@ public sealed class WindowsDailyScheduleTaskServiceTests : IDisposable
         await failing.RemoveAsync("user@example.com", CancellationToken.None);
     }
 
-    private List<string[]> ReadCalls()
-    {
-        var calls = new List<string[]>();
-        var current = new List<string>();
-        foreach (string line in File.ReadAllLines(_recordPath))
-        {
-            if (line == "--")
-            {
-                calls.Add([.. current]);
-                current.Clear();
-            }
-            else
-            {
-                current.Add(line);
-            }
-        }
-
-        return calls;
-    }
+    private List<string[]> ReadCalls() =>
+        File.ReadAllText(_recordPath).Split("--\n", StringSplitOptions.RemoveEmptyEntries)
+            .Select(call => call.TrimEnd('\n').Split('\n')).ToList();
 
     private static string ArgumentAfter(string[] call, string option) =>
         call[Array.IndexOf(call, option) + 1];

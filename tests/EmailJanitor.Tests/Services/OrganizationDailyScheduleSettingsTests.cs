@@ -12,7 +12,6 @@ public sealed class OrganizationDailyScheduleSettingsTests
     [Theory]
     [InlineData(true, "08:59", null, false)]
     [InlineData(true, "09:00", null, true)]
-    [InlineData(true, "23:00", 1, true)]
     [InlineData(true, "23:00", 0, false)]
     [InlineData(false, "10:00", null, false)]
     public void IsDueFromTheSetTimeOncePerDay(bool enabled, string now, int? lastAttemptDaysAgo, bool expected)

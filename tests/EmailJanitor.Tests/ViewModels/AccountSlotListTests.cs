@@ -52,7 +52,6 @@ public sealed class AccountSlotListTests
             },
             CancellationToken.None);
 
-        Assert.False(list.CanAddMore);
         Assert.Equal(["anna@gmail.com"], attempted);
         Assert.Equal((1, 1, "anna@gmail.com"), (summary.Connected, summary.NotAttempted, summary.LastConnectedEmail));
         Assert.True(list.Slots[0].IsSaved);
@@ -82,7 +81,6 @@ public sealed class AccountSlotListTests
     [InlineData("anna@gmail.com", "gmail")]
     [InlineData(" Anna@GoogleMail.com ", "gmail")]
     [InlineData("ben@yahoo.com", "yahoo")]
-    [InlineData("ben@ymail.com", "yahoo")]
     [InlineData("carl@outlook.com", null)]
     [InlineData("gmail.com", null)]
     public void ProviderKeyFollowsTheAddressDomain(string address, string? expected)

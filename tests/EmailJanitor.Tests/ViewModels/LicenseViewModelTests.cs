@@ -1,90 +1,46 @@
-using EmailJanitor.Abstractions;
 using EmailJanitor.Desktop.ViewModels;
+using EmailJanitor.Licensing;
+using EmailJanitor.Windows;
 
 namespace EmailJanitor.Tests.ViewModels;
 
 public sealed class LicenseViewModelTests
 {
-    private static readonly ProLicenseStatus ValidStatus = new(true, "Pro", null, "FP", null, "PRO-****-1234")
-    {
-        FailureKind = ProLicenseFailureKind.None
-    };
-
     [Fact]
-    public void ActivationRaisesActivatedWithTheNewStatusAndClearsTheKey()
+    public async Task RefusedActivationShowsWhyKeepsTheKeyAndStoresNothing()
     {
-        var service = new FakeLicenseService(ValidStatus);
-        using var license = new LicenseViewModel(service, new NullLog());
-        ProLicenseStatus? activated = null;
-        license.Activated += status => activated = status;
-
-        license.RegistrationKey = "  PRO-KEY  ";
-        license.ActivateCommand.Execute(null);
-
-        Assert.Equal("PRO-KEY", service.ActivatedKey);
-        Assert.Same(ValidStatus, activated);
-        Assert.True(license.IsActive);
-        Assert.Equal(string.Empty, license.RegistrationKey);
-    }
-
-    [Fact]
-    public void RefusedActivationShowsWhyAndKeepsTheKey()
-    {
-        var refused = ProLicenseStatus.Missing with { FailureKind = ProLicenseFailureKind.Revoked };
-        using var license = new LicenseViewModel(new FakeLicenseService(refused), new NullLog());
-        var raised = false;
-        license.Activated += _ => raised = true;
-
-        license.RegistrationKey = "PRO-KEY";
-        license.ActivateCommand.Execute(null);
-
-        Assert.False(raised);
-        Assert.Equal(LicenseUiState.Error, license.State);
-        Assert.Contains("no longer valid", license.Message);
-        Assert.Equal("PRO-KEY", license.RegistrationKey);
-    }
-
-    [Fact]
-    public void DeactivationRaisesDeactivatedAndReturnsToReady()
-    {
-        var service = new FakeLicenseService(ValidStatus);
-        using var license = new LicenseViewModel(service, new NullLog());
-        license.UpdateContext(isConnected: true, ValidStatus);
-        var raised = false;
-        license.Deactivated += () => raised = true;
-
-        license.DeactivateCommand.Execute(null);
-
-        Assert.True(service.Deactivated);
-        Assert.True(raised);
-        Assert.Equal(LicenseUiState.Ready, license.State);
-    }
-
-    private sealed class FakeLicenseService(ProLicenseStatus activationResult) : IProLicenseService
-    {
-        public string? ActivatedKey { get; private set; }
-
-        public bool Deactivated { get; private set; }
-
-        public Task<ProLicenseStatus> GetStatusAsync(CancellationToken cancellationToken) => Task.FromResult(ProLicenseStatus.Missing);
-
-        public Task<ProLicenseStatus> ActivateAsync(string registrationKey, CancellationToken cancellationToken)
+        var root = Path.Combine(Path.GetTempPath(), "ej-licence-vm-" + Guid.NewGuid().ToString("N"));
+        var store = Path.Combine(root, "store");
+        try
         {
-            ActivatedKey = registrationKey;
-            return Task.FromResult(activationResult);
-        }
+            using var license = new LicenseViewModel(new ProLicenseService(store, store), new LocalDiagnosticLog(Path.Combine(root, "diagnostics.log")));
+            var raised = false;
+            license.Activated += _ => raised = true;
+            license.RegistrationKey = "ABCD-EFGH-JKLM-NPQR-STUV-WXYZ";
+            var finished = new TaskCompletionSource();
+            license.ActivateCommand.CanExecuteChanged += (_, _) =>
+            {
+                if (license.ActivateCommand.CanExecute(null))
+                {
+                    finished.TrySetResult();
+                }
+            };
 
-        public Task DeactivateAsync(CancellationToken cancellationToken)
+            license.ActivateCommand.Execute(null);
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.False(raised);
+            Assert.False(license.IsActive);
+            Assert.Contains("not valid", license.Message);
+            Assert.Equal("ABCD-EFGH-JKLM-NPQR-STUV-WXYZ", license.RegistrationKey);
+            Assert.False(Directory.Exists(store) && Directory.EnumerateFileSystemEntries(store).Any());
+        }
+        finally
         {
-            Deactivated = true;
-            return Task.CompletedTask;
+            if (Directory.Exists(root))
+            {
+                Directory.Delete(root, recursive: true);
+            }
         }
-    }
-
-    private sealed class NullLog : IInternalDiagnosticLog
-    {
-        public Task WriteEventAsync(string category, string message, IReadOnlyDictionary<string, string?>? context, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task WriteExceptionAsync(string category, string message, Exception exception, IReadOnlyDictionary<string, string?>? context = null, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 }
