@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using EmailJanitor.Abstractions;
 using MailKit;
 using MailKit.Net.Imap;
-using MailKit.Search;
 
 namespace EmailJanitor.Imap;
 
@@ -13,12 +12,6 @@ namespace EmailJanitor.Imap;
 public sealed class ImapBasicCleaningService : IBasicCleaningService
 {
     private const int BatchSize = 200;
-
-    private static readonly string[] SocialNetworkDomains =
-    [
-        "facebookmail.com", "facebook.com", "linkedin.com", "twitter.com", "x.com", "instagram.com",
-        "pinterest.com", "tiktok.com", "redditmail.com", "youtube.com", "quora.com", "nextdoor.com", "meetup.com"
-    ];
 
     private static readonly string[] CampaignHeaders =
         ["X-Campaign", "X-Campaign-Id", "X-CampaignID", "X-Mailgun-Campaign-Id", "X-MC-User", "X-SG-EID", "X-Promotion"];
@@ -33,10 +26,10 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
     private static readonly (BasicJunkCategory Category, Func<IMessageSummary, bool> Evidence)[] Rules =
     [
         (BasicJunkCategory.SocialNotification, m => (IsBulk(m) || IsAutoSubmitted(m)) &&
-            SocialNetworkDomains.Any(d => SenderDomain(m) == d || SenderDomain(m).EndsWith("." + d))),
-        (BasicJunkCategory.Advertising, m => CampaignHeaders.Any(m.Headers.Contains) ||
-            (IsBulk(m) && PromotionWords.Any(w => (m.Envelope.Subject ?? string.Empty).Contains(w, StringComparison.OrdinalIgnoreCase)))),
-        (BasicJunkCategory.Newsletter, m => m.Headers.Contains("List-Id")),
+            OrganizationMessageClassifier.IsSocialSender(m.Envelope?.From.Mailboxes.FirstOrDefault()?.Address ?? string.Empty)),
+        (BasicJunkCategory.Advertising, m => CampaignHeaders.Any(header => m.Headers?.Contains(header) == true) ||
+            (IsBulk(m) && PromotionWords.Any(w => (m.Envelope?.Subject ?? string.Empty).Contains(w, StringComparison.OrdinalIgnoreCase)))),
+        (BasicJunkCategory.Newsletter, m => m.Headers?.Contains("List-Id") == true),
         (BasicJunkCategory.MarketingBulk, IsBulk),
     ];
 
@@ -82,7 +75,7 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
                             continue;
                         }
 
-                        var sender = message.Envelope.From.Mailboxes.FirstOrDefault();
+                        var sender = message.Envelope?.From.Mailboxes.FirstOrDefault();
                         if (protectedSenders.Contains(OrganizationIdentity.NormalizeAddress(sender?.Address)))
                         {
                             protectedCount++;
@@ -93,8 +86,8 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
                             Guid.NewGuid(),
                             sender?.Name ?? string.Empty,
                             sender?.Address ?? string.Empty,
-                            message.Envelope.Subject ?? string.Empty,
-                            message.InternalDate ?? message.Envelope.Date,
+                            message.Envelope?.Subject ?? string.Empty,
+                            message.InternalDate ?? message.Envelope?.Date,
                             category,
                             inbox.FullName,
                             inbox.UidValidity,
@@ -128,12 +121,13 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
         {
             return await OnSessionAsync(async client =>
             {
-                if ((client.Capabilities & (ImapCapabilities.Move | ImapCapabilities.UidPlus)) == 0)
+                // Without UIDPLUS the server can't name the UIDs it moved.
+                if (!client.Capabilities.HasFlag(ImapCapabilities.UidPlus))
                 {
                     return Result(BasicCleaningFailureKind.TrashOperationUnavailable);
                 }
 
-                var trash = (client.Capabilities & ImapCapabilities.SpecialUse) != 0 ? client.GetFolder(SpecialFolder.Trash) : null;
+                var trash = ImapOrganizationService.FindSpecialFolder(client, SpecialFolder.Trash);
                 if (trash is null)
                 {
                     return Result(BasicCleaningFailureKind.TrashUnavailable);
@@ -153,11 +147,7 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
                     {
                         var uids = batch.Select(candidate => new UniqueId(candidate.MessageUid)).ToList();
                         var map = await folder.MoveToAsync(uids, trash, cancellationToken);
-                        // Without COPYUID the server names no moved UIDs: the ones gone from the
-                        // folder are the ones it moved.
-                        var confirmed = map.Source.Count > 0
-                            ? map.Source.Select(uid => uid.Id).ToHashSet()
-                            : uids.Except(await folder.SearchAsync(SearchQuery.Uids(uids), cancellationToken)).Select(uid => uid.Id).ToHashSet();
+                        var confirmed = map.Source.Select(uid => uid.Id).ToHashSet();
                         moved.AddRange(batch.Where(candidate => confirmed.Contains(candidate.MessageUid)).Select(candidate => candidate.CandidateId));
                         progress.Report(new BasicTrashProgress(moved.Count, candidates.Length, $"Moved {moved.Count:N0} of {candidates.Length:N0} messages to Trash"));
                     }
@@ -180,24 +170,8 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
     /// Runs the operation on the current session's client, holding the connection's gate so no
     /// other operation uses the session meanwhile.
     /// </summary>
-    private async Task<T> OnSessionAsync<T>(Func<ImapClient, Task<T>> operation, CancellationToken cancellationToken)
-    {
-        await _connection.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var client = _connection.Client;
-            if (client is null || !client.IsConnected)
-            {
-                throw new BasicCleaningException(BasicCleaningFailureKind.ConnectionInterrupted);
-            }
-
-            return await operation(client).ConfigureAwait(false);
-        }
-        finally
-        {
-            _connection.Gate.Release();
-        }
-    }
+    private Task<T> OnSessionAsync<T>(Func<ImapClient, Task<T>> operation, CancellationToken cancellationToken) =>
+        _connection.OnSessionAsync((client, _) => operation(client), _ => new BasicCleaningException(BasicCleaningFailureKind.ConnectionInterrupted), cancellationToken);
 
     /// <summary>
     /// The addresses the user has written to (To, Cc and Bcc of the Sent folder), read-only.
@@ -208,51 +182,22 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
         CancellationToken cancellationToken)
     {
         progress.Report(new BasicScanProgress(BasicScanPhase.ProtectedSenders, 0, 0, 0, 0, 0));
-        var senders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var sent = (client.Capabilities & ImapCapabilities.SpecialUse) != 0 ? client.GetFolder(SpecialFolder.Sent) : null;
-            if (sent is null)
-            {
-                throw new BasicCleaningException(BasicCleaningFailureKind.ProtectionIncomplete);
-            }
-
-            await sent.OpenAsync(FolderAccess.ReadOnly, cancellationToken);
-            for (var start = 0; start < sent.Count; start += BatchSize)
-            {
-                var end = Math.Min(start + BatchSize, sent.Count) - 1;
-                foreach (var message in await sent.FetchAsync(start, end, MessageSummaryItems.Envelope, cancellationToken))
-                {
-                    foreach (var recipient in message.Envelope.To.Mailboxes.Concat(message.Envelope.Cc.Mailboxes).Concat(message.Envelope.Bcc.Mailboxes))
-                    {
-                        senders.Add(OrganizationIdentity.NormalizeAddress(recipient.Address));
-                    }
-                }
-
-                progress.Report(new BasicScanProgress(BasicScanPhase.ProtectedSenders, 0, 0, 0, end + 1, sent.Count));
-            }
+            return await ImapOrganizationService.ReadSentRecipientsAsync(
+                client, (read, total) => progress.Report(new BasicScanProgress(BasicScanPhase.ProtectedSenders, 0, 0, 0, read, total)), cancellationToken)
+                ?? throw new BasicCleaningException(BasicCleaningFailureKind.ProtectionIncomplete);
         }
         catch (Exception exception) when (exception is ImapCommandException or FolderNotFoundException)
         {
             throw new BasicCleaningException(BasicCleaningFailureKind.ProtectionIncomplete, exception);
         }
-
-        senders.Remove(string.Empty);
-        return senders;
     }
 
-    private static bool IsBulk(IMessageSummary message) =>
-        message.Headers.Contains("List-Unsubscribe") ||
-        (message.Headers["Precedence"]?.Trim().ToLowerInvariant() is "bulk" or "list" or "junk");
+    private static bool IsBulk(IMessageSummary message) => message.Headers is { } headers && OrganizationMessageClassifier.IsBulk(headers);
 
     private static bool IsAutoSubmitted(IMessageSummary message) =>
-        message.Headers["Auto-Submitted"]?.Trim().Equals("no", StringComparison.OrdinalIgnoreCase) == false;
-
-    private static string SenderDomain(IMessageSummary message)
-    {
-        var address = OrganizationIdentity.NormalizeAddress(message.Envelope.From.Mailboxes.FirstOrDefault()?.Address);
-        return address[(address.LastIndexOf('@') + 1)..];
-    }
+        message.Headers?["Auto-Submitted"]?.Trim().Equals("no", StringComparison.OrdinalIgnoreCase) == false;
 
     private static bool IsEnabled(BasicScanOptions options, BasicJunkCategory category) => category switch
     {
@@ -264,8 +209,7 @@ public sealed class ImapBasicCleaningService : IBasicCleaningService
 
     private static BasicCleaningFailureKind MapFailure(Exception exception) => exception switch
     {
-        TimeoutException => BasicCleaningFailureKind.OperationTimedOut,
-        IOException { InnerException: SocketException { SocketErrorCode: SocketError.TimedOut } } => BasicCleaningFailureKind.OperationTimedOut,
+        _ when ImapEmailConnection.IsTimeout(exception) => BasicCleaningFailureKind.OperationTimedOut,
         IOException or SocketException or ImapProtocolException or ServiceNotConnectedException or ServiceNotAuthenticatedException
             => BasicCleaningFailureKind.ConnectionInterrupted,
         _ => BasicCleaningFailureKind.Unknown

@@ -1,4 +1,3 @@
-using System.Net;
 using EmailJanitor.Abstractions;
 using MailKit;
 using MailKit.Net.Imap;
@@ -74,7 +73,7 @@ public sealed partial class ImapOrganizationService : IOrganizationMailboxReader
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(folderFullName);
-        return RunOnSessionAsync(
+        return WithPreviewFailureNames(RunOnSessionAsync(
             async session =>
             {
                 var folder = await TryGetFolderAsync(session.Client, folderFullName, cancellationToken);
@@ -87,8 +86,7 @@ public sealed partial class ImapOrganizationService : IOrganizationMailboxReader
                 {
                     // BODY.PEEK[] from a folder opened with EXAMINE: the message stays unread.
                     var message = await folder.GetMessageAsync(new UniqueId(uidValidity, uid), cancellationToken);
-                    var text = message.TextBody
-                        ?? (message.HtmlBody is { } html ? Spaces.Replace(WebUtility.HtmlDecode(HtmlMarkup.Replace(html, " ")), Squeeze).Trim() : string.Empty);
+                    var text = message.TextBody ?? (message.HtmlBody is { } html ? HtmlToText(html).Trim() : string.Empty);
                     return new OrganizationMessagePreview(text);
                 }
                 catch (MessageNotFoundException exception)
@@ -96,7 +94,25 @@ public sealed partial class ImapOrganizationService : IOrganizationMailboxReader
                     throw new OrganizationException(OrganizationFailureKind.InboxChanged, exception);
                 }
             },
-            cancellationToken);
+            cancellationToken));
+    }
+
+    /// <summary>
+    /// A dropped connection and a time-out under the names the preview pane knows them by:
+    /// ConnectionLost and Timeout.
+    /// </summary>
+    private static async Task<T> WithPreviewFailureNames<T>(Task<T> operation)
+    {
+        try
+        {
+            return await operation.ConfigureAwait(false);
+        }
+        catch (OrganizationException exception) when (exception.FailureKind is OrganizationFailureKind.NetworkFailure or OrganizationFailureKind.ProviderTimeOut)
+        {
+            throw new OrganizationException(
+                exception.FailureKind == OrganizationFailureKind.NetworkFailure ? OrganizationFailureKind.ConnectionLost : OrganizationFailureKind.Timeout,
+                exception.InnerException);
+        }
     }
 
     public Task<IReadOnlyList<OrganizationMailboxFolder>> GetFolderEmptyChoicesAsync(CancellationToken cancellationToken) =>
@@ -104,8 +120,8 @@ public sealed partial class ImapOrganizationService : IOrganizationMailboxReader
             async session =>
             {
                 var client = session.Client;
-                var trash = (await FindSpecialFolderAsync(client, SpecialFolder.Trash, cancellationToken))?.FullName;
-                var allMail = (await FindSpecialFolderAsync(client, SpecialFolder.All, cancellationToken))?.FullName;
+                var trash = FindSpecialFolder(client, SpecialFolder.Trash)?.FullName;
+                var allMail = FindSpecialFolder(client, SpecialFolder.All)?.FullName;
                 return (await ListSelectableFoldersAsync(client, cancellationToken))
                     .Where(folder => (folder.Attributes & (FolderAttributes.Trash | FolderAttributes.All)) == 0
                         && folder.FullName != trash
@@ -130,8 +146,8 @@ public sealed partial class ImapOrganizationService : IOrganizationMailboxReader
                 var flagged = (await folder.SearchAsync(SearchQuery.Flagged, cancellationToken)).Count > 0;
                 // Flagged mail, and mail in the Inbox or a special-use folder other than Junk, needs
                 // the user's acknowledgement before it goes to Trash.
-                var junk = (await FindSpecialFolderAsync(client, SpecialFolder.Junk, cancellationToken))?.FullName;
-                var isProtected = flagged || (folder.FullName != junk && await IsProtectedFolderAsync(client, folder, cancellationToken));
+                var junk = FindSpecialFolder(client, SpecialFolder.Junk)?.FullName;
+                var isProtected = flagged || (folder.FullName != junk && IsProtectedFolder(client, folder));
                 var plan = new OrganizationFolderEmptyPlan(Guid.NewGuid(), session.Account.EmailAddress, folder.FullName, uids.Count, isProtected);
                 lock (_folderEmptyPlans)
                 {

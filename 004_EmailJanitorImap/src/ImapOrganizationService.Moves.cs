@@ -81,7 +81,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
                 foreach (var name in requestedFolderFullNames.Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.Ordinal))
                 {
                     var folder = IsKept(name, keep) ? null : await TryGetFolderAsync(session.Client, name, cancellationToken);
-                    if (folder is null || await IsProtectedFolderAsync(session.Client, folder, cancellationToken))
+                    if (folder is null || IsProtectedFolder(session.Client, folder))
                     {
                         continue;
                     }
@@ -117,8 +117,10 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
 
     /// <summary>
     /// Runs the verified pipeline for every request, one source folder at a time, and stops at the
-    /// first failure. A cancellation before anything moved is thrown; any other failure, and a
-    /// cancellation once something moved, comes back as a result carrying its failure kind.
+    /// first failure. Requests of another account than the session's are refused as SessionChanged
+    /// before anything is touched. A cancellation before anything moved is thrown; any other failure,
+    /// and a cancellation once something moved, comes back as a result carrying its failure kind (a
+    /// dropped connection as ConnectionLost).
     /// </summary>
     private static async Task<OrganizationMoveResult> RunMovesAsync(
         ImapSession session,
@@ -126,6 +128,11 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         IProgress<OrganizationMoveProgress>? progress,
         CancellationToken cancellationToken)
     {
+        if (requests.Any(request => !string.Equals(request.Candidate.AccountId, session.Account.AccountId, StringComparison.OrdinalIgnoreCase)))
+        {
+            throw new OrganizationException(OrganizationFailureKind.SessionChanged);
+        }
+
         var run = new MoveRun(requests.Count, progress);
         OrganizationFailureKind? failure = null;
         try
@@ -148,7 +155,11 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         {
             failure = exception is OperationCanceledException && cancellationToken.IsCancellationRequested
                 ? OrganizationFailureKind.Cancelled
-                : ToOrganizationException(exception).FailureKind;
+                : ToOrganizationException(exception).FailureKind switch
+                {
+                    OrganizationFailureKind.NetworkFailure => OrganizationFailureKind.ConnectionLost,
+                    var kind => kind,
+                };
             run.Report(OrganizationMoveProgressState.Failed, "The move stopped; unverified messages stayed where they were", null, null);
         }
 
@@ -264,14 +275,15 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         }
 
         var verifiedUids = verified.Select(item => new UniqueId(uidValidity, item.Request.Candidate.MessageUid)).Distinct().ToList();
-        await source.AddFlagsAsync(verifiedUids, MessageFlags.Deleted, true, cancellationToken);
-        await source.ExpungeAsync(verifiedUids, cancellationToken);
+        // The copies are verified: the commit finishes even when the run is cancelled meanwhile.
+        await source.AddFlagsAsync(verifiedUids, MessageFlags.Deleted, true, CancellationToken.None);
+        await source.ExpungeAsync(verifiedUids, CancellationToken.None);
         foreach (var item in verified)
         {
             var candidate = item.Request.Candidate;
             run.Receipts.Add(new OrganizationMovedMessageReceipt(
                 candidate.CandidateId,
-                session.Account.AccountId,
+                candidate.AccountId,
                 item.FolderFullName,
                 item.UidValidity,
                 item.DestinationUid,
@@ -305,7 +317,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         {
             if (request.IsTrashDestination)
             {
-                var trash = await FindSpecialFolderAsync(client, SpecialFolder.Trash, cancellationToken)
+                var trash = FindSpecialFolder(client, SpecialFolder.Trash)
                     ?? throw new OrganizationException(OrganizationFailureKind.FolderUnavailable);
                 return (trash, TrashDisplayName);
             }
@@ -320,7 +332,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
             if (request.DestinationFolder is { } proFolder)
             {
                 var name = ProFolderNames.GetDisplayName(proFolder);
-                var junk = proFolder == ProFolder.Spam ? await FindSpecialFolderAsync(client, SpecialFolder.Junk, cancellationToken) : null;
+                var junk = proFolder == ProFolder.Spam ? FindSpecialFolder(client, SpecialFolder.Junk) : null;
                 return (junk ?? await GetOrCreateTopLevelFolderAsync(client, name, cancellationToken), name);
             }
 
@@ -423,7 +435,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
             return 0;
         }
 
-        var archive = await FindSpecialFolderAsync(client, SpecialFolder.Archive, cancellationToken)
+        var archive = FindSpecialFolder(client, SpecialFolder.Archive)
             ?? await GetOrCreateTopLevelFolderAsync(client, ArchiveDisplayName, cancellationToken);
         var archiveRequests = toArchive.Select(summary => (Summary: summary, From: summary.Envelope!.From.Mailboxes.First())).Select(item => OrganizationMoveRequest.CreateRestore(
             new OrganizationCandidate
@@ -469,7 +481,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
             return new(OrganizationFolderDeletionStatus.AlreadyAbsent, 0);
         }
 
-        if (await IsProtectedFolderAsync(client, folder, cancellationToken))
+        if (IsProtectedFolder(client, folder))
         {
             return new(protectedStatus, 0);
         }
@@ -512,29 +524,6 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         || Enum.GetValues<ProFolder>().Any(folder => string.Equals(fullName, ProFolderNames.GetDisplayName(folder), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// The Inbox or a special-use folder (by its mark, or found by the usual names).
-    /// </summary>
-    private static async Task<bool> IsProtectedFolderAsync(ImapClient client, IMailFolder folder, CancellationToken cancellationToken)
-    {
-        const FolderAttributes specialUse = FolderAttributes.All | FolderAttributes.Archive | FolderAttributes.Drafts | FolderAttributes.Flagged
-            | FolderAttributes.Important | FolderAttributes.Inbox | FolderAttributes.Junk | FolderAttributes.Sent | FolderAttributes.Trash;
-        if ((folder.Attributes & specialUse) != 0 || string.Equals(folder.FullName, client.Inbox.FullName, StringComparison.OrdinalIgnoreCase))
-        {
-            return true;
-        }
-
-        foreach (var kind in new[] { SpecialFolder.All, SpecialFolder.Archive, SpecialFolder.Drafts, SpecialFolder.Flagged, SpecialFolder.Important, SpecialFolder.Junk, SpecialFolder.Sent, SpecialFolder.Trash })
-        {
-            if ((await FindSpecialFolderAsync(client, kind, cancellationToken))?.FullName == folder.FullName)
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
-
-    /// <summary>
     /// The Inbox as the server shows it after a run, every message with the reason it stayed:
     /// marked deleted, no sender, or otherwise not moved by this run.
     /// </summary>
@@ -544,25 +533,11 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
         var summaries = client.Inbox.Count == 0
             ? []
             : await client.Inbox.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate | MessageSummaryItems.Flags, cancellationToken);
-        var messages = summaries.Select(summary =>
-        {
-            var from = summary.Envelope?.From.Mailboxes.FirstOrDefault();
-            var address = OrganizationIdentity.NormalizeAddress(from?.Address);
-            var reason = summary.Flags?.HasFlag(MessageFlags.Deleted) == true ? OrganizationInboxRemainderReason.MarkedDeleted
-                : address.Length == 0 ? OrganizationInboxRemainderReason.MetadataUnavailable
-                : OrganizationInboxRemainderReason.NotSelected;
-            return new OrganizationInboxRemainderMessage(
-                summary.UniqueId.Id,
-                from?.Name is { Length: > 0 } name ? name : address,
-                address,
-                summary.Envelope?.Subject ?? string.Empty,
-                summary.InternalDate,
-                reason);
-        }).ToArray();
-        int Count(OrganizationInboxRemainderReason reason) => messages.Count(message => message.Reason == reason);
-        return new OrganizationInboxRemainderSummary(
-            messages.Length, 0, 0, Count(OrganizationInboxRemainderReason.NotSelected), 0, 0,
-            Count(OrganizationInboxRemainderReason.MarkedDeleted), Count(OrganizationInboxRemainderReason.MetadataUnavailable), 0, true, messages);
+        return ToRemainderSummary(summaries.Select(summary => ToRemainderMessage(
+            summary,
+            summary.Flags?.HasFlag(MessageFlags.Deleted) == true ? OrganizationInboxRemainderReason.MarkedDeleted
+            : OrganizationIdentity.NormalizeAddress(summary.Envelope?.From.Mailboxes.FirstOrDefault()?.Address).Length == 0 ? OrganizationInboxRemainderReason.MetadataUnavailable
+            : OrganizationInboxRemainderReason.NotSelected)).ToArray());
     }
 
     /// <summary>Counts and progress of one batch of moves.</summary>

@@ -78,32 +78,10 @@ public sealed partial class ImapOrganizationService
         scan.Report(OrganizationScanPhase.SenderProtection, "Finding the Sent folder", 0, 0);
         try
         {
-            var sent = await FindSpecialFolderAsync(client, SpecialFolder.Sent, cancellationToken).ConfigureAwait(false)
+            var recipients = await ReadSentRecipientsAsync(
+                client, (read, total) => scan.Report(OrganizationScanPhase.SentMailCheck, "Checking sent mail", read, total), cancellationToken).ConfigureAwait(false)
                 ?? throw new OrganizationException(OrganizationFailureKind.SentVerificationUnsafe);
-            await OpenReadOnlyAsync(sent, cancellationToken).ConfigureAwait(false);
-            var request = new FetchRequest(MessageSummaryItems.Envelope);
-            for (var start = 0; start < sent.Count; start += FetchBatchSize)
-            {
-                var end = Math.Min(start + FetchBatchSize, sent.Count) - 1;
-                foreach (var summary in await sent.FetchAsync(start, end, request, cancellationToken).ConfigureAwait(false))
-                {
-                    if (summary.Envelope is not { } envelope)
-                    {
-                        continue;
-                    }
-
-                    foreach (var recipient in envelope.To.Mailboxes.Concat(envelope.Cc.Mailboxes).Concat(envelope.Bcc.Mailboxes))
-                    {
-                        var address = OrganizationIdentity.NormalizeAddress(recipient.Address);
-                        if (address.Length > 0 && !scan.OwnAddresses.Contains(address))
-                        {
-                            scan.ProtectedSenders.Add(address);
-                        }
-                    }
-                }
-
-                scan.Report(OrganizationScanPhase.SentMailCheck, "Checking sent mail", end + 1, sent.Count);
-            }
+            scan.ProtectedSenders.UnionWith(recipients.Except(scan.OwnAddresses));
         }
         catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
@@ -114,6 +92,40 @@ public sealed partial class ImapOrganizationService
                     : OrganizationFailureKind.SentVerificationUnsafe,
                 exception);
         }
+    }
+
+    /// <summary>
+    /// Everyone the account has written to (To, Cc, Bcc of the Sent folder the server marks),
+    /// normalized, read with EXAMINE; reports (read, total) after each batch. Null when the server
+    /// marks no Sent folder. Shared with Basic Clean.
+    /// </summary>
+    internal static async Task<HashSet<string>?> ReadSentRecipientsAsync(
+        ImapClient client,
+        Action<int, int> report,
+        CancellationToken cancellationToken)
+    {
+        if (FindSpecialFolder(client, SpecialFolder.Sent) is not { } sent)
+        {
+            return null;
+        }
+
+        await OpenReadOnlyAsync(sent, cancellationToken).ConfigureAwait(false);
+        var recipients = new HashSet<string>(StringComparer.Ordinal);
+        for (var start = 0; start < sent.Count; start += FetchBatchSize)
+        {
+            var end = Math.Min(start + FetchBatchSize, sent.Count) - 1;
+            foreach (var envelope in (await sent.FetchAsync(start, end, MessageSummaryItems.Envelope, cancellationToken).ConfigureAwait(false))
+                .Select(summary => summary.Envelope).OfType<Envelope>())
+            {
+                recipients.UnionWith(envelope.To.Mailboxes.Concat(envelope.Cc.Mailboxes).Concat(envelope.Bcc.Mailboxes)
+                    .Select(recipient => OrganizationIdentity.NormalizeAddress(recipient.Address)));
+            }
+
+            report(end + 1, sent.Count);
+        }
+
+        recipients.Remove(string.Empty);
+        return recipients;
     }
 
     /// <summary>
@@ -168,13 +180,7 @@ public sealed partial class ImapOrganizationService
                 scan.CurrentDay++;
             }
 
-            messages.Add(new OrganizationInboxRemainderMessage(
-                summary.UniqueId.Id,
-                from?.Name is { Length: > 0 } name ? name : address,
-                address,
-                summary.Envelope?.Subject ?? string.Empty,
-                summary.InternalDate,
-                reason.Value));
+            messages.Add(ToRemainderMessage(summary, reason.Value));
         }
 
         if (!isInbox)
@@ -183,6 +189,26 @@ public sealed partial class ImapOrganizationService
         }
 
         scan.Report(OrganizationScanPhase.InboxClassification, "Classifying your inbox", summaries.Count, summaries.Count);
+        return ToRemainderSummary(messages);
+    }
+
+    /// <summary>One Inbox message that stays, with the reason it stays.</summary>
+    private static OrganizationInboxRemainderMessage ToRemainderMessage(IMessageSummary summary, OrganizationInboxRemainderReason reason)
+    {
+        var from = summary.Envelope?.From.Mailboxes.FirstOrDefault();
+        var address = OrganizationIdentity.NormalizeAddress(from?.Address);
+        return new OrganizationInboxRemainderMessage(
+            summary.UniqueId.Id,
+            from?.Name is { Length: > 0 } name ? name : address,
+            address,
+            summary.Envelope?.Subject ?? string.Empty,
+            summary.InternalDate,
+            reason);
+    }
+
+    /// <summary>The Inbox remainder: every message that stays, counted by its reason.</summary>
+    private static OrganizationInboxRemainderSummary ToRemainderSummary(IReadOnlyList<OrganizationInboxRemainderMessage> messages)
+    {
         int Count(OrganizationInboxRemainderReason reason) => messages.Count(message => message.Reason == reason);
         return new OrganizationInboxRemainderSummary(
             messages.Count,
@@ -262,8 +288,7 @@ public sealed partial class ImapOrganizationService
                 header.Value.Contains("dmarc=fail", StringComparison.OrdinalIgnoreCase)),
             IsMixedSender(from, address, headers["Sender"]),
             headers["List-Id"] is not null,
-            headers["List-Unsubscribe"] is not null ||
-                headers["Precedence"]?.Trim().ToLowerInvariant() is "bulk" or "list" or "junk",
+            OrganizationMessageClassifier.IsBulk(headers),
             scan.ProtectedSenders.Contains(address));
 
         var classification = OrganizationMessageClassifier.Classify(facts);
@@ -340,7 +365,7 @@ public sealed partial class ImapOrganizationService
         {
             var entity = await folder.GetBodyPartAsync(summary.UniqueId, part, cancellationToken).ConfigureAwait(false);
             var text = entity is TextPart textPart
-                ? textPart.IsHtml ? Spaces.Replace(WebUtility.HtmlDecode(HtmlMarkup.Replace(textPart.Text, " ")), Squeeze) : textPart.Text
+                ? textPart.IsHtml ? HtmlToText(textPart.Text) : textPart.Text
                 : string.Empty;
             text = text.Trim();
             return (text.Length > BodyTextLength ? text[..BodyTextLength] : text, false);
@@ -351,7 +376,9 @@ public sealed partial class ImapOrganizationService
         }
     }
 
-    private static string Squeeze(Match space) => space.Value.Contains('\n') ? "\n" : " ";
+    /// <summary>An HTML body as plain text, each run of spaces squeezed to one space or line break.</summary>
+    private static string HtmlToText(string html) =>
+        Spaces.Replace(WebUtility.HtmlDecode(HtmlMarkup.Replace(html, " ")), space => space.Value.Contains('\n') ? "\n" : " ");
 
     /// <summary>
     /// The display name shows another address than the real one, or the Sender header names
@@ -379,26 +406,15 @@ public sealed partial class ImapOrganizationService
         OrganizationScanOptions options,
         CancellationToken cancellationToken)
     {
-        const FolderAttributes notReceived = FolderAttributes.NoSelect | FolderAttributes.NonExistent | FolderAttributes.All |
-            FolderAttributes.Archive | FolderAttributes.Drafts | FolderAttributes.Flagged | FolderAttributes.Important |
-            FolderAttributes.Junk | FolderAttributes.Sent | FolderAttributes.Trash;
         var skipped = new HashSet<string>(
             Enum.GetValues<ProFolder>().Select(ProFolderNames.GetDisplayName)
                 .Concat(options.KnownDestinationFolders ?? [])
                 .Append("Archive"),
             StringComparer.OrdinalIgnoreCase);
-        foreach (var kind in new[] { SpecialFolder.Sent, SpecialFolder.Drafts, SpecialFolder.Trash, SpecialFolder.Junk })
-        {
-            if (await FindSpecialFolderAsync(client, kind, cancellationToken).ConfigureAwait(false) is { } special)
-            {
-                skipped.Add(special.FullName);
-            }
-        }
-
         return (await ListFoldersAsync(client, cancellationToken).ConfigureAwait(false))
             .Where(folder =>
-                !folder.FullName.Equals(client.Inbox.FullName, StringComparison.OrdinalIgnoreCase) &&
-                (folder.Attributes & notReceived) == 0 &&
+                (folder.Attributes & (FolderAttributes.NoSelect | FolderAttributes.NonExistent)) == 0 &&
+                !IsProtectedFolder(client, folder) &&
                 !skipped.Contains(folder.FullName) &&
                 !skipped.Contains(folder.Name))
             .ToArray();
@@ -413,7 +429,7 @@ public sealed partial class ImapOrganizationService
         ScanRun scan,
         CancellationToken cancellationToken)
     {
-        var spam = await FindSpecialFolderAsync(session.Client, SpecialFolder.Junk, cancellationToken).ConfigureAwait(false);
+        var spam = FindSpecialFolder(session.Client, SpecialFolder.Junk);
         if (spam is null)
         {
             return new OrganizationSpamTrashPlan([]);

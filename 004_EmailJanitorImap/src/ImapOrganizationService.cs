@@ -37,28 +37,18 @@ public sealed partial class ImapOrganizationService : IOrganizationService, IOrg
         CancellationToken cancellationToken,
         OrganizationFailureKind commandFailure = OrganizationFailureKind.ProviderError)
     {
-        await _connection.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var account = _connection.CurrentAccount
-                ?? throw new OrganizationException(OrganizationFailureKind.Disconnected);
-            var client = _connection.Client;
-            if (client is not { IsConnected: true, IsAuthenticated: true })
-            {
-                throw new OrganizationException(OrganizationFailureKind.NetworkFailure);
-            }
-
-            return await operation(new ImapSession(client, account)).ConfigureAwait(false);
+            return await _connection.OnSessionAsync(
+                (client, account) => operation(new ImapSession(client, account)),
+                dropped => new OrganizationException(dropped ? OrganizationFailureKind.NetworkFailure : OrganizationFailureKind.Disconnected),
+                cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (
             exception is not OrganizationException &&
             !(exception is OperationCanceledException && cancellationToken.IsCancellationRequested))
         {
             throw ToOrganizationException(exception, commandFailure);
-        }
-        finally
-        {
-            _connection.Gate.Release();
         }
     }
 
@@ -73,9 +63,8 @@ public sealed partial class ImapOrganizationService : IOrganizationService, IOrg
         var kind = exception switch
         {
             OrganizationException organization => organization.FailureKind,
-            TimeoutException or OperationCanceledException => OrganizationFailureKind.ProviderTimeOut,
-            SocketException { SocketErrorCode: SocketError.TimedOut } => OrganizationFailureKind.ProviderTimeOut,
-            IOException { InnerException: SocketException { SocketErrorCode: SocketError.TimedOut } } => OrganizationFailureKind.ProviderTimeOut,
+            OperationCanceledException => OrganizationFailureKind.ProviderTimeOut,
+            _ when ImapEmailConnection.IsTimeout(exception) => OrganizationFailureKind.ProviderTimeOut,
             ImapProtocolException => OrganizationFailureKind.ProtocolFailure,
             ServiceNotConnectedException or SocketException or IOException => OrganizationFailureKind.NetworkFailure,
             ServiceNotAuthenticatedException or AuthenticationException => OrganizationFailureKind.Authentication,
@@ -88,33 +77,22 @@ public sealed partial class ImapOrganizationService : IOrganizationService, IOrg
     }
 
     /// <summary>
-    /// The special-use folder (Sent, Trash, Junk, ...) by its SPECIAL-USE or XLIST mark, else by a
-    /// usual name among the account's folders; null when there is none.
+    /// The special-use folder (Sent, Trash, Junk, ...) by its SPECIAL-USE or XLIST mark; null when
+    /// the server marks none.
     /// </summary>
-    internal static async Task<IMailFolder?> FindSpecialFolderAsync(
-        ImapClient client,
-        SpecialFolder kind,
-        CancellationToken cancellationToken)
-    {
-        if ((client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0 &&
-            client.GetFolder(kind) is { } marked)
-        {
-            return marked;
-        }
+    internal static IMailFolder? FindSpecialFolder(ImapClient client, SpecialFolder kind) =>
+        (client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0 ? client.GetFolder(kind) : null;
 
-        string[] names = kind switch
-        {
-            SpecialFolder.Sent => ["Sent", "Sent Items", "Sent Mail", "Sent Messages"],
-            SpecialFolder.Trash => ["Trash", "Deleted Items", "Deleted Messages"],
-            SpecialFolder.Junk => ["Junk", "Spam", "Bulk", "Bulk Mail", "Junk E-mail"],
-            SpecialFolder.Drafts => ["Drafts"],
-            _ => [],
-        };
-        var folders = await ListFoldersAsync(client, cancellationToken).ConfigureAwait(false);
-        return names
-            .Select(name => folders.FirstOrDefault(folder => folder.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
-            .FirstOrDefault(folder => folder is not null);
-    }
+    /// <summary>
+    /// The Inbox, or a folder the server marks special-use (by its attributes or as one of the
+    /// special folders).
+    /// </summary>
+    private static bool IsProtectedFolder(ImapClient client, IMailFolder folder) =>
+        (folder.Attributes & (FolderAttributes.All | FolderAttributes.Archive | FolderAttributes.Drafts | FolderAttributes.Flagged
+            | FolderAttributes.Important | FolderAttributes.Inbox | FolderAttributes.Junk | FolderAttributes.Sent | FolderAttributes.Trash)) != 0
+        || IsInbox(client, folder)
+        || new[] { SpecialFolder.All, SpecialFolder.Archive, SpecialFolder.Drafts, SpecialFolder.Flagged, SpecialFolder.Important, SpecialFolder.Junk, SpecialFolder.Sent, SpecialFolder.Trash }
+            .Any(kind => FindSpecialFolder(client, kind)?.FullName == folder.FullName);
 
     /// <summary>
     /// Every folder of the account's personal namespace, subfolders included.

@@ -9,9 +9,6 @@ namespace EmailJanitor.Imap;
 /// </summary>
 public static class OrganizationCounterfactualExplainer
 {
-    /// <summary>Step number the classifier gives when no rule matched with confidence.</summary>
-    private const int UncertainStep = 14;
-
     public static string Explain(
         OrganizationCandidate candidate,
         bool wasSenderMemoryApplied,
@@ -41,11 +38,11 @@ public static class OrganizationCounterfactualExplainer
 
         if (candidate.WasMemoryFill)
         {
-            sentences.Add(candidate.ClassificationStep == UncertainStep
+            sentences.Add(candidate.ClassificationStep == OrganizationMessageClassifier.UncertainStep
                 ? "The built-in checks were not sure about this email, so the folder comes from emails you filed before; without them it would have been left as an uncertain suggestion."
                 : "The folder comes from emails you filed before; without them the built-in checks would have chosen the folder.");
         }
-        else if (candidate.ClassificationStep == UncertainStep && !candidate.WasContentRuleApplied)
+        else if (candidate.ClassificationStep == OrganizationMessageClassifier.UncertainStep && !candidate.WasContentRuleApplied)
         {
             sentences.Add("No rule matched this email clearly, so the suggestion is a cautious one. Check the folder before approving.");
         }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using EmailJanitor.Abstractions;
+using MimeKit;
 
 namespace EmailJanitor.Imap;
 
@@ -69,8 +70,8 @@ internal static class OrganizationMessageClassifier
     private static readonly Regex NewsletterWords = Words("newsletter", "digest", "weekly", "edition", "issue");
     private static readonly Regex AdvertisingWords = Words("sale", "% off", "discount", "deal", "deals", "offer", "offers", "promo", "coupon",
         "limited time", "free shipping", "clearance", "black friday", "new arrivals");
-    private static readonly string[] SocialDomains = ["facebookmail.com", "linkedin.com", "x.com", "twitter.com", "instagram.com",
-        "pinterest.com", "tiktok.com", "reddit.com", "redditmail.com"];
+    private static readonly string[] SocialDomains = ["facebookmail.com", "facebook.com", "linkedin.com", "x.com", "twitter.com", "instagram.com",
+        "pinterest.com", "tiktok.com", "reddit.com", "redditmail.com", "youtube.com", "quora.com", "nextdoor.com", "meetup.com"];
 
     private static readonly Rule[] Rules =
     [
@@ -85,7 +86,7 @@ internal static class OrganizationMessageClassifier
         new(8, "update", "ACCOUNT_UPDATE", ProFolder.Updates, null, m => UpdateWords.IsMatch(m.Subject)),
         new(9, "protected", "PROTECTED_SENDER", ProFolder.Updates, null, m => m.IsProtectedSender),
         new(10, "social", "SOCIAL_NOTIFICATION", ProFolder.Updates, BasicJunkCategory.SocialNotification,
-            m => SocialWords.IsMatch(m.Subject) || SocialDomains.Any(domain => IsDomainOf(m.SenderAddress, domain))),
+            m => SocialWords.IsMatch(m.Subject) || IsSocialSender(m.SenderAddress)),
         new(11, "newsletter", "NEWSLETTER", ProFolder.Subscriptions, BasicJunkCategory.Newsletter,
             m => m.HasListId || (m.IsBulk && NewsletterWords.IsMatch(m.Subject))),
         new(12, "promotion", "ADVERTISING_EVIDENCE", null, BasicJunkCategory.Advertising, m => AdvertisingWords.IsMatch(m.Subject)),
@@ -148,6 +149,13 @@ internal static class OrganizationMessageClassifier
             due.Success ? due.Groups[1].Value.Trim() : null,
             AutoPayPattern.IsMatch(text));
     }
+
+    /// <summary>Mail from a social network's domain or one of its subdomains (shared with Basic Clean).</summary>
+    public static bool IsSocialSender(string address) => SocialDomains.Any(domain => IsDomainOf(address, domain));
+
+    /// <summary>Bulk mail by its headers: List-Unsubscribe, or Precedence bulk, list or junk (shared with Basic Clean).</summary>
+    public static bool IsBulk(HeaderList headers) =>
+        headers.Contains("List-Unsubscribe") || headers["Precedence"]?.Trim().ToLowerInvariant() is "bulk" or "list" or "junk";
 
     private static bool IsDomainOf(string address, string domain)
     {
