@@ -1,8 +1,4 @@
 using EmailJanitor.Abstractions;
-using System.IO;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 
 namespace EmailJanitor.Desktop.Services;
 
@@ -173,97 +169,25 @@ public sealed class LocalOrganizationStatisticsStore : IOrganizationStatisticsSt
         return result;
     }
 
+    /// <summary>
+    /// A missing, unreadable or other-version file reads as empty statistics; the next save writes
+    /// a fresh file.
+    /// </summary>
     private async Task<StatisticsDocument> ReadAsync(CancellationToken cancellationToken)
     {
-        if (!File.Exists(_storePath))
+        var document = await LocalScanCheckpoint.LoadAsync<StatisticsDocument>(_storePath, cancellationToken).ConfigureAwait(false);
+        if (document is null || document.Version != CurrentVersion)
         {
             return new StatisticsDocument();
         }
 
-        try
-        {
-            await using var stream = new FileStream(
-                _storePath,
-                FileMode.Open,
-                FileAccess.Read,
-                FileShare.Read,
-                bufferSize: 4096,
-                useAsync: true);
-            var document = await JsonSerializer.DeserializeAsync<StatisticsDocument>(
-                stream,
-                cancellationToken: cancellationToken).ConfigureAwait(false);
-            // An unknown version is treated as empty, so the next save replaces all accounts'
-            // statistics.
-            if (document is null || document.Version != CurrentVersion)
-            {
-                return new StatisticsDocument();
-            }
-
-            document.Accounts ??= new Dictionary<string, OrganizationStatisticsSnapshot>(StringComparer.Ordinal);
-            return document;
-        }
-        catch (JsonException)
-        {
-            // A damaged file is renamed aside and empty statistics are used; the next save writes
-            // a fresh file.
-            PreserveCorruptStore();
-            return new StatisticsDocument();
-        }
+        document.Accounts ??= new Dictionary<string, OrganizationStatisticsSnapshot>(StringComparer.Ordinal);
+        return document;
     }
 
-    private async Task WriteAsync(StatisticsDocument document, CancellationToken cancellationToken)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(_storePath)
-            ?? throw new InvalidOperationException("The Organization statistics storage path is invalid."));
-        string tempPath = $"{_storePath}.{Guid.NewGuid():N}.tmp";
-        try
-        {
-            await using (var stream = new FileStream(
-                             tempPath,
-                             FileMode.CreateNew,
-                             FileAccess.Write,
-                             FileShare.None,
-                             bufferSize: 4096,
-                             useAsync: true))
-            {
-                await JsonSerializer.SerializeAsync(
-                        stream,
-                        document,
-                        cancellationToken: cancellationToken)
-                    .ConfigureAwait(false);
-                await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
-            }
+    private Task WriteAsync(StatisticsDocument document, CancellationToken cancellationToken) =>
+        LocalScanCheckpoint.SaveAsync(_storePath, document, cancellationToken);
 
-            File.Move(tempPath, _storePath, overwrite: true);
-        }
-        finally
-        {
-            try { if (File.Exists(tempPath)) File.Delete(tempPath); }
-            catch { /* Temporary cleanup failure cannot modify the saved statistics file. */ }
-        }
-    }
-
-    private void PreserveCorruptStore()
-    {
-        try
-        {
-            if (File.Exists(_storePath))
-            {
-                File.Move(
-                    _storePath,
-                    $"{_storePath}.corrupt-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}",
-                    overwrite: false);
-            }
-        }
-        catch
-        {
-            // The next successful statistics save will create a fresh file.
-        }
-    }
-
-    private static string CreateAccountKey(string accountId)
-    {
-        string normalized = accountId.Trim().ToUpperInvariant();
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
-    }
+    private static string CreateAccountKey(string accountId) =>
+        LocalScanCheckpoint.Hash(accountId.Trim().ToUpperInvariant());
 }
