@@ -24,7 +24,6 @@ public partial class App : Application
     private ConnectionViewModel? _shell;
     private MainWindow? _window;
     private DispatcherTimer? _scheduleTimer;
-    private bool _scheduledScanRunning;
     private bool _shuttingDown;
     private bool _shutdownComplete;
 
@@ -109,17 +108,17 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// One scheduled call at a time, and none while a review is open: the user's review stays as
-    /// it is until they finish it.
+    /// None while Organization can't start one (a review, a dialog, a save): the claimed day is
+    /// only spent on a scan that can run. The shell itself defers overlapping calls.
     /// </summary>
     private async Task RunScheduledScanIfDueAsync()
     {
-        if (_shell is null || _shuttingDown || _scheduledScanRunning || _shell.Organization.IsReview)
+        if (_shell is null || _shuttingDown ||
+            (_shell.Organization.IsAvailable && !_shell.Organization.CanStartScheduledScanNow))
         {
             return;
         }
 
-        _scheduledScanRunning = true;
         try
         {
             await _shell.RunScheduledOrganizationScanIfDueAsync(DateTimeOffset.Now);
@@ -127,10 +126,6 @@ public partial class App : Application
         catch (Exception exception)
         {
             await LogExceptionSafelyAsync("DailySchedule", "The scheduled scan tick failed.", exception);
-        }
-        finally
-        {
-            _scheduledScanRunning = false;
         }
     }
 

@@ -270,11 +270,7 @@ public sealed class ProLicenseService : IProLicenseService
                 ? await File.ReadAllTextAsync(path, cancellationToken).ConfigureAwait(false)
                 : null;
         }
-        catch (IOException)
-        {
-            return null;
-        }
-        catch (UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             return null;
         }

@@ -18,7 +18,7 @@ public sealed class LocalOrganizationDailyScheduleStore : IOrganizationDailySche
     private readonly SemaphoreSlim _gate = new(1, 1);
     public LocalOrganizationDailyScheduleStore(string? storePath = null) => _storePath = storePath ?? Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "PelvaRio",
+        "Brightfield Works",
         "E-Mail Janitor",
         "organization-daily-schedule.json");
     public OrganizationDailyScheduleSettings DefaultSettings => OrganizationDailyScheduleSettings.Default;

@@ -18,7 +18,7 @@ public sealed class LocalOrganizationFirstRunNoticeStore : IOrganizationFirstRun
     {
         _storePath = storePath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "PelvaRio",
+            "Brightfield Works",
             "E-Mail Janitor",
             "organization-first-run-notice.json");
     }

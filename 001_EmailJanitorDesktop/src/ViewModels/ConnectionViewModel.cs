@@ -803,8 +803,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             // An internal Organize persists state only after a scan has produced a safe review.
             // Re-checking immediately prevents two selected mailboxes from racing and also makes
             // the scheduler safe if the user opens another (non-mailbox) Pro screen first.
-            if (IsBusy || BasicClean.IsBusy || Organization.IsBusy || Organization.IsAnyDialogOpen ||
-                (Organization.IsAvailable && !Organization.CanStartScheduledScanNow))
+            if (IsBusy || BasicClean.IsBusy || Organization.IsBusy || Organization.IsAnyDialogOpen)
             {
                 return ScheduledOrganizationScanResult.Deferred;
             }

@@ -275,7 +275,7 @@ public sealed class LicenseViewModel : ObservableObject, IDisposable
         await LogEventSafelyAsync("License", "Pro deactivated.", new Dictionary<string, string?>());
         Deactivated?.Invoke();
         // Set after the shell has passed the Basic status back, which would clear it.
-        Message = "Pro was deactivated on this PC. Enter a registration key to activate it again.";
+        Message = DescribeFailure(ProLicenseFailureKind.Deactivated);
     }
 
     private static string DescribeFailure(ProLicenseFailureKind failureKind) => failureKind switch
