@@ -656,6 +656,10 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         SelectAllCommand.NotifyCanExecuteChanged();
         ClearSelectionCommand.NotifyCanExecuteChanged();
         RunAnotherScanCommand.NotifyCanExecuteChanged();
+        ClearReviewSortCommand.NotifyCanExecuteChanged();
+        ToggleDuplicatesOnlyCommand.NotifyCanExecuteChanged();
+        ExportVisibleReviewCommand.NotifyCanExecuteChanged();
+        SaveReviewPresetCommand.NotifyCanExecuteChanged();
     }
 
     public BasicJunkCandidateViewModel? SelectedVisibleCandidate
@@ -744,7 +748,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
     public string NewPresetName
     {
         get => _newPresetName;
-        set => SetProperty(ref _newPresetName, value ?? string.Empty);
+        set { if (SetProperty(ref _newPresetName, value ?? string.Empty)) { SaveReviewPresetCommand.NotifyCanExecuteChanged(); } }
     }
 
     public string ReviewExportStatus

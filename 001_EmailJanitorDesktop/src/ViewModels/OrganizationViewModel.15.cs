@@ -56,6 +56,11 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         RefreshMailboxCommand.NotifyCanExecuteChanged();
         OpenMailboxFolderCommand.NotifyCanExecuteChanged();
         LoadMoreMailboxMessagesCommand.NotifyCanExecuteChanged();
+        ClearReviewSortCommand.NotifyCanExecuteChanged();
+        ToggleDuplicatesOnlyCommand.NotifyCanExecuteChanged();
+        ToggleChangedSinceLastRunCommand.NotifyCanExecuteChanged();
+        ExportVisibleReviewCommand.NotifyCanExecuteChanged();
+        SaveReviewPresetCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>

@@ -178,7 +178,13 @@ public sealed partial class OrganizationViewModel
     public string NewPresetName
     {
         get => _newPresetName;
-        set => SetProperty(ref _newPresetName, value ?? string.Empty, nameof(NewPresetName));
+        set
+        {
+            if (SetProperty(ref _newPresetName, value ?? string.Empty, nameof(NewPresetName)))
+            {
+                SaveReviewPresetCommand.NotifyCanExecuteChanged();
+            }
+        }
     }
 
     public string ReviewExportStatus
@@ -248,6 +254,22 @@ public sealed partial class OrganizationViewModel
         "Sorting: click a column header for A→Z / newest-first toggle (▲/▼). Shift+click sets a secondary sort (△/▽). Or use Sort by…";
 
     public string GetReviewSortGlyph(string columnKey) => _reviewSortState.HeaderGlyph(columnKey);
+
+    public string SortGlyph_Selected => GetReviewSortGlyph("Selected");
+
+    public string SortGlyph_From => GetReviewSortGlyph("From");
+
+    public string SortGlyph_Subject => GetReviewSortGlyph("Subject");
+
+    public string SortGlyph_Date => GetReviewSortGlyph("Date");
+
+    public string SortGlyph_Destination => GetReviewSortGlyph("Destination");
+
+    public string SortGlyph_Confidence => GetReviewSortGlyph("Confidence");
+
+    public string SortGlyph_Account => GetReviewSortGlyph("Account");
+
+    public string SortGlyph_Folder => GetReviewSortGlyph("Folder");
 
     private void InitializeReviewSortingCommands()
     {
