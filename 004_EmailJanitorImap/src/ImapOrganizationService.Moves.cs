@@ -41,7 +41,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
                         billsFifoArchived = await ArchiveOlderBillsAsync(session, requests, result.VerifiedMoves!, cancellationToken);
                     }
 
-                    remainder = await ReadInboxRemainderAsync(session.Client, cancellationToken);
+                    remainder = await ReadInboxRemainderAsync(session, cancellationToken);
                 }
                 catch (Exception)
                 {
@@ -525,11 +525,16 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
 
     /// <summary>
     /// The Inbox as the server shows it after a run, every message with the reason it stayed:
-    /// marked deleted, no sender, or otherwise not moved by this run.
+    /// marked deleted, no sender, or the reason the last scan of this account and Inbox gave it
+    /// (a message that scan didn't see arrived after it); without such a scan, not selected.
     /// </summary>
-    private static async Task<OrganizationInboxRemainderSummary> ReadInboxRemainderAsync(ImapClient client, CancellationToken cancellationToken)
+    private async Task<OrganizationInboxRemainderSummary> ReadInboxRemainderAsync(ImapSession session, CancellationToken cancellationToken)
     {
-        await OpenReadOnlyAsync(client.Inbox, cancellationToken);
+        var client = session.Client;
+        var uidValidity = await OpenReadOnlyAsync(client.Inbox, cancellationToken);
+        var scanned = _inboxScanReasons is { } scan && scan.AccountId == session.Account.AccountId && scan.UidValidity == uidValidity
+            ? scan.Reasons
+            : null;
         var summaries = client.Inbox.Count == 0
             ? []
             : await client.Inbox.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate | MessageSummaryItems.Flags, cancellationToken);
@@ -537,7 +542,7 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
             summary,
             summary.Flags?.HasFlag(MessageFlags.Deleted) == true ? OrganizationInboxRemainderReason.MarkedDeleted
             : OrganizationIdentity.NormalizeAddress(summary.Envelope?.From.Mailboxes.FirstOrDefault()?.Address).Length == 0 ? OrganizationInboxRemainderReason.MetadataUnavailable
-            : OrganizationInboxRemainderReason.NotSelected)).ToArray());
+            : scanned?.GetValueOrDefault(summary.UniqueId.Id, OrganizationInboxRemainderReason.ArrivedAfterScan) ?? OrganizationInboxRemainderReason.NotSelected)).ToArray());
     }
 
     /// <summary>Counts and progress of one batch of moves.</summary>

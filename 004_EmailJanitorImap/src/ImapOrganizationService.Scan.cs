@@ -51,11 +51,15 @@ public sealed partial class ImapOrganizationService
             OrganizationFailureKind.TemporaryServerBrowsingFailure);
     }
 
-    private static async Task<OrganizationScanResult> ScanAsync(ImapSession session, ScanRun scan, CancellationToken cancellationToken)
+    private async Task<OrganizationScanResult> ScanAsync(ImapSession session, ScanRun scan, CancellationToken cancellationToken)
     {
         scan.Report(OrganizationScanPhase.AccountOperation, "Opening the mailbox", 0, 0);
         await ReadProtectedSendersAsync(session.Client, scan, cancellationToken).ConfigureAwait(false);
         var remainder = await ScanFolderAsync(session.Client.Inbox, true, scan, cancellationToken).ConfigureAwait(false);
+        _inboxScanReasons = (
+            session.Account.AccountId,
+            session.Client.Inbox.UidValidity,
+            remainder!.Messages!.ToDictionary(message => message.MessageUid, message => message.Reason));
         if (scan.Options.IncludeOtherFolders)
         {
             foreach (var folder in await FindOtherReceivedFoldersAsync(session.Client, scan.Options, cancellationToken).ConfigureAwait(false))
@@ -213,7 +217,7 @@ public sealed partial class ImapOrganizationService
         return new OrganizationInboxRemainderSummary(
             messages.Count,
             Count(OrganizationInboxRemainderReason.ReceivedAfterCutoff),
-            0,
+            Count(OrganizationInboxRemainderReason.ArrivedAfterScan),
             Count(OrganizationInboxRemainderReason.NotSelected),
             Count(OrganizationInboxRemainderReason.ReceivedDateUnverified),
             0,

@@ -15,6 +15,12 @@ public sealed partial class ImapOrganizationService : IOrganizationService, IOrg
 {
     private readonly ImapEmailConnection _connection;
 
+    /// <summary>
+    /// The reason the last Inbox scan gave each Inbox message, for the account and Inbox
+    /// UIDVALIDITY it ran on; the Inbox remainder after a move reuses it.
+    /// </summary>
+    private (string AccountId, uint UidValidity, Dictionary<uint, OrganizationInboxRemainderReason> Reasons)? _inboxScanReasons;
+
     public ImapOrganizationService(ImapEmailConnection connection)
     {
         ArgumentNullException.ThrowIfNull(connection);

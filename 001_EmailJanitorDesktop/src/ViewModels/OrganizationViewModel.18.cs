@@ -61,15 +61,15 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 foreach (var entry in groupResult.DestinationCounts) { completionCounts[entry.Key] = completionCounts.TryGetValue(entry.Key, out var existing) ? existing + entry.Value : entry.Value; }
                 // The per-account remainder keeps its summary but drops the message list.
                 var remainder = groupResult.InboxRemainder is { } value ? value with { Messages = null } : null;
-                var accountStatistics = new OrganizationRunStatistics(Guid.NewGuid(), DateTimeOffset.UtcNow, moveRequests.Length, groupResult.Moved, GetTrashCount(groupResult.DestinationCounts), new Dictionary<string, int>(groupResult.DestinationCounts, StringComparer.OrdinalIgnoreCase), remainder);
+                var accountStatistics = new OrganizationRunStatistics(Guid.NewGuid(), DateTimeOffset.UtcNow, moveRequests.Length, groupResult.Moved, GetTrashCount(groupResult.DestinationCounts), new Dictionary<string, int>(groupResult.DestinationCounts, StringComparer.OrdinalIgnoreCase), remainder, groupResult.BillsFifoArchived);
                 // Several groups from the same account are merged into one statistics entry. The
-                // first group's RunId is kept, and selected, organized, trashed and destination
-                // counts are summed.
+                // first group's RunId is kept, and selected, organized, trashed, archived and
+                // destination counts are summed.
                 if (statisticsByAccount.TryGetValue(account.AccountId, out var existingStatistics))
                 {
                     var mergedCounts = new Dictionary<string, int>(existingStatistics.DestinationCounts, StringComparer.OrdinalIgnoreCase);
                     foreach (var entry in accountStatistics.DestinationCounts) { mergedCounts[entry.Key] = mergedCounts.GetValueOrDefault(entry.Key) + entry.Value; }
-                    accountStatistics = accountStatistics with { RunId = existingStatistics.RunId, Selected = existingStatistics.Selected + accountStatistics.Selected, Organized = existingStatistics.Organized + accountStatistics.Organized, Trashed = existingStatistics.Trashed + accountStatistics.Trashed, DestinationCounts = mergedCounts };
+                    accountStatistics = accountStatistics with { RunId = existingStatistics.RunId, Selected = existingStatistics.Selected + accountStatistics.Selected, Organized = existingStatistics.Organized + accountStatistics.Organized, Trashed = existingStatistics.Trashed + accountStatistics.Trashed, BillsFifoArchived = existingStatistics.BillsFifoArchived + accountStatistics.BillsFifoArchived, DestinationCounts = mergedCounts };
                 }
                 statisticsByAccount[account.AccountId] = accountStatistics;
             }
@@ -85,7 +85,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             // Requests are rebuilt from the full selection so the destination capture sees every
             // selected message, not just the last group's.
             var selectedRequests = selectedViewModels.Select(item => item.SelectedDestination.CreateMoveRequest(item.Candidate, item.Candidate.IsSupplementalSource)).ToArray(); if (!TryCaptureRunDestinationMessages(selectedRequests, result)) { HandleMoveFailure(result with { FailureKind = OrganizationFailureKind.RenewalFailed }); return; }
-            ApplyCurrentRunStatistics(new OrganizationRunStatistics(Guid.NewGuid(), DateTimeOffset.UtcNow, selectedViewModels.Count, movedCount, GetTrashCount(completionCounts), completionCounts, null));
+            ApplyCurrentRunStatistics(new OrganizationRunStatistics(Guid.NewGuid(), DateTimeOffset.UtcNow, selectedViewModels.Count, movedCount, GetTrashCount(completionCounts), completionCounts, null, billsFifoArchivedCount));
             await OfferEmptyLegacyFolderRemovalAsync(selectedViewModels.Select(item => item.Candidate).ToArray()).ConfigureAwait(true); Candidates.Clear(); ResetReviewDestinationFilter(); ProposedCount = 0; State = OrganizationUiState.Completed;
         }
         catch (OperationCanceledException) { HandleMoveFailure(new OrganizationMoveResult(selectedViewModels.Count, movedCount, skippedCount, Array.Empty<Guid>(), completionCounts, OrganizationFailureKind.Cancelled)); }

@@ -242,7 +242,8 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 result.Moved,
                 GetTrashCount(result.DestinationCounts),
                 new Dictionary<string, int>(result.DestinationCounts, StringComparer.OrdinalIgnoreCase),
-                runSnapshot);
+                runSnapshot,
+                result.BillsFifoArchived);
             ApplyCurrentRunStatistics(runStatistics);
             // Saving statistics uses the lifetime token, so it is not tied to the move operation's
             // cancellation source, which is disposed in finally.

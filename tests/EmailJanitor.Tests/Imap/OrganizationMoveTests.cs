@@ -15,7 +15,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     {
         var account = server.CreateAccount();
         await server.SeedAsync(account, "INBOX", Message("billing@verizon.com", "Bill one"), Message("billing@verizon.com", "Bill two"),
-            Message("team@projects.example", "Plan"), Message("friend@people.example", "Stays"));
+            Message("team@projects.example", "Plan"), Message("friend@people.example", "Stays"), Message("mcinfo@ups.com", "Arrives today", DateTimeOffset.Now));
         await using var connection = await server.ConnectAsync(account);
         var service = new ImapOrganizationService(connection);
         var candidates = await ScanAsync(service);
@@ -30,8 +30,9 @@ public sealed class OrganizationMoveTests(TestMailServer server)
         Assert.Equal((3, 3, 0), (result.Requested, result.Moved, result.Skipped));
         Assert.Equal(new Dictionary<string, int> { ["Bills"] = 2, ["Projects"] = 1 }, result.DestinationCounts);
         Assert.Equal(3, result.VerifiedMoves!.Count(receipt => receipt.IsValid && result.MovedCandidateIds.Contains(receipt.CandidateId)));
-        Assert.Equal(["Stays"], await server.SubjectsAsync(account, "INBOX"));
-        Assert.Equal(1, result.InboxRemainder!.ServerVisibleRemaining);
+        Assert.Equal(["Arrives today", "Stays"], await server.SubjectsAsync(account, "INBOX"));
+        var remainder = result.InboxRemainder!;
+        Assert.Equal((2, 1, 1), (remainder.ServerVisibleRemaining, remainder.CurrentDayProtected, remainder.LeftUnselected));
         Assert.Contains(reports, report => report.State == OrganizationMoveProgressState.Verifying && report.EffectiveVerified == 3);
         using var client = await server.OpenClientAsync(account);
         foreach (var receipt in result.VerifiedMoves!)
@@ -170,7 +171,7 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     /// </summary>
     private static async Task<Dictionary<string, OrganizationCandidate>> ScanAsync(ImapOrganizationService service) =>
         (await service.ScanForOrganizationAsync(
-            new OrganizationScanOptions(OrganizationScanOptions.DisabledDailyCutoff, [], false),
+            new OrganizationScanOptions(OrganizationScanTests.CutoffAnHourAgo(), [], false),
             new Recorder<OrganizationScanProgress>(_ => { }),
             CancellationToken.None)).Candidates.ToDictionary(candidate => candidate.Subject);
 }

@@ -143,7 +143,7 @@ public sealed class OrganizationScanTests(TestMailServer server)
     /// A cutoff an hour ago, so mail received now is current-day mail and mail from two days ago
     /// is not.
     /// </summary>
-    private static TimeOnly CutoffAnHourAgo()
+    internal static TimeOnly CutoffAnHourAgo()
     {
         var cutoff = TimeOnly.FromDateTime(DateTime.Now.AddHours(-1));
         return cutoff.Hour == 0 && cutoff.Minute == 0 ? new TimeOnly(0, 1) : cutoff;
