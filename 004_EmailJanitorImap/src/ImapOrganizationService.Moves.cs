@@ -358,11 +358,16 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
             ?? throw new OrganizationException(OrganizationFailureKind.FolderUnavailable);
     }
 
+    /// <summary>
+    /// The folder, or null when the server has none by that name. MailKit hands back its cached
+    /// folder after a DELETE and marks it non-existent, so such a folder counts as missing.
+    /// </summary>
     private static async Task<IMailFolder?> TryGetFolderAsync(ImapClient client, string fullName, CancellationToken cancellationToken)
     {
         try
         {
-            return await client.GetFolderAsync(fullName, cancellationToken);
+            var folder = await client.GetFolderAsync(fullName, cancellationToken);
+            return folder.Exists ? folder : null;
         }
         catch (FolderNotFoundException)
         {

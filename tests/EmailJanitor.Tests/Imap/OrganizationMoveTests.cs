@@ -135,6 +135,25 @@ public sealed class OrganizationMoveTests(TestMailServer server)
     }
 
     [Fact]
+    public async Task A_removed_custom_folder_is_absent_for_the_session_and_made_again_by_the_next_move_into_it()
+    {
+        var account = server.CreateAccount();
+        await server.SeedAsync(account, "Travel");
+        await server.SeedAsync(account, "INBOX", Message("trips@travel.example", "Itinerary"));
+        await using var connection = await server.ConnectAsync(account);
+        var service = new ImapOrganizationService(connection);
+
+        var removed = await service.DeleteCustomOrganizationFolderAsync("Travel", CancellationToken.None);
+        var again = await service.DeleteCustomOrganizationFolderAsync("Travel", CancellationToken.None);
+        var candidates = await ScanAsync(service);
+        var moved = await service.OrganizeAsync([To(candidates["Itinerary"], "Travel")], new Recorder<OrganizationMoveProgress>(_ => { }), CancellationToken.None);
+
+        Assert.Equal((OrganizationFolderDeletionStatus.Deleted, OrganizationFolderDeletionStatus.AlreadyAbsent), (removed.Status, again.Status));
+        Assert.Equal((true, 1), (moved.Succeeded, moved.Moved));
+        Assert.Equal(["Itinerary"], await server.SubjectsAsync(account, "Travel"));
+    }
+
+    [Fact]
     public async Task Legacy_folders_are_offered_and_removed_only_when_empty_unkept_and_unprotected()
     {
         var account = server.CreateAccount();
