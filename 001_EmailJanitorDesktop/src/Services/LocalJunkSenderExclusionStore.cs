@@ -89,7 +89,7 @@ public sealed class LocalJunkSenderExclusionStore
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var document = await ReadAsync(cancellationToken).ConfigureAwait(false);
+            var document = await ReadAsync(cancellationToken, forRewrite: true).ConfigureAwait(false);
             string key = accountId.Trim().ToUpperInvariant();
             if (!document.Accounts.TryGetValue(key, out var existing))
             {
@@ -110,7 +110,7 @@ public sealed class LocalJunkSenderExclusionStore
         }
     }
 
-    private async Task<JunkExclusionDocument> ReadAsync(CancellationToken cancellationToken)
+    private async Task<JunkExclusionDocument> ReadAsync(CancellationToken cancellationToken, bool forRewrite = false)
     {
         if (!File.Exists(_storePath))
         {
@@ -131,7 +131,9 @@ public sealed class LocalJunkSenderExclusionStore
                        cancellationToken).ConfigureAwait(false)
                    ?? new JunkExclusionDocument();
         }
-        catch
+        // A file that cannot be read is never replaced by an empty document before a rewrite, so
+        // adding an exclusion fails instead of erasing the stored ones.
+        catch when (!forRewrite)
         {
             return new JunkExclusionDocument();
         }

@@ -48,14 +48,14 @@ public sealed class LocalUiPreferencesStore
         ArgumentNullException.ThrowIfNull(document);
 
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        // Written to a temp file then moved over the store, so a crash mid-write cannot leave
+        // a half-written preferences file.
+        var tempPath = $"{_storePath}.{Guid.NewGuid():N}.tmp";
         try
         {
             // Falls back to the local application data folder when the path has no directory part.
             Directory.CreateDirectory(Path.GetDirectoryName(_storePath)
                 ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-            // Written to a temp file then moved over the store, so a crash mid-write cannot leave
-            // a half-written preferences file.
-            var tempPath = $"{_storePath}.{Guid.NewGuid():N}.tmp";
             await using (var stream = new FileStream(
                 tempPath,
                 FileMode.Create,
@@ -68,12 +68,13 @@ public sealed class LocalUiPreferencesStore
                     .ConfigureAwait(false);
             }
 
-            // If serialization throws, the temp file is left behind; nothing here deletes it.
             File.Move(tempPath, _storePath, overwrite: true);
         }
         finally
         {
             _gate.Release();
+            // A failed or cancelled save leaves no temp file behind; after the move none is left.
+            File.Delete(tempPath);
         }
     }
 

@@ -212,7 +212,7 @@ public static class OrganizationAnomalyEvaluator
 
         // Two or more kinds of finding together count as high risk, even when no single one is
         // extreme.
-        if (findings.Count >= 2)
+        if (findings.Select(finding => finding.Kind).Distinct().Count() >= 2)
         {
             extreme = true;
         }

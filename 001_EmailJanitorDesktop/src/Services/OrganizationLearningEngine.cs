@@ -19,7 +19,7 @@ public sealed class OrganizationLearningEngine
  /// unrelated senders on the same provider would pool together. A subdomain of such a domain counts
  /// the same.
  /// </summary>
- private static string Company(OrganizationCandidate message){var domain=OrganizationIdentity.NormalizeAddress(message.SenderAddress).Split('@').Last(); if(string.IsNullOrWhiteSpace(message.CompanyLabel)&&SharedProviderDomains.Any(shared=>domain.Equals(shared,StringComparison.OrdinalIgnoreCase)||domain.EndsWith("."+shared,StringComparison.OrdinalIgnoreCase)))return string.Empty; return LocalScanCheckpoint.Hash((message.CompanyLabel??domain).Trim().ToUpperInvariant());}
+ private static string Company(OrganizationCandidate message){var domain=OrganizationIdentity.NormalizeAddress(message.SenderAddress).Split('@').Last(); if(string.IsNullOrWhiteSpace(message.CompanyLabel)&&SharedProviderDomains.Any(shared=>domain.Equals(shared,StringComparison.OrdinalIgnoreCase)||domain.EndsWith("."+shared,StringComparison.OrdinalIgnoreCase)))return string.Empty; return LocalScanCheckpoint.Hash((string.IsNullOrWhiteSpace(message.CompanyLabel)?domain:message.CompanyLabel).Trim().ToUpperInvariant());}
  /// <summary>
  /// The message key depends on sender, subject and round-trip received time. Messages where all
  /// three match share one key.

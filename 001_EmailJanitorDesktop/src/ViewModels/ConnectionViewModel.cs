@@ -1926,8 +1926,12 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             }
 
             // The previous session is closed even when it belongs to another mailbox, so a queued
-            // scan never shares a connection with the mailbox before it.
+            // scan never shares a connection with the mailbox before it, and the UI no longer shows
+            // it as connected.
             await _emailConnection.DisconnectAsync(token).ConfigureAwait(true);
+            BasicClean.Deactivate();
+            State = ConnectionUiState.Ready;
+            Message = _messageFactory.Disconnected();
             token.ThrowIfCancellationRequested();
 
             ApplyStoredCredentialToForm(stored);
@@ -2419,6 +2423,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             await _emailConnection.DisconnectAsync(_lifetime.Token).ConfigureAwait(true);
             BasicClean.Deactivate();
             Organization.Deactivate();
+            UpdateActiveAccountIndicators();
         }
 
         _endpointEdited = false;
@@ -2653,6 +2658,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             SavedAccounts.Add(saved);
         }
 
+        ApplySavedAccountsSort();
         // Selection preference order: the requested address, then the active account, then the
         // first row.
         var selected = SavedAccounts.FirstOrDefault(account =>
@@ -3059,6 +3065,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
         {
             var preferences = await _uiPreferencesStore.LoadAsync(_lifetime.Token).ConfigureAwait(true);
             preferences.SavedAccountsSort.ApplyTo(_savedAccountsSortState);
+            ApplySavedAccountsSort();
             // Organization is restored only with Pro, and Basic Clean only when already connected.
             // Otherwise the default page stays.
             if (string.Equals(preferences.LastNavigationSection, nameof(NavigationSection.Organization), StringComparison.OrdinalIgnoreCase)

@@ -62,7 +62,7 @@ public sealed class FolderEmptyViewModel : ObservableObject
     public Func<string, Task<bool>>? AccountActivatorAsync { get; set; }
 
     public bool IsAvailable => _service is not null;
-    public bool IsOpen { get => _isOpen; private set { if (SetProperty(ref _isOpen, value)) Refresh(); } }
+    public bool IsOpen { get => _isOpen; private set { if (SetProperty(ref _isOpen, value)) { OnPropertyChanged(nameof(CanChoose)); Refresh(); } } }
     public bool IsBusy
     {
         get => _isBusy;

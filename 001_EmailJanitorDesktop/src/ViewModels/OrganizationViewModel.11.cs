@@ -246,10 +246,12 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             }
 
             // Example: with 1 current-day message the notice reads "1 current-day message stays in
-            // Inbox."; with 12 it reads "12 current-day messages stay in Inbox."
+            // Inbox."; with 12 it reads "12 current-day messages stay in Inbox." A learning notice set
+            // above stays ahead of it.
             ReviewNotice = result.CurrentDayProtected <= 0
-                ? string.Empty
-                : $"{result.CurrentDayProtected:N0} current-day message{(result.CurrentDayProtected == 1 ? " stays" : "s stay")} in Inbox.\n" +
+                ? ReviewNotice
+                : (HasReviewNotice ? ReviewNotice + "\n" : string.Empty) +
+                  $"{result.CurrentDayProtected:N0} current-day message{(result.CurrentDayProtected == 1 ? " stays" : "s stay")} in Inbox.\n" +
                   $"Mail after {CurrentDayCutoffTimeInput.Format(_dailyCutoff)} is treated as next-day email and stays in Inbox for the following organization run.";
             _inboxPreviewSnapshots =
             [

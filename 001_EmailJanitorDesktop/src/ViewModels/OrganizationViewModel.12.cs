@@ -577,6 +577,9 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         }
         catch
         {
+            // The mail has already moved, so the failure is only reported, and the message stays.
+            _senderMemorySaveFailed = true;
+            StatisticsStatus = "Mail moved, but the exact-address correction could not be saved. Future scans will use Classify until the correction is saved.";
         }
     }
 }

@@ -540,9 +540,10 @@ public sealed partial class OrganizationViewModel
         }
 
         NewPresetName = string.Empty;
-        PersistUiPreferencesAsync();
         ReviewExportStatus = "Saved sort+filter preset “" + name + "”.";
         OnPropertyChanged(nameof(HasReviewExportStatus));
+        // Saved last, so that a failed save replaces the status above.
+        PersistUiPreferencesAsync();
     }
 
     private void ApplyReviewPreset(ReviewSortFilterPreset? preset)
@@ -725,8 +726,10 @@ public sealed partial class OrganizationViewModel
         catch (OperationCanceledException)
         {
         }
-        catch
+        catch (Exception ex)
         {
+            ReviewExportStatus = "Preferences could not be saved: " + ex.Message;
+            OnPropertyChanged(nameof(HasReviewExportStatus));
         }
     }
 }

@@ -357,6 +357,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         {
             if (!SetProperty(ref _customFolderStatus, value)) return;
             OnPropertyChanged(nameof(HasCustomFolderStatus));
+            OnPropertyChanged(nameof(IsCustomFolderStatusSuccess));
         }
     }
 
@@ -453,6 +454,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         {
             if (!SetProperty(ref _contentRuleStatus, value)) return;
             OnPropertyChanged(nameof(HasContentRuleStatus));
+            OnPropertyChanged(nameof(IsContentRuleStatusSuccess));
         }
     }
 

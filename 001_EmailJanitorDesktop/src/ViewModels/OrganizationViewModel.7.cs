@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using EmailJanitor.Abstractions;
@@ -79,64 +80,74 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                     item.Target.FolderFullName,
                     item.Target.DisplayName))
                 .ToArray();
-            foreach (var group in groups)
+            // A cancellation or failure in a later group still lets the restores the server
+            // already confirmed be accounted for below before it is reported.
+            ExceptionDispatchInfo? interruption = null;
+            try
             {
-                _operationCancellation.Token.ThrowIfCancellationRequested();
-                // A combined review can span several accounts. Before a group for another account
-                // runs, that account must be activated and confirmed as the current one; otherwise
-                // the loop stops with an authentication failure.
-                if (!string.Equals(Account?.AccountId, group.Key.AccountId, StringComparison.OrdinalIgnoreCase))
+                foreach (var group in groups)
                 {
-                    if (ReviewAccountActivatorAsync is null
-                        || !_reviewAccountDisplayNames.TryGetValue(group.Key.AccountId, out var accountName)
-                        || !await ReviewAccountActivatorAsync(accountName)
-                        || !string.Equals(Account?.AccountId, group.Key.AccountId, StringComparison.OrdinalIgnoreCase))
+                    _operationCancellation.Token.ThrowIfCancellationRequested();
+                    // A combined review can span several accounts. Before a group for another account
+                    // runs, that account must be activated and confirmed as the current one; otherwise
+                    // the loop stops with an authentication failure.
+                    if (!string.Equals(Account?.AccountId, group.Key.AccountId, StringComparison.OrdinalIgnoreCase))
                     {
-                        lastFailure = OrganizationFailureKind.Authentication;
+                        if (ReviewAccountActivatorAsync is null
+                            || !_reviewAccountDisplayNames.TryGetValue(group.Key.AccountId, out var accountName)
+                            || !await ReviewAccountActivatorAsync(accountName)
+                            || !string.Equals(Account?.AccountId, group.Key.AccountId, StringComparison.OrdinalIgnoreCase))
+                        {
+                            lastFailure = OrganizationFailureKind.Authentication;
+                            break;
+                        }
+                    }
+
+                    var groupItems = group.ToArray();
+                    // Captured per group so the progress callback adds this group's counts to the
+                    // messages already handled by earlier groups; Math.Min keeps the display from
+                    // exceeding the total.
+                    var groupBase = processedBeforeGroup;
+                    var aggregateProgress = new DispatcherProgress<OrganizationMoveProgress>(System.Windows.Threading.Dispatcher.CurrentDispatcher, update =>
+                    {
+                        var displayProcessed = Math.Min(UndoTotal, groupBase + update.EffectiveProcessed);
+                        var displayVerified = Math.Min(UndoTotal, groupBase + update.EffectiveVerified);
+                        UndoStatus = update.State == OrganizationMoveProgressState.Verifying
+                            ? $"Verifying restored mail on the server · {displayVerified:N0} of {UndoTotal:N0} checked"
+                            : $"Restoring mail to its previous folder · {displayProcessed:N0} of {UndoTotal:N0} processed; server confirmation pending";
+                    });
+                    var requests = groupItems.Select(item => OrganizationMoveRequest.CreateRestore(
+                        item.Message.Receipt.CreateCurrentSourceCandidate(),
+                        item.Target.FolderFullName,
+                        item.Target.DisplayName)).ToArray();
+                    var result = await _organizationService.OrganizeAsync(requests, aggregateProgress, _operationCancellation.Token);
+                    // Only receipts whose IDs the service also reports as moved are counted. If that
+                    // count differs from result.Moved, or a receipt names a message outside this Undo,
+                    // nothing from this group is trusted and the loop stops.
+                    var verifiedMoves = (result.VerifiedMoves ?? Array.Empty<OrganizationMovedMessageReceipt>())
+                        .Where(move => result.MovedCandidateIds.Contains(move.CandidateId)).ToArray();
+                    if (verifiedMoves.Length != result.Moved || verifiedMoves.Any(move => !messagesById.ContainsKey(move.CandidateId)))
+                    {
+                        lastFailure = OrganizationFailureKind.VerificationFailed;
+                        break;
+                    }
+                    foreach (var receipt in verifiedMoves)
+                        verifiedRestoreReceipts[receipt.CandidateId] = receipt;
+                    // Receipts from a group that partly succeeded are kept before the failure check
+                    // below, so confirmed restores are still accounted for while the rest stay
+                    // retryable.
+                    processedBeforeGroup += groupItems.Length;
+                    UndoCompleted = verifiedRestoreReceipts.Count;
+                    if (!result.Succeeded || result.Moved != groupItems.Length)
+                    {
+                        lastFailure = result.FailureKind ?? OrganizationFailureKind.VerificationFailed;
                         break;
                     }
                 }
-
-                var groupItems = group.ToArray();
-                // Captured per group so the progress callback adds this group's counts to the
-                // messages already handled by earlier groups; Math.Min keeps the display from
-                // exceeding the total.
-                var groupBase = processedBeforeGroup;
-                var aggregateProgress = new DispatcherProgress<OrganizationMoveProgress>(System.Windows.Threading.Dispatcher.CurrentDispatcher, update =>
-                {
-                    var displayProcessed = Math.Min(UndoTotal, groupBase + update.EffectiveProcessed);
-                    var displayVerified = Math.Min(UndoTotal, groupBase + update.EffectiveVerified);
-                    UndoStatus = update.State == OrganizationMoveProgressState.Verifying
-                        ? $"Verifying restored mail on the server · {displayVerified:N0} of {UndoTotal:N0} checked"
-                        : $"Restoring mail to its previous folder · {displayProcessed:N0} of {UndoTotal:N0} processed; server confirmation pending";
-                });
-                var requests = groupItems.Select(item => OrganizationMoveRequest.CreateRestore(
-                    item.Message.Receipt.CreateCurrentSourceCandidate(),
-                    item.Target.FolderFullName,
-                    item.Target.DisplayName)).ToArray();
-                var result = await _organizationService.OrganizeAsync(requests, aggregateProgress, _operationCancellation.Token);
-                // Only receipts whose IDs the service also reports as moved are counted. If that
-                // count differs from result.Moved, or a receipt names a message outside this Undo,
-                // nothing from this group is trusted and the loop stops.
-                var verifiedMoves = (result.VerifiedMoves ?? Array.Empty<OrganizationMovedMessageReceipt>())
-                    .Where(move => result.MovedCandidateIds.Contains(move.CandidateId)).ToArray();
-                if (verifiedMoves.Length != result.Moved || verifiedMoves.Any(move => !messagesById.ContainsKey(move.CandidateId)))
-                {
-                    lastFailure = OrganizationFailureKind.VerificationFailed;
-                    break;
-                }
-                foreach (var receipt in verifiedMoves)
-                    verifiedRestoreReceipts[receipt.CandidateId] = receipt;
-                // Receipts from a group that partly succeeded are kept before the failure check
-                // below, so confirmed restores are still accounted for while the rest stay
-                // retryable.
-                processedBeforeGroup += groupItems.Length;
-                UndoCompleted = verifiedRestoreReceipts.Count;
-                if (!result.Succeeded || result.Moved != groupItems.Length)
-                {
-                    lastFailure = result.FailureKind ?? OrganizationFailureKind.VerificationFailed;
-                    break;
-                }
+            }
+            catch (Exception exception) when (verifiedRestoreReceipts.Count > 0)
+            {
+                interruption = ExceptionDispatchInfo.Capture(exception);
             }
 
             if (verifiedRestoreReceipts.Count > 0)
@@ -182,6 +193,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             UndoCompleted = verifiedRestoreReceipts.Count;
             RaiseUndoAvailabilityChanged();
             OnRunMessageSelectionChanged();
+            interruption?.Throw();
             // Success is reported only when every selected message has a server receipt; otherwise
             // the counts of restored and retryable messages are shown.
             if (verifiedRestoreReceipts.Count == selectedMessages.Length)

@@ -232,7 +232,11 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             // The stored snapshot returned by the store replaces the in-memory figures, so the
             // display matches what was saved.
             ApplyStatisticsSnapshot(persisted, preserveCurrentRun: true);
-            StatisticsStatus = string.Empty;
+            // Keeps any sender-memory save failure message instead of clearing it.
+            if (!_senderMemorySaveFailed)
+            {
+                StatisticsStatus = string.Empty;
+            }
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
         {

@@ -193,5 +193,13 @@ public sealed class LocalStoreTests : IDisposable
         {
             Assert.Empty(await rules.LoadAsync(A, None));
         }
+
+        // Nor may adding a junk exclusion rewrite a file it could not read.
+        if (corrupt)
+        {
+            var junkPath = PathOf("junk.json");
+            await Assert.ThrowsAnyAsync<JsonException>(() => new LocalJunkSenderExclusionStore(junkPath).ExcludeAsync(A, "promo@shop.example", None));
+            Assert.Contains("broken", File.ReadAllText(junkPath));
+        }
     }
 }

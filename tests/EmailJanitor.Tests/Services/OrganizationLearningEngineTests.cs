@@ -32,6 +32,29 @@ public sealed class OrganizationLearningEngineTests
         }
     }
 
+    [Fact]
+    public async Task BlankCompanyLabelsDoNotPoolUnrelatedCompanies()
+    {
+        const string account = "alice@example.com";
+        var folder = Directory.CreateTempSubdirectory("ej-learning-").FullName;
+        try
+        {
+            var engine = new OrganizationLearningEngine(Path.Combine(folder, "learning.dat"));
+            foreach (var company in new[] { "one", "two", "three" })
+            {
+                var corrected = Message("Your invoice 1041 is ready", new DateTimeOffset(2025, 2, 1, 8, 0, 0, TimeSpan.Zero)) with { SenderAddress = $"billing@{company}.example", CompanyLabel = "" };
+                await engine.LearnCorrectionAsync(account, corrected, OrganizationSenderMemory.CreateSystemFolder(account, corrected.SenderAddress, corrected.Subject, ProFolder.Bills), CancellationToken.None);
+            }
+
+            var unrelated = Message("Your invoice 1041 is ready", new DateTimeOffset(2025, 3, 1, 8, 0, 0, TimeSpan.Zero)) with { SenderAddress = "billing@four.example", CompanyLabel = " " };
+            Assert.Empty(await engine.SuggestAsync(account, new[] { unrelated }, CancellationToken.None));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     private static OrganizationCandidate Message(string subject, DateTimeOffset receivedAt) => new()
     {
         CandidateId = Guid.NewGuid(),
