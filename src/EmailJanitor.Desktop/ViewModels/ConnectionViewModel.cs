@@ -1723,7 +1723,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                             if (attempt == 0 && IsProEnabled)
                             {
                                 Organization.ShowQueuedReconnectNotice();
-                                OrganizationQueueStatus = $"The connection dropped. Reconnecting and scanning this mailbox again. Nothing has moved.";
+                                OrganizationQueueStatus = "The connection dropped. Reconnecting and scanning this mailbox again. Nothing has moved.";
                                 continue;
                             }
                             Organization.ShowQueuedScanFailure(IsProEnabled
@@ -2260,8 +2260,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        var checkpoint = await _scanRecoveryStore.LoadAsync(_lifetime.Token).ConfigureAwait(true);
-        var saved = checkpoint;
+        var saved = await _scanRecoveryStore.LoadAsync(_lifetime.Token).ConfigureAwait(true);
         if (saved is null)
         {
             return;
@@ -2661,13 +2660,11 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
         ApplySavedAccountsSort();
         // Selection preference order: the requested address, then the active account, then the
         // first row.
-        var selected = SavedAccounts.FirstOrDefault(account =>
+        SelectedSavedAccount = SavedAccounts.FirstOrDefault(account =>
                            !string.IsNullOrWhiteSpace(selectedEmail) &&
                            string.Equals(account.EmailAddress, selectedEmail, StringComparison.OrdinalIgnoreCase))
                        ?? SavedAccounts.FirstOrDefault(account => account.IsActive)
                        ?? SavedAccounts.FirstOrDefault();
-
-        SelectedSavedAccount = selected;
         OnPropertyChanged(nameof(HasSavedAccounts));
         OnPropertyChanged(nameof(SavedAccountSummary));
         OnPropertyChanged(nameof(OrganizationSelectedAccountCount));

@@ -143,7 +143,7 @@ public sealed class DashboardViewModel : ObservableObject
 
             // Only bills, receipts and subscriptions are listed, capped at 6 rows.
             ReplaceFindings(DashboardSummary.BuildRecentFindings(proFindings, label =>
-                    DashboardSummary.IsBillOrReceipt(label) || DashboardSummary.IsSubscription(label), 6, null));
+                    DashboardSummary.IsBillOrReceipt(label) || DashboardSummary.IsSubscription(label), DashboardSummary.MaxRecentFindings, null));
 
             // Prefers the timestamp seen this session; otherwise falls back to the persisted
             // lifetime text, and only then to "No scan yet".
@@ -179,7 +179,7 @@ public sealed class DashboardViewModel : ObservableObject
             ThirdCardCaption = "kept safe (people you email)";
             ThirdCardFootnote = string.Empty;
 
-            ReplaceFindings(DashboardSummary.BuildRecentFindings(basicFindings, null, 6, null));
+            ReplaceFindings(DashboardSummary.BuildRecentFindings(basicFindings, null, DashboardSummary.MaxRecentFindings, null));
 
             LastScanText = DashboardSummary.FormatLastScan(_basicScanCompletedAt, now);
         }

@@ -46,8 +46,7 @@ public sealed class OrganizationRunMessageViewModel : ObservableObject
         {
             // Selecting an undone message is coerced to false, and the callback fires only when
             // the stored value actually changes.
-            var changed = SetProperty(ref _isSelected, value && !IsUndone);
-            if (changed)
+            if (SetProperty(ref _isSelected, value && !IsUndone))
             {
                 _selectionChanged();
             }

@@ -5,7 +5,7 @@ namespace EmailJanitor.Desktop.ViewModels;
 
 public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisposable
 {
-    private async Task MoveGateAsync(IReadOnlyList<OrganizationCandidateViewModel> selectedViewModels)
+    private async Task ConfirmCombinedOrganizeAsync(IReadOnlyList<OrganizationCandidateViewModel> selectedViewModels)
     {
         if (selectedViewModels.Count == 0) { IsConfirmationOpen = false; return; }
         if (ReviewAccountActivatorAsync == null) { IsConfirmationOpen = false; ErrorTitle = "The multi-account organization could not start"; ErrorDetail = "The account coordinator is unavailable. No messages moved."; State = OrganizationUiState.Error; return; }
@@ -35,7 +35,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 // Activation must leave the group's own account current. Otherwise nothing from
                 // this group is sent and the run stops as SourceFolderChanged.
                 if (account == null || !string.Equals(account.AccountId, group.Key.SourceAccountId, StringComparison.OrdinalIgnoreCase)) { HandleMoveFailure(new OrganizationMoveResult(selectedViewModels.Count, movedCount, skippedCount, Array.Empty<Guid>(), completionCounts, OrganizationFailureKind.SourceFolderChanged)); return; }
-                var groupSnapshots = group.ToArray(); var moveRequests = groupSnapshots.Select(candidate => candidate.SelectedDestination.CreateMoveRequest(candidate.Candidate, candidate.Candidate.IsSupplementalSource)).ToArray();
+                var moveRequests = group.Select(candidate => candidate.SelectedDestination.CreateMoveRequest(candidate.Candidate, candidate.Candidate.IsSupplementalSource)).ToArray();
                 var completedBeforeAccount = completedCount; var movedBeforeAccount = movedCount; var skippedBeforeAccount = skippedCount;
                 // Totals before this account are captured here, so progress runs cumulatively
                 // across accounts. The callback adds them to the service's per-account counts.

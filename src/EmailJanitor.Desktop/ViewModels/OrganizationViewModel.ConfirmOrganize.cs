@@ -83,7 +83,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 // Rows are added to Candidates only after every account has been prepared. If any
                 // account fails or is cancelled, the catch returns before this point and Review is
                 // left unchanged.
-                foreach (var add in spamCandidates) Candidates.Add(add);
+                foreach (var spamCandidate in spamCandidates) Candidates.Add(spamCandidate);
                 selected = selected.Concat(spamCandidates).ToArray();
             }
             catch (Exception ex)
@@ -113,7 +113,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         if (_isCombinedReviewSession || selected.Any(item => item.Candidate.IsSupplementalSource))
         {
             _isCombinedReviewSession = true;
-            await MoveGateAsync(selected).ConfigureAwait(true);
+            await ConfirmCombinedOrganizeAsync(selected).ConfigureAwait(true);
             return;
         }
         var account = Account;
@@ -232,7 +232,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 return;
             }
             // The run record keeps the inbox remainder without its message list.
-            var runSnapshot = result.InboxRemainder is null
+            var remainder = result.InboxRemainder is null
                 ? null
                 : result.InboxRemainder with { Messages = null };
             var runStatistics = new OrganizationRunStatistics(
@@ -242,7 +242,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 result.Moved,
                 GetTrashCount(result.DestinationCounts),
                 new Dictionary<string, int>(result.DestinationCounts, StringComparer.OrdinalIgnoreCase),
-                runSnapshot,
+                remainder,
                 result.BillsFifoArchived);
             ApplyCurrentRunStatistics(runStatistics);
             // Saving statistics uses the lifetime token, so it is not tied to the move operation's

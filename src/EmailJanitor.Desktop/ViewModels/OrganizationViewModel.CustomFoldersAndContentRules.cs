@@ -10,14 +10,14 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
 {
     private async Task ConfirmRemoveCustomFolderAsync()
     {
-        var candidate = _pendingCustomFolderDeletion;
-        if (candidate is not { IsCustom: true } || Account is not { } account)
+        var pendingFolder = _pendingCustomFolderDeletion;
+        if (pendingFolder is not { IsCustom: true } || Account is not { } account)
         {
             CancelRemoveCustomFolder();
             return;
         }
 
-        var folderName = candidate.DisplayName;
+        var folderName = pendingFolder.DisplayName;
         var serverFolderDeleted = false;
         var serverFolderAbsent = false;
         IsCustomFolderDeleting = true;
@@ -143,7 +143,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
 
     private void CancelRemoveCustomFolder()
     {
-        // Keeps the confirmation and pending candidate in place while a delete is in flight, so
+        // Keeps the confirmation and pending folder in place while a delete is in flight, so
         // the dialog cannot be closed out from under it.
         if (IsCustomFolderDeleting)
         {

@@ -15,13 +15,13 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
     /// </summary>
     public string ProgressDetail => ScanPhase switch
     {
-        EmailJanitor.Abstractions.OrganizationScanPhase.FetchingHeaders when OperationTotal > 0 =>
+        OrganizationScanPhase.FetchingHeaders when OperationTotal > 0 =>
             $"{_scanProgressDetail} · {Math.Min(OperationCompleted, OperationTotal):N0} of {OperationTotal:N0} messages",
-        EmailJanitor.Abstractions.OrganizationScanPhase.FetchingHeaders => _scanProgressDetail,
-        EmailJanitor.Abstractions.OrganizationScanPhase.ReadingContent => _scanProgressDetail,
-        EmailJanitor.Abstractions.OrganizationScanPhase.SentMailCheck when OperationTotal > 0 =>
+        OrganizationScanPhase.FetchingHeaders => _scanProgressDetail,
+        OrganizationScanPhase.ReadingContent => _scanProgressDetail,
+        OrganizationScanPhase.SentMailCheck when OperationTotal > 0 =>
             $"Checked {Math.Min(OperationCompleted, OperationTotal):N0} of {OperationTotal:N0} sent messages",
-        EmailJanitor.Abstractions.OrganizationScanPhase.SentMailCheck =>
+        OrganizationScanPhase.SentMailCheck =>
             "Preparing the sent-mail protection check",
         _ when OperationTotal > 0 =>
             $"Classified {Math.Min(OperationCompleted, OperationTotal):N0} of {OperationTotal:N0} messages",
@@ -32,7 +32,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
     /// Besides its own change, a phase change raises the three properties derived from it. Without
     /// this the bound heading and detail text would keep showing the previous phase.
     /// </summary>
-    private EmailJanitor.Abstractions.OrganizationScanPhase ScanPhase
+    private OrganizationScanPhase ScanPhase
     {
         get => _scanPhase;
         set

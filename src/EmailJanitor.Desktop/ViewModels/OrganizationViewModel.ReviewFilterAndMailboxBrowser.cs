@@ -63,9 +63,9 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 .Where(option => option.IsCustom)
                 .Select(option => option.DisplayName));
         ReviewDestinationFilters.Clear();
-        foreach (var destination in destinationChips)
+        foreach (var chip in destinationChips)
         {
-            ReviewDestinationFilters.Add(destination);
+            ReviewDestinationFilters.Add(chip);
         }
 
         // Runs before the row filter because the duplicate-only and changed-only filters read the
@@ -280,13 +280,12 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             // Keeps the user's folder across a refresh when it still exists, otherwise falls back
             // to the inbox and then to the first folder. Folder ids are compared without regard to
             // case.
-            OrganizationMailboxFolderViewModel? nextFolder =
+            SelectedMailboxFolder =
                 MailboxFolders.FirstOrDefault(folder =>
                     !string.IsNullOrWhiteSpace(previouslySelectedId)
                     && string.Equals(folder.FolderId, previouslySelectedId, StringComparison.OrdinalIgnoreCase))
                 ?? MailboxFolders.FirstOrDefault(static folder => folder.IsInbox)
                 ?? MailboxFolders.FirstOrDefault();
-            SelectedMailboxFolder = nextFolder;
             // No valid folders came back, so no messages are loaded and the message list is
             // cleared.
             if (SelectedMailboxFolder is null)

@@ -62,15 +62,15 @@ public sealed partial class OrganizationViewModel
         // Materialize the rows once. Zip and BuildSenderMemorySummaryItems both enumerate them,
         // and a lazy query would be evaluated twice and could yield rows in a different order,
         // which would break the positional pairing.
-        var visibleRows = rows as IReadOnlyList<OrganizationCandidateViewModel>
+        var materialized = rows as IReadOnlyList<OrganizationCandidateViewModel>
             ?? rows.ToArray();
         // This is the same per-row model the checklist renders. Pair it
         // positionally so the status cannot drift into a second policy for
         // assignment, ownership, or folder identity. Rows can share a display
         // path, so never look them up by path/name.
-        return visibleRows
+        return materialized
             .Zip(
-                BuildSenderMemorySummaryItems(visibleRows, savedRuleIdentity),
+                BuildSenderMemorySummaryItems(materialized, savedRuleIdentity),
                 (row, rule) => new OrganizationSenderRuleCoverageItem(
                     IsSelected: row.IsSelected,
                     IsProtected: rule.IsProtected,
@@ -531,8 +531,7 @@ public sealed partial class OrganizationViewModel
         {
             // Replace in place so the preset keeps its list position. Names are matched without
             // regard to case, so "Work" overwrites "work".
-            var index = ReviewPresets.IndexOf(existing);
-            ReviewPresets[index] = updated;
+            ReviewPresets[ReviewPresets.IndexOf(existing)] = updated;
         }
         else
         {

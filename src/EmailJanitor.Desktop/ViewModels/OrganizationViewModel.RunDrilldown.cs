@@ -364,13 +364,13 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             return false;
         }
 
-        var subjects = selected
+        var subjectFingerprints = selected
             .Select(static message => OrganizationMessagePattern.TryCreateFingerprint(message.Subject, out var fingerprint)
                 ? fingerprint!
                 : string.Empty)
             .Distinct(StringComparer.Ordinal)
             .ToArray();
-        if (subjects.Length != 1 || string.IsNullOrWhiteSpace(subjects[0]))
+        if (subjectFingerprints.Length != 1 || string.IsNullOrWhiteSpace(subjectFingerprints[0]))
         {
             return false;
         }

@@ -39,12 +39,12 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             // Selected 10 and Organized 7 report 3 restored.
             if (_lastCompletedRun is { Selected: var selected } run && selected > run.Organized)
             {
-                var failed = selected - run.Organized;
+                var restored = selected - run.Organized;
                 // When nothing remains organized, the destination summary is left out because
                 // every destination count no longer applies.
                 return run.Organized == 0
-                    ? $"All {failed:N0} message{(failed == 1 ? "" : "s")} from this run were restored successfully. No selected messages from this run remain organized.{billsSummary}"
-                    : $"{run.Organized:N0} of {selected:N0} messages remain organized after Undo. {failed:N0} message{(failed == 1 ? " was" : "s were")} restored to the recorded previous folder.{destinationSummary}{billsSummary}";
+                    ? $"All {restored:N0} message{(restored == 1 ? "" : "s")} from this run were restored successfully. No selected messages from this run remain organized.{billsSummary}"
+                    : $"{run.Organized:N0} of {selected:N0} messages remain organized after Undo. {restored:N0} message{(restored == 1 ? " was" : "s were")} restored to the recorded previous folder.{destinationSummary}{billsSummary}";
             }
 
             return MovedCount <= 0

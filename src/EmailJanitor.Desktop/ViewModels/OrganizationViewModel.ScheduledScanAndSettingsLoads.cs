@@ -405,12 +405,11 @@ DailyScheduleTimeInput.TryCompose(DailyScheduleHourText, DailyScheduleMinuteText
 scheduledTime = draftTime;
 }
 
-var updatedAt = DateTimeOffset.Now;
 var settings = _dailyScheduleSettings.WithUserConfiguration(
 IsDailyScheduleEnabled,
 scheduledTime,
 AllowScheduledScanWhileClosed,
-updatedAt);
+DateTimeOffset.Now);
 
 var saveVersion = ++_dailyScheduleSaveVersion;
 IsDailyScheduleSaving = true;

@@ -47,7 +47,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                     // finally block.
                     var selectedOption = options.FirstOrDefault(option => option == item.SelectedDestination)
                         ?? options.First(option => string.Equals(option.DisplayName, item.SelectedDestination.DisplayName, StringComparison.OrdinalIgnoreCase));
-                    var candidate = new OrganizationCandidateViewModel(
+                    Candidates.Add(new OrganizationCandidateViewModel(
                         item.Candidate,
                         options,
                         OnCandidateChanged,
@@ -58,8 +58,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                         accountReview.AccountId)
                     {
                         IsSelected = item.IsSelected
-                    };
-                    Candidates.Add(candidate);
+                    });
                 }
             }
             // A sender can have candidates with different classification intents

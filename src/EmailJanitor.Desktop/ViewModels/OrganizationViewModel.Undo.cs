@@ -186,8 +186,8 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                         }
                     }
                 }
-                foreach (var destinationFolder in correction.RestoredBySourceDestination.Keys)
-                    RefreshCurrentDrilldownAfterRefile(destinationFolder);
+                foreach (var sourceDestination in correction.RestoredBySourceDestination.Keys)
+                    RefreshCurrentDrilldownAfterRefile(sourceDestination);
             }
 
             UndoCompleted = verifiedRestoreReceipts.Count;
@@ -333,13 +333,13 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         // Organized and Trashed are rebuilt from the reduced destination counts; checked
         // arithmetic throws on long overflow instead of wrapping. For example, counts Inbox=5 and
         // Trash=3 give Organized 8 and Trashed 3.
-        var totalClassified = destinationCounts.Values.Aggregate(0L, static (total, count) => checked(total + count));
+        var organized = destinationCounts.Values.Aggregate(0L, static (total, count) => checked(total + count));
         var movedToTrash = destinationCounts
             .Where(pair => string.Equals(pair.Key, "Trash", StringComparison.OrdinalIgnoreCase))
             .Aggregate(0L, static (total, pair) => checked(total + pair.Value));
         _lifetimeStatistics = _lifetimeStatistics with
         {
-            Organized = totalClassified,
+            Organized = organized,
             Trashed = movedToTrash,
             DestinationCounts = destinationCounts
         };
