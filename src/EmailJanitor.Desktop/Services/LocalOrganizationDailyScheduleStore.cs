@@ -14,7 +14,7 @@ namespace EmailJanitor.Desktop.Services;
 public sealed class LocalOrganizationDailyScheduleStore : IOrganizationDailyScheduleStore
 {
     private const int CurrentVersion = 1;
-    private readonly string? _storePath;
+    private readonly string _storePath;
     private readonly SemaphoreSlim _gate = new(1, 1);
     public LocalOrganizationDailyScheduleStore(string? storePath = null) => _storePath = storePath ?? Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -89,7 +89,7 @@ public sealed class LocalOrganizationDailyScheduleStore : IOrganizationDailySche
         try
         {
             await using var input = new FileStream(
-                _storePath!,
+                _storePath,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read,
@@ -139,7 +139,7 @@ public sealed class LocalOrganizationDailyScheduleStore : IOrganizationDailySche
                     cancellationToken: cancellationToken).ConfigureAwait(false);
                 await output.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
-            File.Move(temporaryPath, _storePath!, overwrite: true);
+            File.Move(temporaryPath, _storePath, overwrite: true);
         }
         finally
         {
@@ -158,7 +158,7 @@ public sealed class LocalOrganizationDailyScheduleStore : IOrganizationDailySche
         {
             if (File.Exists(_storePath))
                 File.Move(
-                    _storePath!,
+                    _storePath,
                     $"{_storePath}.corrupt-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}",
                     overwrite: false);
         }

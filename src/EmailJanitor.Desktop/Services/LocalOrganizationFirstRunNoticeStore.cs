@@ -12,7 +12,7 @@ namespace EmailJanitor.Desktop.Services;
 public sealed class LocalOrganizationFirstRunNoticeStore : IOrganizationFirstRunNoticeStore
 {
     private const int CurrentVersion = 1;
-    private readonly string? _storePath;
+    private readonly string _storePath;
     private readonly SemaphoreSlim _gate = new(1, 1);
     public LocalOrganizationFirstRunNoticeStore(string? storePath = null)
     {
@@ -59,7 +59,7 @@ public sealed class LocalOrganizationFirstRunNoticeStore : IOrganizationFirstRun
         try
         {
             await using var input = new FileStream(
-                _storePath!,
+                _storePath,
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read,
@@ -108,7 +108,7 @@ public sealed class LocalOrganizationFirstRunNoticeStore : IOrganizationFirstRun
                     cancellationToken: cancellationToken).ConfigureAwait(false);
                 await output.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
-            File.Move(temporaryPath, _storePath!, overwrite: true);
+            File.Move(temporaryPath, _storePath, overwrite: true);
         }
         finally
         {
@@ -131,7 +131,7 @@ public sealed class LocalOrganizationFirstRunNoticeStore : IOrganizationFirstRun
         try
         {
             var preservedPath = $"{_storePath}.corrupt-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}";
-            File.Move(_storePath!, preservedPath, overwrite: false);
+            File.Move(_storePath, preservedPath, overwrite: false);
         }
         catch { }
         return Task.CompletedTask;

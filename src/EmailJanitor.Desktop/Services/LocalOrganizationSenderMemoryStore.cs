@@ -62,12 +62,10 @@ public sealed class LocalOrganizationSenderMemoryStore : IOrganizationSenderMemo
 
             // Removals run before upserts, so a key that is both removed and upserted in one call
             // ends up holding the upserted rule.
-            var removed = NormalizeMemoryKeys(removeMemoryKeys);
-            foreach (var key in removed)
+            foreach (var key in NormalizeMemoryKeys(removeMemoryKeys))
                 existing.Remove(key);
 
-            var normalized = NormalizeRules(upserts);
-            foreach (var rule in normalized)
+            foreach (var rule in NormalizeRules(upserts))
                 existing[rule.MemoryKey] = rule;
 
             // The limit is checked after the merge, so an oversized result throws before anything

@@ -47,18 +47,18 @@ public static class OrganizationDestinationConflictPolicy
         var exactFrom = OrganizationIdentity.NormalizeAddress(candidate.SenderAddress);
         // A memory must match both the fingerprint and the exact From address, so a different
         // address sharing a fingerprint is not counted.
-        var sender = savedSenderMemory
+        var senderMemories = savedSenderMemory
             .Where(memory => memory is not null && memory.IsValid
                 && string.Equals(memory.SenderFingerprint, fingerprint, StringComparison.Ordinal)
                 && string.Equals(memory.ExactFrom, exactFrom, StringComparison.OrdinalIgnoreCase))
             .ToArray();
-        if (sender.Length == 0)
+        if (senderMemories.Length == 0)
         {
             return OrganizationDestinationConflictContext.None;
         }
 
         // A memory that matches this candidate itself wins over the sender's other memories.
-        var exact = sender.FirstOrDefault(memory => OrganizationMemoryPolicy.Matches(memory, candidate, accountId));
+        var exact = senderMemories.FirstOrDefault(memory => OrganizationMemoryPolicy.Matches(memory, candidate, accountId));
         if (exact is not null)
         {
             if (!OrganizationMemoryPolicy.CanSuggestCorrection(exact, candidate))
@@ -78,7 +78,7 @@ public static class OrganizationDestinationConflictPolicy
 
         // With no exact match, the sender's memories only matter when they point to two or more
         // different folders.
-        var destinations = sender.Select(memory => memory.DestinationIdentity)
+        var destinations = senderMemories.Select(memory => memory.DestinationIdentity)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
         return destinations.Length <= 1

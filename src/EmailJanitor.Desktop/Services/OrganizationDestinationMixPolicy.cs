@@ -9,7 +9,7 @@ namespace EmailJanitor.Desktop.Services;
 /// the dominant destination folder, and — last — when it is suppressed because another advisory is already
 /// visible. Pure over plain row facts so the threshold (12 minimum checked emails, ≥ 10 checked senders in one
 /// destination, ≥ 0.8 share) and the suppression order are unit-tested; the ViewModel projects each
-/// <see cref="OrganizationGroupViewModel"/> row and the firewall/unsure facts into
+/// <see cref="OrganizationCandidateViewModel"/> row and the firewall/unsure facts into
 /// <see cref="OrganizationDestinationMixItem"/>s. "Checked" here is the review check state; protected rows are
 /// left out of both the batch count and the dominant folder, and only their number is passed through.
 /// </summary>

@@ -63,7 +63,7 @@ public sealed class OrganizationLearningEngine
   // Every candidate within 0.08 of the best similarity counts as a peer. If those peers point at
   // more than one destination, ignoring case, the message gets a conflict result with no
   // destination instead of a guess.
-  if(candidates.Length==0)continue; var best=candidates[0]; var close=candidates.Where(x=>x.Similarity>=best.Similarity-.08).ToArray(); if(close.Select(x=>x.Example.Destination.DestinationIdentity).Distinct(StringComparer.OrdinalIgnoreCase).Count()>1){results[message.CandidateId]=new(null,0,"Learned corrections conflict; review this message.");continue;}
+  if(candidates.Length==0)continue; var best=candidates[0]; var close=candidates.Where(x=>x.Similarity>=best.Similarity-.08).ToArray(); if(close.Select(x=>x.Example.Destination.DestinationIdentity).Distinct(StringComparer.OrdinalIgnoreCase).Count()>1){results[message.CandidateId]=new(null,0,OrganizationLowConfidencePolicy.LearnedCorrectionsConflictReason);continue;}
    // Generic memory still requires independent agreement.
    var independent=close.Select(x=>x.Example.MessageKey).Distinct().Count(); var confidence=best.ExactSender ? (best.Similarity==1?.98:independent>=2?best.Similarity:0): (independent>=3 ? best.Similarity*.95 : 0); if(confidence<.85)continue;
    if(best.Example.Destination.DestinationKind==OrganizationSenderMemoryDestinationKind.Trash&&(message.WasContactProtected||intent is "bill" or "receipt" or "renewal" or "security"))continue; // protected and transactional mail stays out of destructive learned Trash.
