@@ -86,8 +86,7 @@ public sealed partial class ImapOrganizationService : IOrganizationMailboxReader
                 {
                     // BODY.PEEK[] from a folder opened with EXAMINE: the message stays unread.
                     var message = await folder.GetMessageAsync(new UniqueId(uidValidity, uid), cancellationToken);
-                    var text = message.TextBody ?? (message.HtmlBody is { } html ? HtmlToText(html).Trim() : string.Empty);
-                    return new OrganizationMessagePreview(text);
+                    return new OrganizationMessagePreview(message.TextBody ?? (message.HtmlBody is { } html ? HtmlToText(html).Trim() : string.Empty));
                 }
                 catch (MessageNotFoundException exception)
                 {

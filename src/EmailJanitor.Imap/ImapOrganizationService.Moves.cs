@@ -424,10 +424,10 @@ public sealed partial class ImapOrganizationService : IOrganizationLegacyFolderS
 
         await bills.OpenAsync(FolderAccess.ReadOnly, cancellationToken);
         var filedUids = filed.Select(receipt => receipt.DestinationMessageUid).ToHashSet();
-        var older = await bills.SearchAsync(SearchQuery.NotDeleted, cancellationToken);
-        var summaries = older.Count == 0
+        var billUids = await bills.SearchAsync(SearchQuery.NotDeleted, cancellationToken);
+        var summaries = billUids.Count == 0
             ? []
-            : await bills.FetchAsync(older, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate, cancellationToken);
+            : await bills.FetchAsync(billUids, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate, cancellationToken);
         var toArchive = summaries
             .Where(summary => !filedUids.Contains(summary.UniqueId.Id)
                 && summary.InternalDate is { } received

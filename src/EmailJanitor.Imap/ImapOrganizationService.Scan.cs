@@ -305,7 +305,7 @@ public sealed partial class ImapOrganizationService
         {
             // A rule's built-in destination (or Trash) becomes the proposal; a custom destination is
             // chosen by name in Review, so the built-in proposal only stays as its fallback.
-            isTrash = !contentRule.DestinationIsCustom && contentRule.DestinationName.Trim().Equals("Trash", StringComparison.OrdinalIgnoreCase);
+            isTrash = !contentRule.DestinationIsCustom && contentRule.DestinationName.Trim().Equals(TrashDisplayName, StringComparison.OrdinalIgnoreCase);
             proposedFolder = isTrash
                 ? null
                 : Enum.GetValues<ProFolder>().Cast<ProFolder?>().FirstOrDefault(value =>
@@ -413,7 +413,7 @@ public sealed partial class ImapOrganizationService
         var skipped = new HashSet<string>(
             Enum.GetValues<ProFolder>().Select(ProFolderNames.GetDisplayName)
                 .Concat(options.KnownDestinationFolders ?? [])
-                .Append("Archive"),
+                .Append(ArchiveDisplayName),
             StringComparer.OrdinalIgnoreCase);
         return (await ListFoldersAsync(client, cancellationToken).ConfigureAwait(false))
             .Where(folder =>

@@ -73,8 +73,7 @@ public sealed class WindowsCredentialVault : ICredentialVault
     {
         ArgumentNullException.ThrowIfNull(emailAddress);
 
-        var all = await LoadAllAsync(cancellationToken).ConfigureAwait(false);
-        return all.FirstOrDefault(entry => IsSameAddress(entry.EmailAddress, emailAddress));
+        return (await LoadAllAsync(cancellationToken).ConfigureAwait(false)).FirstOrDefault(entry => IsSameAddress(entry.EmailAddress, emailAddress));
     }
 
     public async Task<StoredCredential?> LoadLastAsync(CancellationToken cancellationToken)
