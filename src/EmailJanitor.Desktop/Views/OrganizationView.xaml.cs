@@ -7,7 +7,7 @@ namespace EmailJanitor.Desktop.Views;
 
 /// <summary>
 /// Interaction logic for OrganizationView.xaml, and the keystroke rules of the hour and minute
-/// boxes of the daily cutoff and daily schedule (SettingsView uses them too).
+/// boxes of the daily cutoff and daily schedule, which SettingsView calls.
 /// </summary>
 public partial class OrganizationView : UserControl
 {
